@@ -501,7 +501,7 @@ namespace NorsaVia.Player
 
                 // The local avatar opens your own card unless furniture in front
                 // of it occludes the hit.
-                float charDist;
+                float charDist = 0f;
                 bool hitSelf = character3D != null
                                && character3D.TryGetHitDistance(ray, out charDist);
                 if (hitSelf)

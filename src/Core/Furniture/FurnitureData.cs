@@ -66,7 +66,7 @@ namespace NorsaVia.Furniture
 
         public FurnitureData(string id, string displayName, FurnitureCategory category,
             int gridW, int gridH, float height, Color color,
-            bool canSit = false, bool walkable = false)
+            bool isSeat = false, bool isWalkThrough = false)
         {
             this.id = id;
             this.displayName = displayName;
@@ -74,15 +74,15 @@ namespace NorsaVia.Furniture
             this.gridSize = new Vector2Int(gridW, gridH);
             this.spriteHeight = height;
             this.placeholderColor = color;
-            this.canSitOn = canSit;
-            this.canWalkOver = walkable;
+            this.canSitOn = isSeat;
+            this.canWalkOver = isWalkThrough;
             this.modelScale = 1f;
         }
 
         public FurnitureData(string id, string displayName, FurnitureCategory category,
             int gridW, int gridH, float height, Color color, string modelPath,
-            float modelScale = 1f, float modelYOffset = 0f, bool canSit = false, bool walkable = false)
-            : this(id, displayName, category, gridW, gridH, height, color, canSit, walkable)
+            float modelScale = 1f, float modelYOffset = 0f, bool isSeat = false, bool isWalkThrough = false)
+            : this(id, displayName, category, gridW, gridH, height, color, isSeat, isWalkThrough)
         {
             this.modelPath = modelPath;
             this.modelScale = modelScale;
@@ -97,9 +97,9 @@ namespace NorsaVia.Furniture
             int gridW, int gridH, float height, Color color, string modelPath,
             string childNode,
             float modelScale = 1f, float modelYOffset = 0f, float rotOffset = 0f,
-            bool canSit = false, bool walkable = false)
+            bool isSeat = false, bool isWalkThrough = false)
             : this(id, displayName, category, gridW, gridH, height, color, modelPath,
-                   modelScale, modelYOffset, canSit, walkable)
+                   modelScale, modelYOffset, isSeat, isWalkThrough)
         {
             this.modelChildNode = childNode;
             this.modelRotationOffset = rotOffset;

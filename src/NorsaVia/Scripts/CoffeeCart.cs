@@ -131,7 +131,7 @@ namespace NorsaVia.Furniture
             float best = float.MaxValue;
             foreach (var f in Object.FindObjectsByType<FurnitureObject>(FindObjectsSortMode.None))
             {
-                if (f.Data == null || !f.Data.canSitOn || f.Data.sitType == SitType.none) continue;
+                if (f.Data == null || !f.Data.canSitOn || f.Data.sitType == SitType.None) continue;
                 float d = Vector3.Distance(player.transform.position, f.transform.position);
                 if (f.Data.sitType == SitType.Floor) d *= 1.5f; // floor seats count as farther
                 if (d < best) { best = d; seat = f; }

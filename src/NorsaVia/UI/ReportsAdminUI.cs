@@ -117,7 +117,7 @@ namespace NorsaVia.UI
                 showClosed = on;
                 Load();
             });
-            var sw = toggle.root.AddComponent<LayoutElement>();
+            var sw = toggle.go.AddComponent<LayoutElement>();
             sw.minWidth = sw.preferredWidth = 40f;
             sw.minHeight = sw.preferredHeight = 24f;
             var label = GlassStyle.H3(row.transform, "Show closed reports");

@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using NorsaVia.Network;
-using NorsaVia.Network.Surveys;
+using static NorsaVia.Network.Surveys;
 
 namespace NorsaVia.UI
 {

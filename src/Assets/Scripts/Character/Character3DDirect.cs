@@ -1454,7 +1454,7 @@ namespace NorsaVia.Character
         }
 
         /// <summary>Swap locomotion clips — cart and broom characters walk/idle differently.</summary>
-        public void SetLocomotion(string walkClipName, string idleClipName)
+        public void SetLocomotion(string walkClipName, string idleClipName = null)
         {
             walkClipOverride = FindClip(walkClipName);
             idleClipOverride = FindClip(idleClipName);

@@ -63,8 +63,8 @@ namespace NorsaVia.Character
             if (!string.IsNullOrEmpty(act.mouth)) ch.SetMouthMood(act.mouth, 2.5f);
             float secs = secondsOverride >= 0 ? secondsOverride : act.seconds;
             if (act.intro != null && !ch.IsSitting && Character3DDirect.FindClip(act.intro) != null)
-                return ch.PlayAction(act.intro, autoReturn: act.introSeconds > 0, returnSeconds: act.introSeconds,
-                                     heldItemClip: act.held, loopClip: clip, loop: act.loop, secondsOverride: secs);
+                return ch.PlayAction(act.intro, false, act.introSeconds, act.held,
+                                     null, clip, act.loop, secs);
             return ch.PlayAction(clip, act.loop, secondsOverride >= 0 ? secondsOverride : act.seconds, act.held);
         }
         /// <summary>Convenience: act the local player and broadcast the id on chat.</summary>

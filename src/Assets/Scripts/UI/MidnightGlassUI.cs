@@ -95,7 +95,7 @@ namespace NorsaVia.UI
 
         /// <summary>Adds a rounded Image sized by its RectTransform, drawn with the shared glass Material. Does not touch
         /// the RectTransform (the caller already sized and anchored it for the surface it is building).</summary>
-        public static Image GlassFill(RectTransform rect, int radius, bool strong)
+        public static Image GlassFill(RectTransform rect, int radius, bool strong = false)
         {
             var image = rect.gameObject.AddComponent<Image>();
             image.sprite = MaskSprite(radius);

@@ -365,8 +365,8 @@ namespace NorsaVia.UI
         void BuildCreateStep2()
         {
             var form = wizardForm;
-            BuildRoomForm(wizardBody, form, addLockToggle: true,
-                current: selectedMusicId, onChange: id => selectedMusicId = id);
+            BuildRoomForm(wizardBody, form, withMusic: true,
+                musicId: selectedMusicId, onMusic: id => selectedMusicId = id);
         }
 
         void BuildProjectStep()

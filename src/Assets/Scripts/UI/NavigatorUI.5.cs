@@ -383,7 +383,7 @@ namespace NorsaVia.UI
                             {
                                 if (runner != null)
                                 {
-                                    runner.JoinRoom(inserted, emit: true);
+                                    runner.JoinRoom(inserted);
                                 }
                             });
                             Close();
@@ -406,7 +406,7 @@ namespace NorsaVia.UI
                         GameManager runner = FindFirstObjectByType<GameManager>();
                         if (runner != null)
                         {
-                            runner.JoinRoom(inserted, emit: true);
+                            runner.JoinRoom(inserted);
                         }
                         Close();
                     }

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static GlassKit;
+using static NorsaVia.UI.GlassKit;
 
 namespace NorsaVia.UI {
 /// <summary>The room's poll. An anchored window with two tabs: what is on right now,

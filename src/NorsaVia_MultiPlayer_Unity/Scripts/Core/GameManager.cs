@@ -169,7 +169,7 @@ namespace NorsaVia
             foreach (var offset in offsets)
             {
                 Vector2Int cell = centre + offset;
-                if (!furniturePlacement.CanPlace(data, cell)) continue;
+                if (!furniturePlacement.CanPlace(data, cell, 0)) continue;
                 furniturePlacement.Place(data, cell, 0);
                 return;
             }

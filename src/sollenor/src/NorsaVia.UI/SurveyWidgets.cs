@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
-using NorsaVia.Network.Surveys;
+using static NorsaVia.Network.Surveys;
 
 namespace NorsaVia.UI
 {
@@ -86,7 +86,7 @@ namespace NorsaVia.UI
             return row;
         }
 
-        public static Button RowBtn(GameObject row, string label, Action click, bool primary,
+        public static Button RowBtn(GameObject row, string label, Action click, bool primary = false,
                                     string name = null)
         {
             var b = Btn(row.transform, label, click, primary, name);
@@ -275,7 +275,7 @@ namespace NorsaVia.UI
                 button.targetGraphic = fill;
                 button.transition = Selectable.Transition.None;
                 if (names != null && i < names.Length)
-                    UITooltip.Attach(cell, names[i], wrap: false, soft: false);
+                    UITooltip.Attach(cell, names[i], false, false);
                 int index = i;
                 button.onClick.AddListener(() =>
                 {

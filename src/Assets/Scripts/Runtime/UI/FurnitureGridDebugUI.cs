@@ -96,7 +96,7 @@ namespace NorsaVia.UI
             if (furniture.Data == null) return;
 
             // 1. Grid cell markers (green)
-            List<Vector2Int> cells = furniture.GetOccupiedCells();
+            Vector2Int[] cells = furniture.GetOccupiedCells();
             foreach (var cell in cells)
             {
                 Vector3 cellWorld = roomManager.GridToWorld(cell.x, cell.y);

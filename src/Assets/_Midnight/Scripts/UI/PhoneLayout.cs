@@ -77,7 +77,7 @@ namespace NorsaVia.UI
 
         public static float PopupTop => Compact ? BarTop + BarHeight + 8f : 62f;
 
-        public static void PlaceTopRight(RectTransform rt, int slot)
+        public static void PlaceTopRight(RectTransform rt, int slot = 0)
         {
             if (rt == null) return;
             float size = ButtonUnits;

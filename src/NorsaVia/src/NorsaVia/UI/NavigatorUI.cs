@@ -16,7 +16,7 @@ namespace NorsaVia.UI
         private partial class RoomForm
         {
             public readonly List<string> tags = new List<string>();
-            public readonly List<(string, Button, TextMeshProUGUI)> pills = new List<(string, Button, TextMeshProUGUI)>();
+            public readonly List<(string tag, Button btn, TextMeshProUGUI lbl)> pills = new List<(string tag, Button btn, TextMeshProUGUI lbl)>();
             public string access = "public";
             public string password = "";
             public int maxPeople = 20;

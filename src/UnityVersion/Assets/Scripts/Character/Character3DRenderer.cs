@@ -142,7 +142,7 @@ namespace NorsaVia.Character
                 // Add an Animator if missing
                 animator = model.AddComponent<Animator>();
                 // Try to assign a default avatar
-                var avatars = Resources.LoadAll<Avatar>(data.modelPath);
+                var avatars = Resources.LoadAll<UnityEngine.Avatar>(data.modelPath);
                 if (avatars.Length > 0)
                 {
                     animator.avatar = avatars[0];

@@ -302,7 +302,7 @@ namespace NorsaVia.UI
 
         /// <summary>A vertical scroll area between <paramref name="top"/> and <paramref name="bottom"/>,
         /// with a thin auto-hiding scrollbar on the right.</summary>
-        public static (ScrollRect scroll, RectTransform viewport, RectTransform content) ScrollBody(Transform parent, string name, float top, float bottom)
+        public static (ScrollRect scroll, RectTransform viewport, RectTransform content) ScrollBody(Transform parent, string name, float top, float bottom = 0f)
         {
             var root = Rect(parent, name);
             PinBand(root, top, bottom, 1f, 1f);

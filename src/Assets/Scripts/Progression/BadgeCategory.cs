@@ -1,0 +1,11 @@
+namespace NorsaVia.Progression
+{
+    /// <summary>Group a badge of AchievementStore is shown under.</summary>
+    public enum BadgeCategory
+    {
+        Journey,
+        Social,
+        Creator,
+        Secret
+    }
+}

@@ -1,0 +1,10 @@
+namespace NorsaVia.Progression
+{
+    /// <summary>Rarity tier of a bean shop item (BeanShopData).</summary>
+    public enum ShopTier
+    {
+        Common,
+        Uncommon,
+        Rare
+    }
+}
