@@ -2,6 +2,7 @@
 // realtime, the live server and the site's /api endpoints, all keeping their data in memory.
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -55,6 +56,12 @@ namespace Backend
             app.UseWebSockets();
 
             var db = new Db();
+            // The official plaza every player lands in, there from the start as in the site's database.
+            db.Insert("rooms", new JsonObject
+            {
+                ["slug"] = "plaza", ["name"] = "The Plaza", ["owner_id"] = "norsavia-official-plaza",
+                ["layout_id"] = "plaza", ["is_public"] = true, ["max_players"] = 50,
+            });
             var auth = new Auth();
             var storage = new Storage(auth);
             var realtime = new Realtime(auth);

@@ -27,6 +27,7 @@ namespace Backend
         private static readonly HashSet<string> NumericIdTables = new HashSet<string>
         {
             "chat_messages", "direct_messages", "questions", "surveys", "survey_answers", "cafe_posts", "cafe_replies", "feedback_rounds", "feedback_answers",
+            "guestbook_entries",
         };
 
         public List<JsonObject> Table(string name)

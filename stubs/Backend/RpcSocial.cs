@@ -337,10 +337,13 @@ namespace Backend
                 int reward = Math.Max(0, I(a, "p_reward")), slots = Math.Max(1, I(a, "p_slots"));
                 if (reward * slots > Beans(uid)) throw new RpcError("You do not have enough beans for that.");
                 AddBeans(uid, -reward * slots);
-                var round = db.Insert("feedback_rounds", O(("key", S(a, "p_key")), ("room_id", room), ("owner_id", uid), ("task", S(a, "p_task")),
+                // A round's id is the id of its board post, so cafe_board_close takes either (the board
+                // closes posts, the project card stops rounds).
+                var post = db.Insert("cafe_posts", O(("key", S(a, "p_key")), ("owner_id", uid), ("author", NameOf(uid)), ("kind", "feedback"), ("room_id", room),
+                    ("room_name", Room(room)?["name"]), ("body", S(a, "p_task")), ("link", null), ("state", "open")));
+                var round = db.Insert("feedback_rounds", O(("id", post["id"]), ("key", S(a, "p_key")), ("room_id", room), ("owner_id", uid), ("task", S(a, "p_task")),
                     ("reward", reward), ("slots", slots), ("filled", 0), ("state", "open"), ("expires_at", DateTime.UtcNow.AddDays(7).ToString("o"))));
-                db.Insert("cafe_posts", O(("key", S(a, "p_key")), ("owner_id", uid), ("author", NameOf(uid)), ("kind", "feedback"), ("room_id", room),
-                    ("room_name", Room(room)?["name"]), ("body", S(a, "p_task")), ("link", null), ("state", "open"), ("round_id", round["id"])));
+                post["round_id"] = round["id"]?.DeepClone();
                 return O(("id", round["id"]), ("reserved", reward * slots));
             };
             fns["feedback_submit"] = (a, uid) =>
@@ -367,8 +370,8 @@ namespace Backend
             };
             fns["feedback_hints"] = (a, uid) =>
             {
-                var seen = db.Where("feedback_hints_seen", ("user_id", uid)).Select(r => S(r, "hint")).ToHashSet();
-                return O(("items", A(db.Table("feedback_hints").Select(h => S(h, "hint")).Where(h => !seen.Contains(h)).Select(h => V(h)))));
+                // The hints this player has already been shown: the panels skip those.
+                return O(("items", A(db.Where("feedback_hints_seen", ("user_id", uid)).Select(r => V(S(r, "hint"))))));
             };
             fns["feedback_hint_seen"] = (a, uid) =>
             {

@@ -1,6 +1,7 @@
 // Stand-in for the site's own server: /api/bot-reply and /api/room-keeper (a language model can't be
 // had here, so the replies are plain sentences built from the request) and the desktop sign-in link
-// (/api/desktop/start, /api/desktop/poll, and /api/desktop/confirm for the site's link page).
+// (/api/desktop/start, /api/desktop/poll, and /api/desktop/confirm for the site's link page), and the
+// share preview image of a room (/api/preview/<slug>.png: the site draws a card; here one plain image).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,6 +44,27 @@ namespace Backend
             app.MapPost("/api/desktop/start", LinkStart);
             app.MapPost("/api/desktop/poll", LinkPoll);
             app.MapPost("/api/desktop/confirm", LinkConfirm);
+            app.MapGet("/api/preview/{file}", Preview);
+        }
+
+        /// <summary>A 64x32 PNG of one coffee-brown colour.</summary>
+        private static readonly byte[] PreviewPng = Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAEAAAAAgCAIAAAAt/+nTAAAAOElEQVR42u3PQQkAAAgEsMvi0wr272UGn8JgBZbpei0CAgICAgICAgICAgICAgICAgICAgICAlcLW6k4PTmUthMAAAAASUVORK5CYII=");
+
+        /// <summary>GET /api/preview/&lt;slug&gt;.png: the room's share image, 404 for a slug of no room.</summary>
+        private Task Preview(HttpContext ctx)
+        {
+            string file = (string)ctx.Request.RouteValues["file"];
+            bool known = false;
+            if (file.EndsWith(".png", StringComparison.Ordinal))
+                lock (db.Gate) known = db.First("rooms", ("slug", file.Substring(0, file.Length - 4))) != null;
+            if (!known)
+            {
+                ctx.Response.StatusCode = 404;
+                return Task.CompletedTask;
+            }
+            ctx.Response.ContentType = "image/png";
+            return ctx.Response.Body.WriteAsync(PreviewPng, 0, PreviewPng.Length);
         }
 
         /// <summary>{"messages":"[{role,content}...]"} → {"content"}: one sentence answering the last thing the player said.</summary>

@@ -48,9 +48,9 @@ namespace UnityPlayer
         /// <summary>Starts the game fresh: engine reset, Main Camera, then the load methods around the (empty) scene.</summary>
         public void Start()
         {
-            // The game's thread is the player's own, as in the console host: web request continuations must not
-            // queue behind a caller's synchronization context (a test runner's) while a frame waits for them.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            // The game's thread is the player's own: awaits in scripts resume in the frame, on Unity's context,
+            // not on a caller's (a test runner's) or on the thread pool.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(UnitySynchronizationContext.Main);
             EngineLoop.Reset();
             EventSystem.ResetAll();
             quitCommand = false;

@@ -5,7 +5,15 @@ using Xunit;
 
 namespace NorsaVia.Tests
 {
+    /// <summary>Tests that build objects in the engine's one scene: none runs beside another test,
+    /// since starting the player resets that scene.</summary>
+    [CollectionDefinition("Engine scene", DisableParallelization = true)]
+    public class EngineSceneCollection
+    {
+    }
+
     /// <summary>The room as GameManager enters it: RoomManager.LoadRoom on the scene's Room object.</summary>
+    [Collection("Engine scene")]
     public class RoomTests : System.IDisposable
     {
         private GameObject go;

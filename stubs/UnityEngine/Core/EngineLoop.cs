@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace UnityEngine
 {
     /// <summary>
-    /// Runs frames as Unity's player loop does: Start, Update, Invoke, coroutines, LateUpdate, OnGUI (once),
+    /// Runs frames as Unity's player loop does: Start, Update, Invoke, coroutines, awaited continuations, LateUpdate, OnGUI (once),
     /// end-of-frame coroutines, then the Destroy calls of the frame. Called by the player stand-in and the tests.
     /// </summary>
     public static class EngineLoop
@@ -53,6 +53,7 @@ namespace UnityEngine
             }
             RunInvokes();
             RunCoroutines(frame, false);
+            UnitySynchronizationContext.Main.ExecuteTasks();
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
             {
                 if (mb.m_Started && mb.m_EnabledState && !mb.m_Destroyed && mb.HasMessage("LateUpdate"))
@@ -90,6 +91,7 @@ namespace UnityEngine
             s_Invokes.Clear();
             s_DestroyQueue.Clear();
             s_Requests.Clear();
+            UnitySynchronizationContext.Main.Clear();
             Time.ResetTime();
             Random.InitState(0);
             Input.ResetAll();

@@ -24,6 +24,7 @@ namespace UnityEngine
 
         static string s_DataPath;
         static string s_PersistentDataPath;
+        static string s_StreamingAssetsPath;
 
         /// <summary>Raised for every Debug log line.</summary>
         public static event LogCallback logMessageReceived;
@@ -93,9 +94,11 @@ namespace UnityEngine
             return path;
         }
 
+        /// <summary>dataPath's StreamingAssets folder, unless a test points it elsewhere.</summary>
         public static string streamingAssetsPath
         {
-            get { return Path.Combine(dataPath, "StreamingAssets"); }
+            get { return s_StreamingAssetsPath ?? Path.Combine(dataPath, "StreamingAssets"); }
+            internal set { s_StreamingAssetsPath = value; }
         }
 
         /// <summary>A writable folder kept between runs (created on first use).</summary>

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Backend;
+using UnityEngine;
+
+namespace NorsaVia.Tests
+{
+    /// <summary>
+    /// The game as a player starts it: the backend stand-in in-process on a free loopback port, the game pointed at it
+    /// (its own StreamingAssets with a backend.json, fresh PlayerPrefs), started through the player, signed in on the
+    /// sign-in card with an account made on the site, and in the room it lands in. Send commands through Player.
+    /// </summary>
+    public sealed class GameRun : IDisposable
+    {
+        public const string Password = "secret123";
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "norsavia-run-" + Guid.NewGuid().ToString("N"));
+        private readonly SynchronizationContext callerContext = SynchronizationContext.Current;
+
+        public BackendServer Server { get; }
+        public UnityPlayer.Player Player { get; }
+        /// <summary>What the player printed (dumps, failed commands).</summary>
+        public StringWriter Output { get; } = new StringWriter();
+        /// <summary>Every error and exception the game logged.</summary>
+        public List<string> Errors { get; } = new List<string>();
+        public string Email { get; } = "player-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+        public GameManager Game { get; }
+
+        public GameRun()
+        {
+            Server = Task.Run(() => BackendServer.StartAsync("http://127.0.0.1:0")).GetAwaiter().GetResult();
+            string assets = Path.Combine(folder, "StreamingAssets");
+            CopyFolder(Application.streamingAssetsPath, assets);
+            string host = Server.Url.Substring(Server.Url.IndexOf("://", StringComparison.Ordinal) + 3);
+            File.WriteAllText(Path.Combine(assets, "backend.json"), "{\"supabaseUrl\":\"" + Server.Url + "\",\"anonKey\":\"local-anon-key\","
+                + "\"liveUrl\":\"ws://" + host + "/live\",\"siteUrl\":\"" + Server.Url + "\"}");
+            Application.streamingAssetsPath = assets;
+            Application.persistentDataPath = Path.Combine(folder, "persistent");
+            Application.logMessageReceived += OnLog;
+            SignUpOnTheSite();
+
+            Player = new UnityPlayer.Player(Output);
+            Player.Start();
+            Run("frames 5");
+            Run("click Having trouble? Sign in with email and password");
+            Run("type Email " + Email);
+            Run("type Password " + Password);
+            Run("click Sign in");
+            Game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
+            for (int i = 0; i < 60 && !(Game.CurrentRoomData != null && Game.RoomJoinFinished); i++) Run("wait 0.5");
+            if (Game.CurrentRoomData == null || !Game.RoomJoinFinished)
+                throw new InvalidOperationException("The game did not land in a room:\n" + string.Join("\n", Errors));
+        }
+
+        /// <summary>Runs one player command and returns what it printed.</summary>
+        public string Run(string command)
+        {
+            return Player.Run(command);
+        }
+
+        public void Dispose()
+        {
+            Player.Run("quit");
+            EngineLoop.Reset();
+            Application.logMessageReceived -= OnLog;
+            Application.streamingAssetsPath = null;
+            Application.persistentDataPath = null;
+            SynchronizationContext.SetSynchronizationContext(callerContext);
+            Task.Run(() => Server.DisposeAsync().AsTask()).GetAwaiter().GetResult();
+            try
+            {
+                Directory.Delete(folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private void OnLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) Errors.Add(condition);
+        }
+
+        // The account the player made on the website before opening the desktop game.
+        private void SignUpOnTheSite()
+        {
+            using (var http = new HttpClient())
+            {
+                var body = new StringContent("{\"email\":\"" + Email + "\",\"password\":\"" + Password + "\"}", Encoding.UTF8, "application/json");
+                http.PostAsync(Server.Url + "/auth/v1/signup", body).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+            }
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+    }
+}
