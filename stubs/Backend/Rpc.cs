@@ -208,6 +208,9 @@ namespace Backend
                     return O(("number", 0), ("is_new", false));
                 db.Insert("founding_members", O(("user_id", uid), ("number", taken + 1)));
                 AddBeans(uid, FoundingGift);
+                // The rest of the welcome gift the game announces: the Founder's Lamp and one room slot.
+                AddItem(uid, "founder_lamp", 1);
+                Stats(uid)["extra_room_slots"] = Db.Num(Stats(uid)["extra_room_slots"]) + 1;
                 return O(("number", taken + 1), ("is_new", true));
             };
             fns["trade_give_wait_minutes"] = (a, uid) => V(FirstHourLeft(Need(uid)));

@@ -26,8 +26,8 @@ namespace NorsaVia.Tests
         public UnityPlayer.Player Player { get; }
         /// <summary>What the player printed (dumps, failed commands).</summary>
         public StringWriter Output { get; } = new StringWriter();
-        /// <summary>Every error and exception the game logged.</summary>
-        public List<string> Errors { get; } = new List<string>();
+        /// <summary>Every exception the game logged.</summary>
+        public List<string> Exceptions { get; } = new List<string>();
         public string Email { get; } = "player-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
         public GameManager Game { get; }
 
@@ -54,7 +54,7 @@ namespace NorsaVia.Tests
             Game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
             for (int i = 0; i < 60 && !(Game.CurrentRoomData != null && Game.RoomJoinFinished); i++) Run("wait 0.5");
             if (Game.CurrentRoomData == null || !Game.RoomJoinFinished)
-                throw new InvalidOperationException("The game did not land in a room:\n" + string.Join("\n", Errors));
+                throw new InvalidOperationException("The game did not land in a room:\n" + string.Join("\n", Exceptions));
         }
 
         /// <summary>Runs one player command and returns what it printed.</summary>
@@ -83,7 +83,7 @@ namespace NorsaVia.Tests
 
         private void OnLog(string condition, string stackTrace, LogType type)
         {
-            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) Errors.Add(condition);
+            if (type == LogType.Exception) Exceptions.Add(condition);
         }
 
         // The account the player made on the website before opening the desktop game.

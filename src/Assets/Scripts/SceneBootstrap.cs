@@ -422,6 +422,7 @@ namespace NorsaVia
 
             GameObject furnitureGridDebugGO = new GameObject("FurnitureGridDebug");
             furnitureGridDebugGO.AddComponent<FurnitureGridDebugUI>();
+            new GameObject("BuilderModeUI").AddComponent<Testing.BuilderModeUI>();
 
             // Game manager
             GameObject gmGO = new GameObject("GameManager");

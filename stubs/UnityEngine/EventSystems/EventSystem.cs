@@ -15,6 +15,9 @@ namespace UnityEngine.EventSystems
 
         private GameObject m_Selected;
         private bool m_Selecting;
+        private int m_OverFrame = -1;
+        private Vector3 m_OverMouse;
+        private bool m_Over;
 
         /// <summary>The first enabled event system.</summary>
         public static EventSystem current
@@ -91,10 +94,15 @@ namespace UnityEngine.EventSystems
         /// <summary>True when the mouse is over a UI object that a raycaster hits.</summary>
         public bool IsPointerOverGameObject()
         {
-            List<RaycastResult> hits = new List<RaycastResult>();
+            // Unity answers from the pointer state of the frame, not with a new raycast for every caller.
             Vector3 m = Input.mousePosition;
+            if (m_OverFrame == Time.frameCount && m_OverMouse == m) return m_Over;
+            List<RaycastResult> hits = new List<RaycastResult>();
             RaycastAll(new PointerEventData(this) { position = new Vector2(m.x, m.y) }, hits);
-            return hits.Count > 0;
+            m_OverFrame = Time.frameCount;
+            m_OverMouse = m;
+            m_Over = hits.Count > 0;
+            return m_Over;
         }
 
         /// <summary>Forgets every event system and raycaster (the engine's reset).</summary>

@@ -722,6 +722,8 @@ namespace NorsaVia
             playerObj.transform.position = worldPos;
 
             var character = playerObj.AddComponent<Character3DDirect>();
+            playerObj.AddComponent<PlayerSpriteGenerator>();
+            playerObj.AddComponent<Character3DAnimator>();
             var customization = playerObj.AddComponent<CharacterCustomizationUI>();
 
             PlayerController controller = playerObj.AddComponent<PlayerController>();
