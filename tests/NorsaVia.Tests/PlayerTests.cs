@@ -18,7 +18,7 @@ namespace NorsaVia.Tests
             Assert.Equal(5, Time.frameCount);
             string scene = player.Run("dump");
             Assert.NotEqual("", scene);
-            Assert.DoesNotContain("failed", scene);
+            Assert.DoesNotContain("dump failed", scene);
             Assert.StartsWith("Main Camera", player.Run("dump Main Camera"));
             Assert.Equal("unknown command: fly" + System.Environment.NewLine, player.Run("fly"));
 

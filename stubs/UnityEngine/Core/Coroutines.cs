@@ -200,6 +200,10 @@ namespace UnityEngine
                     Debug.LogException(e, m_Owner);
                     return;
                 }
+                if (m_Done)
+                {
+                    return; // stopped from within its own step (StopAllCoroutines in the body)
+                }
                 if (!moved)
                 {
                     m_Stack.Pop();
