@@ -1,0 +1,208 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using NorsaVia.Character;
+using NorsaVia.Chat;
+using NorsaVia.Network;
+using NorsaVia.Player;
+using NorsaVia.UI;
+using UnityEngine;
+using Xunit;
+
+namespace NorsaVia.Tests
+{
+    /// <summary>
+    /// The panels SceneBootstrap makes, each opened the way the game opens it and used once, in one signed-in game.
+    /// Another player, where a panel needs one, is the rows their client would have written to the backend.
+    /// </summary>
+    public class PanelTests : IClassFixture<GameRun>
+    {
+        private const string Mira = "mira-0000-0000-0001";
+        private readonly GameRun run;
+
+        public PanelTests(GameRun run)
+        {
+            this.run = run;
+        }
+
+        private static string Me => SupabaseClient.Instance.UserId;
+
+        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (ten seconds at most).</summary>
+        private void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 40 && !done(); i++) run.Run("wait 0.25");
+        }
+
+        private static T Find<T>() where T : UnityEngine.Object
+        {
+            return UnityEngine.Object.FindFirstObjectByType<T>();
+        }
+
+        [Fact]
+        public void FindPeopleSendsAFriendRequest()
+        {
+            Rest.Send(run, "POST", "player_profiles", "{\"user_id\":\"" + Mira + "\",\"display_name\":\"Mira\",\"open_to\":[\"chat\"]}");
+            Find<FriendsUI>().OpenFindPeople(); // the navigator's "Find people" button
+            WaitFor(() => run.Run("dump FriendsList").Contains("Person_" + Mira));
+            run.Run("click Person_" + Mira + "/AddfriendButton");
+            string path = "friendships?requester_id=eq." + Me + "&addressee_id=eq." + Mira;
+            WaitFor(() => Rest.Send(run, "GET", path) != "[]");
+            run.Run("click FriendsPanel/Header/Close");
+
+            Assert.Contains("\"status\":\"pending\"", Rest.Send(run, "GET", path));
+        }
+
+        [Fact]
+        public void TheChatBarsEmoteButtonShowsAnEmoteOverTheAvatar()
+        {
+            run.Run("click ChatUI/Emotes");
+            Assert.True(Find<EmotePickerUI>().IsOpen);
+            run.Run("click Emote_yay");
+
+            Assert.False(Find<EmotePickerUI>().IsOpen);
+            Transform emote = Find<PlayerController>().transform.Find("Emote");
+            Assert.Equal(CafeEmoji.ToDisplayTag("yay"), emote.GetComponent<TMPro.TextMeshPro>().text);
+        }
+
+        [Fact]
+        public void ASignedGuestBookNoteIsPostedAndListed()
+        {
+            Find<GuestBookUI>().Open();
+            run.Run("type GuestBookInput lovely room");
+            run.Run("click GuestBookSign");
+            WaitFor(() => run.Run("dump GuestBookPanel").Contains("lovely room"));
+
+            Assert.Contains("lovely room", run.Run("dump GuestBookPanel"));
+            Assert.Contains("lovely room", Rest.Send(run, "GET", "guestbook_entries?room_id=eq." + run.Game.CurrentRoomData.id));
+            run.Run("click GuestBookPanel/Header/Close");
+        }
+
+        [Fact]
+        public void AnIncomingTradeRequestIsShownAndDeclined()
+        {
+            string row = Rest.Send(run, "POST", "trade_sessions", "{\"initiator_id\":\"" + Mira + "\",\"initiator_name\":\"Mira\",\"target_id\":\""
+                + Me + "\",\"room_id\":\"" + run.Game.CurrentRoomData.id + "\",\"status\":\"pending\"}");
+            string id = JsonUtility.FromJson<SupabaseClient.TradeSessionData>(row.Trim('[', ']')).id;
+            Rest.Send(run, "POST", "/live/poke", "{\"to\":\"" + Me + "\",\"k\":\"trade\"}"); // Mira's client pokes us
+            WaitFor(() => run.Run("dump TradeRequestNoticeUI").Contains("wants to trade"));
+            Assert.Contains("Mira wants to trade with you.", run.Run("dump TradeRequestNoticeUI"));
+
+            run.Run("click TradeDecline");
+            WaitFor(() => Rest.Send(run, "GET", "trade_sessions?id=eq." + id).Contains("\"status\":\"declined\""));
+            Assert.DoesNotContain("wants to trade", run.Run("dump TradeRequestNoticeUI"));
+            Assert.Contains("\"status\":\"declined\"", Rest.Send(run, "GET", "trade_sessions?id=eq." + id));
+        }
+
+        [Fact]
+        public void TheHudsBeanPillShowsTheBalanceAndOpensTheShop()
+        {
+            Assert.Contains("text=\"300\"", run.Run("dump RoomHudUI/BeansPill")); // the founding gift
+            run.Run("click RoomHudUI/BeansPill");
+            Assert.True(Find<BeanShopUI>().IsOpen);
+            run.Run("click ShopPanel/Header/Close");
+        }
+
+        [Fact]
+        public void ClickingYourOwnChatBubbleOpensYourCardWhoseChangeLookOpensThePicker()
+        {
+            run.Run("type \"Say something…\" hello all");
+            run.Run("submit \"Say something…\"");
+            Vector3 bubble = Camera.main.WorldToScreenPoint(Find<ChatManager>().FindBubble("hello all").transform.position);
+            run.Run("clickat " + (int)bubble.x + " " + (int)bubble.y);
+            Assert.True(Find<SelfPanelUI>().IsOpen);
+
+            run.Run("click LookPanel/Header/Close"); // the first visit's picker, if it is still open
+            Assert.False(Find<CharacterCustomizationUI>().IsOpen);
+            run.Run("click Self_Changelook");
+            Assert.False(Find<SelfPanelUI>().IsOpen);
+            Assert.True(Find<CharacterCustomizationUI>().IsOpen);
+        }
+
+        /// <summary>The game opens the look picker on a first visit (or the self card's Change look did).</summary>
+        [Fact]
+        public void TheLookPickerSavesTheChosenHair()
+        {
+            Assert.True(Find<CharacterCustomizationUI>().IsOpen);
+            string before = CharacterCustomization.Load().hairStyle;
+            run.Run("click Look_Hair/Next");
+            run.Run("click LookDone");
+            WaitFor(() => Rest.Send(run, "GET", "player_profiles?user_id=eq." + Me).Contains("outfit"));
+
+            Assert.False(Find<CharacterCustomizationUI>().IsOpen);
+            Assert.Equal(1, PlayerPrefs.GetInt("look_chosen", 0));
+            string saved = Rest.Send(run, "GET", "player_profiles?user_id=eq." + Me).Trim('[', ']');
+            string hair = JsonUtility.FromJson<CharacterCustomization>(JsonUtility.FromJson<ProfileData>(saved).outfit).hairStyle;
+            Assert.NotEqual(before, hair);
+            Assert.Equal(CharacterCustomization.Load().hairStyle, hair);
+            // With the first window closed the room's welcome card comes up over the middle: "Later" puts it away.
+            WaitFor(() => !run.Run("click Intro_Later").StartsWith("not found"));
+        }
+
+        [Fact]
+        public void AFullRoomIsEnteredOnceAPlaceFrees()
+        {
+            string row = Rest.Send(run, "POST", "rooms", "{\"name\":\"Tiny room\",\"owner_id\":\"" + Mira
+                + "\",\"layout_id\":\"square_small\",\"access\":\"open\",\"is_public\":true,\"max_players\":1}");
+            var room = JsonUtility.FromJson<NorsaVia.Room.RoomData>(row.Trim('[', ']'));
+            Rest.Send(run, "POST", "player_presence", "{\"user_id\":\"" + Mira + "\",\"room_id\":\"" + room.id
+                + "\",\"last_seen_at\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
+            run.Game.JoinRoom(room); // a room card's Enter
+            WaitFor(() => RoomQueueUI.IsWaiting);
+            Assert.True(RoomQueueUI.IsWaiting);
+            Assert.Contains("is full (1/1)", run.Run("dump QueueScreen"));
+
+            Rest.Send(run, "DELETE", "player_presence?user_id=eq." + Mira);
+            WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished);
+            Assert.False(RoomQueueUI.IsWaiting);
+            Assert.Equal(room.id, run.Game.CurrentRoomData.id);
+        }
+    }
+
+    /// <summary>GuestGate in a guest's game (the desktop sign-in's guest start, MIDNIGHT_AUTOLOGIN_GUEST).</summary>
+    public class GuestPanelTests
+    {
+        [Fact]
+        public void AGuestSigningTheGuestBookIsAskedToRegisterInstead()
+        {
+            Environment.SetEnvironmentVariable("MIDNIGHT_AUTOLOGIN_GUEST", "1");
+            GameRun run;
+            try
+            {
+                run = new GameRun();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MIDNIGHT_AUTOLOGIN_GUEST", null);
+            }
+            using (run)
+            {
+                Assert.True(GuestGate.IsGuest);
+                UnityEngine.Object.FindFirstObjectByType<GuestBookUI>().Open();
+                run.Run("type GuestBookInput hi");
+                run.Run("click GuestBookSign");
+
+                Assert.Contains("Register for free", run.Run("dump MiniDialog"));
+                Assert.Equal("[]", Rest.Send(run, "GET", "guestbook_entries"));
+            }
+        }
+    }
+
+    /// <summary>Rows written and read over the backend's REST, as another player's client would.</summary>
+    internal static class Rest
+    {
+        public static string Send(GameRun run, string method, string path, string json = null)
+        {
+            using (var http = new HttpClient())
+            {
+                var req = new HttpRequestMessage(new HttpMethod(method), run.Server.Url + (path.StartsWith("/") ? path : "/rest/v1/" + path));
+                if (json != null) req.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                req.Headers.Add("apikey", "local-anon-key");
+                req.Headers.Add("Prefer", "return=representation");
+                HttpResponseMessage res = http.Send(req);
+                string body = res.Content.ReadAsStringAsync().Result;
+                Assert.True(res.IsSuccessStatusCode, method + " " + path + ": " + body);
+                return body;
+            }
+        }
+    }
+}
