@@ -83,6 +83,9 @@ namespace Backend
 
         private static string Need(string uid) => uid ?? throw new RpcError("Please sign in first.");
 
+        private string Admin(string uid) =>
+            db.First("admins", ("user_id", Need(uid))) != null ? uid : throw new RpcError("Debug tools are for admins.");
+
         private static string Today => DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         private static DateTimeOffset When(JsonNode n) =>
@@ -136,11 +139,12 @@ namespace Backend
 
         private void MapProgression()
         {
-            fns["debug_tools_enabled"] = (a, uid) => V(true);
-            fns["debug_adjust_beans"] = (a, uid) => V(AddBeans(Need(uid), I(a, "p_delta")));
+            // Debug tools are for the admins listed in the admins table.
+            fns["debug_tools_enabled"] = (a, uid) => V(uid != null && db.First("admins", ("user_id", uid)) != null);
+            fns["debug_adjust_beans"] = (a, uid) => V(AddBeans(Admin(uid), I(a, "p_delta")));
             fns["debug_set_inventory"] = (a, uid) =>
             {
-                Need(uid);
+                Admin(uid);
                 db.Table("furniture_inventory").RemoveAll(r => Db.Text(r["user_id"]) == uid);
                 foreach (var item in (a["p_items"] as JsonArray ?? new JsonArray()).Select(Db.Text))
                     AddItem(uid, item, I(a, "p_count"));
