@@ -31,6 +31,8 @@ namespace NorsaVia.UI
         // ---------- Role에 연결된 기존 상수 ----------
         public const float ButtonHeight = 36f;
         public const float FooterLine = 1f;
+        /// <summary>Micro text: the small counts on a seat.</summary>
+        public const float Micro = 10f;
 
         // ---------- 텍스트 배율 ----------
         // 기본 화면에서는 변화가 없고, TouchScale이 오를수록 같은 폭에 글씨와 여백을 덜 키운다.

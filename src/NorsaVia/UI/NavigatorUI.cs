@@ -360,7 +360,7 @@ namespace NorsaVia.UI
             void Num(string caption, Action<Transform> build, string tip, Color color, string tipValue = null)
             {
                 var n = CafeCanvasUI.AddIconTextSeat(build, null, (int)GlassKit.Control,
-                    color: color, text: "", textColor: color, textSize: GlassKit.Micro + 1, textBold: false);
+                    color: color, text: "", textColor: color, textSize: GlassStyle.Micro + 1, textBold: false);
                 var group2 = n.Item1.transform;
                 var value = SeatNumber(group2);
                 var tw = value.GetPreferredValues(value.text).x;
