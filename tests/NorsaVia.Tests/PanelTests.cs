@@ -102,13 +102,26 @@ namespace NorsaVia.Tests
             run.Run("click ShopPanel/Header/Close");
         }
 
-        [Fact]
-        public void ClickingYourOwnChatBubbleOpensYourCardWhoseChangeLookOpensThePicker()
+        /// <summary>Where an avatar standing at <paramref name="feet"/> shows on the screen: its middle, a little above the floor.</summary>
+        private static string AvatarOnScreen(Vector3 feet)
         {
-            run.Run("type \"Say something…\" hello all");
-            run.Run("submit \"Say something…\"");
-            Vector3 bubble = Camera.main.WorldToScreenPoint(Find<ChatManager>().FindBubble("hello all").transform.position);
-            run.Run("clickat " + (int)bubble.x + " " + (int)bubble.y);
+            Vector3 p = Camera.main.WorldToScreenPoint(feet + Vector3.up * 0.5f);
+            return (int)p.x + " " + (int)p.y;
+        }
+
+        [Fact]
+        public void ClickingAnAvatarOpensItsCardAndYourCardsChangeLookOpensThePicker()
+        {
+            Vector3 me = Find<PlayerController>().transform.position;
+            Rest.Send(run, "POST", "player_presence", "{\"user_id\":\"" + Mira + "\",\"user_name\":\"Mira\",\"room_id\":\"" + run.Game.CurrentRoomData.id
+                + "\",\"pos_x\":" + (me.x + 1.5f) + ",\"pos_y\":" + me.z + ",\"last_seen_at\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
+            RemotePlayer mira = null;
+            WaitFor(() => (mira = Array.Find(UnityEngine.Object.FindObjectsByType<RemotePlayer>(FindObjectsSortMode.None), r => r.UserId == Mira)) != null);
+            run.Run("clickat " + AvatarOnScreen(mira.transform.position));
+            Assert.True(Find<ProfileCardUI>().IsOpen);
+            Rest.Send(run, "DELETE", "player_presence?user_id=eq." + Mira);
+
+            run.Run("clickat " + AvatarOnScreen(me));
             Assert.True(Find<SelfPanelUI>().IsOpen);
 
             run.Run("click LookPanel/Header/Close"); // the first visit's picker, if it is still open

@@ -234,9 +234,11 @@ namespace TMPro
             m_TextInfo = info;
         }
 
+        /// <summary>The size the text is laid out at: world-space text (TextMeshPro) is drawn at a tenth of the scale of canvas text.</summary>
         private float EffectiveSize()
         {
-            return enableAutoSizing ? fontSizeMax : fontSize;
+            float size = enableAutoSizing ? fontSizeMax : fontSize;
+            return this is TextMeshPro ? size * 0.1f : size;
         }
 
         private float Advance(float size)
