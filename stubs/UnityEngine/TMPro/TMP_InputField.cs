@@ -28,6 +28,7 @@ namespace TMPro
         private string m_Text = "";
         private int m_StringPosition;
         private bool m_AllowInput;
+        private int m_ActivatedFrame = -1;
         private TMP_Text m_TextComponent;
         private Graphic m_Placeholder;
         private Event m_ProcessingEvent = new Event();
@@ -158,6 +159,7 @@ namespace TMPro
         {
             if (m_AllowInput || !IsActive() || !IsInteractable()) return;
             m_AllowInput = true;
+            m_ActivatedFrame = Time.frameCount;
             m_StringPosition = m_Text.Length;
             EventSystem es = EventSystem.current;
             if (es != null && es.currentSelectedGameObject != gameObject) es.SetSelectedGameObject(gameObject);
@@ -202,10 +204,11 @@ namespace TMPro
             if (IsActive() && IsInteractable() && !isFocused) ActivateInputField();
         }
 
-        /// <summary>While focused, handles the frame's key-down events.</summary>
+        /// <summary>While focused, handles the frame's key-down events; Unity focuses a field at its LateUpdate,
+        /// so the keys of the frame it was activated in (the Enter that opened it) aren't its.</summary>
         public virtual void OnUpdateSelected(BaseEventData eventData)
         {
-            if (!isFocused) return;
+            if (!isFocused || Time.frameCount == m_ActivatedFrame) return;
             while (Event.PopEvent(m_ProcessingEvent))
             {
                 if (m_ProcessingEvent.type == EventType.KeyDown) ProcessEvent(m_ProcessingEvent);

@@ -1,0 +1,161 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using NorsaVia.Chat;
+using NorsaVia.Furniture;
+using NorsaVia.Network;
+using NorsaVia.Progression;
+using NorsaVia.UI;
+using UnityEngine;
+using Xunit;
+
+namespace NorsaVia.Tests
+{
+    /// <summary>
+    /// The player's jobs, each done once through the game as a player does it, in one signed-in game:
+    /// buying in the shop, chatting, making a room, and a trade with another player that completes.
+    /// </summary>
+    public class JobTests : IClassFixture<GameRun>
+    {
+        private readonly GameRun run;
+
+        public JobTests(GameRun run)
+        {
+            this.run = run;
+        }
+
+        private static string Me => SupabaseClient.Instance.UserId;
+
+        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (fifteen seconds at most).</summary>
+        private void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 60 && !done(); i++) run.Run("wait 0.25");
+        }
+
+        private static T Find<T>() where T : UnityEngine.Object
+        {
+            return UnityEngine.Object.FindFirstObjectByType<T>();
+        }
+
+        [Fact]
+        public void BuyingInTheShopPutsTheItemInTheBagForItsPrice()
+        {
+            const string item = "ccc_plant_small";
+            Rest.Send(run, "POST", "shop_items", "{\"item_id\":\"" + item + "\",\"price\":15}"); // what the site sells it for
+            int beans = ProgressionManager.Instance.Beans;
+            int had = InventoryManager.Instance.GetCount(item);
+
+            run.Run("click RoomHudUI/BeansPill");
+            run.Run("type ShopPanel/Search… " + FurnitureCatalog.Get(item).displayName);
+            run.Run("click Shop_" + item);
+            Assert.Contains("Buy · 15", run.Run("dump ShopPanel"));
+            run.Run("click Buy · 15");
+            WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1);
+            run.Run("click ShopPanel/Header/Close");
+
+            Assert.Equal(had + 1, InventoryManager.Instance.GetCount(item));
+            Assert.Equal(beans - 15, ProgressionManager.Instance.Beans);
+            Assert.Contains("\"count\":" + (had + 1), Rest.Send(run, "GET", "furniture_inventory?user_id=eq." + Me + "&item_id=eq." + item));
+            Assert.Contains("\"beans\":" + (beans - 15), Rest.Send(run, "GET", "user_stats?user_id=eq." + Me));
+        }
+
+        [Fact]
+        public void ALineSentInTheChatBarShowsInTheRoomAndIsStored()
+        {
+            string room = run.Game.CurrentRoomData.id;
+            run.Run("type \"Say something…\" hello from the counter");
+            run.Run("submit \"Say something…\"");
+            string rows = "chat_messages?room_id=eq." + room + "&user_id=eq." + Me;
+            WaitFor(() => Rest.Send(run, "GET", rows).Contains("hello from the counter"));
+
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<ChatBubble>(FindObjectsSortMode.None), b => b.name == "ChatBubble_" + SupabaseClient.Instance.UserName);
+            run.Run("click ChatUI/Room chat history");
+            Assert.Contains("hello from the counter", run.Run("dump UICanvas/RoomChatHistory"));
+            run.Run("click ChatUI/Room chat history");
+            Assert.Contains("\"message\":\"hello from the counter\"", Rest.Send(run, "GET", rows));
+        }
+
+        [Fact]
+        public void TheNavigatorsCreateWizardMakesARoomAndTakesThePlayerIn()
+        {
+            Find<NavigatorUI>().Open(); // as the first quests' "Visit" step opens it
+            run.Run("click NavigatorFooter/CreateRoomButton");
+            run.Run("click Just a hangout room");
+            run.Run("click WizardFooter/NextHolder"); // past the floor plans
+            run.Run("type \"My Cozy Room\" Bean Corner");
+            run.Run("click WizardFooter/NextHolder"); // Create room
+            WaitFor(() => run.Game.CurrentRoomData.name == "Bean Corner" && run.Game.RoomJoinFinished);
+
+            string row = Rest.Send(run, "GET", "rooms?owner_id=eq." + Me + "&name=eq.Bean%20Corner");
+            Assert.Contains("\"name\":\"Bean Corner\"", row);
+            Assert.Equal("Bean Corner", run.Game.CurrentRoomData.name);
+            Assert.Contains("\"id\":\"" + run.Game.CurrentRoomData.id + "\"", row);
+        }
+
+        /// <summary>
+        /// Mira, signed up on the site, asks for a trade and gives a cupcake; the player accepts the request, then the
+        /// gift, and confirms. Mira's accept and confirm are her client's RPCs; her offer is the trade_items row
+        /// trade_set_offer writes (that RPC refuses accounts in their first hour, and both accounts here are new).
+        /// </summary>
+        [Fact]
+        public void ATradeWithAnotherPlayerCompletesAndHandsOverTheItem()
+        {
+            const string item = "ccc_cupcake_pink";
+            var (mira, token) = SignUp("mira-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
+            int had = InventoryManager.Instance.GetCount(item);
+            Rest.Send(run, "POST", "furniture_inventory", "{\"user_id\":\"" + mira + "\",\"item_id\":\"" + item + "\",\"count\":1}");
+            string session = Rest.Send(run, "POST", "trade_sessions", "{\"initiator_id\":\"" + mira + "\",\"initiator_name\":\"Mira\",\"target_id\":\""
+                + Me + "\",\"room_id\":\"" + run.Game.CurrentRoomData.id + "\",\"status\":\"pending\"}");
+            string id = JsonUtility.FromJson<SupabaseClient.TradeSessionData>(session.Trim('[', ']')).id;
+            Rest.Send(run, "POST", "trade_items", "{\"trade_id\":\"" + id + "\",\"owner_id\":\"" + mira + "\",\"item_id\":\"" + item + "\",\"count\":1}");
+            Rest.Send(run, "POST", "/live/poke", "{\"to\":\"" + Me + "\",\"k\":\"trade\"}");
+
+            WaitFor(() => run.Run("dump TradeRequestNoticeUI").Contains("wants to trade"));
+            run.Run("click TradeAccept");
+            TradeManager trades = TradeManager.Instance;
+            WaitFor(() => trades.CurrentTrade != null && trades.CurrentTrade.status == "open" && trades.TheirOffer.Count == 1);
+            MiraCalls(token, "trade_accept", "{\"p_trade\":\"" + id + "\",\"p_accept\":true}");
+            run.Run("click Accept gift");
+            WaitFor(() => trades.CurrentTrade != null && trades.CurrentTrade.status == "accepted");
+            run.Run("click Confirm trade");
+            MiraCalls(token, "trade_confirm", "{\"p_trade\":\"" + id + "\"}");
+            WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1);
+
+            Assert.Equal(had + 1, InventoryManager.Instance.GetCount(item));
+            Assert.Contains("\"status\":\"completed\"", Rest.Send(run, "GET", "trade_sessions?id=eq." + id));
+            Assert.Contains("\"count\":0", Rest.Send(run, "GET", "furniture_inventory?user_id=eq." + mira + "&item_id=eq." + item));
+        }
+
+        /// <summary>An account made on the site: its user id and access token.</summary>
+        private (string id, string token) SignUp(string email)
+        {
+            string body = Post("/auth/v1/signup", "{\"email\":\"" + email + "\",\"password\":\"" + GameRun.Password + "\"}", null);
+            using (JsonDocument doc = JsonDocument.Parse(body))
+            {
+                return (doc.RootElement.GetProperty("user").GetProperty("id").GetString(), doc.RootElement.GetProperty("access_token").GetString());
+            }
+        }
+
+        /// <summary>An RPC from Mira's client, then the poke it sends the player.</summary>
+        private void MiraCalls(string token, string function, string json)
+        {
+            Post("/rest/v1/rpc/" + function, json, token);
+            Rest.Send(run, "POST", "/live/poke", "{\"to\":\"" + Me + "\",\"k\":\"trade\"}");
+        }
+
+        private string Post(string path, string json, string token)
+        {
+            using (var http = new HttpClient())
+            {
+                var req = new HttpRequestMessage(HttpMethod.Post, run.Server.Url + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+                req.Headers.Add("apikey", "local-anon-key");
+                if (token != null) req.Headers.Add("Authorization", "Bearer " + token);
+                HttpResponseMessage res = http.Send(req);
+                string body = res.Content.ReadAsStringAsync().Result;
+                Assert.True(res.IsSuccessStatusCode, path + ": " + body);
+                return body;
+            }
+        }
+    }
+}

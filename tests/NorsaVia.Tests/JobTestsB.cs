@@ -1,0 +1,230 @@
+using System;
+using System.Linq;
+using NorsaVia.Furniture;
+using NorsaVia.Network;
+using NorsaVia.Pets;
+using NorsaVia.Room;
+using NorsaVia.UI;
+using UnityEngine;
+using Xunit;
+
+namespace NorsaVia.Tests
+{
+    /// <summary>
+    /// Jobs a player does in one signed-in game: the café board, surveys, the Q&amp;A board, moving furniture and
+    /// another player's pet. The player's own room and Mira's room are rows written over REST once, then entered.
+    /// </summary>
+    public class JobTestsB : IClassFixture<GameRun>
+    {
+        private const string Mira = "mira-0000-0000-0002";
+        private readonly GameRun run;
+
+        public JobTestsB(GameRun run)
+        {
+            this.run = run;
+        }
+
+        private static string Me => SupabaseClient.Instance.UserId;
+
+        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (ten seconds at most).</summary>
+        private void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 40 && !done(); i++) run.Run("wait 0.25");
+        }
+
+        private static T Find<T>() where T : UnityEngine.Object
+        {
+            return UnityEngine.Object.FindFirstObjectByType<T>();
+        }
+
+        private static T Row<T>(string json)
+        {
+            return JsonUtility.FromJson<T>(json.Trim().TrimStart('[').TrimEnd(']'));
+        }
+
+        /// <summary>Joins a room as a room card's Enter does and waits until the player stands in it.</summary>
+        private void Enter(RoomData room)
+        {
+            if (run.Game.CurrentRoomData.id == room.id) return;
+            run.Game.JoinRoom(room);
+            WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished
+                && run.Run("dump LoadingScreen/Cover").StartsWith("not found"));
+            run.Run("click Intro_Later"); // the room's welcome card, if it comes up
+            run.Run("click LookPanel/Header/Close"); // the first visit's look picker, if it is open
+        }
+
+        /// <summary>The room rail's "Votes & surveys", unless its window is open already.</summary>
+        private void OpenVotes()
+        {
+            if (!Find<RoomVotesUI>().IsOpen) run.Run("click RoomRail_votes");
+            Assert.True(Find<RoomVotesUI>().IsOpen);
+        }
+
+        private static RoomData ownRoom, mirasRoom;
+
+        /// <summary>The player's own room, with a Founder's Lamp standing on cell (1,1).</summary>
+        private RoomData OwnRoom()
+        {
+            if (ownRoom == null || !Rest.Send(run, "GET", "rooms?id=eq." + ownRoom.id).Contains(ownRoom.id))
+            {
+                ownRoom = Row<RoomData>(Rest.Send(run, "POST", "rooms", "{\"name\":\"Jobs corner\",\"owner_id\":\"" + Me
+                    + "\",\"layout_id\":\"square_small\",\"access\":\"open\"}"));
+                Rest.Send(run, "POST", "room_furniture", "{\"room_id\":\"" + ownRoom.id + "\",\"item_id\":\"founder_lamp\",\"grid_x\":4,\"grid_y\":4,"
+                    + "\"rotation\":0,\"placed_by\":\"" + Me + "\"}");
+            }
+            return ownRoom;
+        }
+
+        /// <summary>Mira's room: an open survey of one question, and her dog Biscuit staying there.</summary>
+        private RoomData MirasRoom()
+        {
+            if (mirasRoom == null || !Rest.Send(run, "GET", "rooms?id=eq." + mirasRoom.id).Contains(mirasRoom.id))
+            {
+                Rest.Send(run, "POST", "player_profiles", "{\"user_id\":\"" + Mira + "\",\"display_name\":\"Mira\"}");
+                mirasRoom = Row<RoomData>(Rest.Send(run, "POST", "rooms", "{\"name\":\"Mira's studio\",\"owner_id\":\"" + Mira
+                    + "\",\"layout_id\":\"square_small\",\"access\":\"open\",\"is_public\":true}"));
+                Rest.Send(run, "POST", "surveys", "{\"owner_id\":\"" + Mira + "\",\"scope\":\"room\",\"room_id\":\"" + mirasRoom.id
+                    + "\",\"kind\":\"survey\",\"title\":\"Tea or coffee?\",\"intro\":\"\",\"questions\":[{\"id\":1,\"kind\":\"single\","
+                    + "\"prompt\":\"What do you drink?\",\"options\":[\"Tea\",\"Coffee\"],\"required\":true}],\"reward\":0,\"slots\":0,"
+                    + "\"paid\":0,\"state\":\"open\",\"seen_answers\":0}");
+                Rest.Send(run, "POST", "room_pets", "{\"owner_id\":\"" + Mira + "\",\"kind\":\"dog\",\"room_id\":\"" + mirasRoom.id
+                    + "\",\"name\":\"Biscuit\",\"colour\":\"golden\",\"home_x\":1.5,\"home_y\":1.5}");
+            }
+            return mirasRoom;
+        }
+
+        [Fact]
+        public void AQuickUpdateIsPublishedOnTheCafeBoardAndListed()
+        {
+            // Ctrl+Enter with no field focused opens the board's quick update.
+            Input.StandInPressKey(KeyCode.LeftControl);
+            run.Run("key Return");
+            Input.StandInReleaseKey(KeyCode.LeftControl);
+            Assert.True(Find<CafeBoardUI>().IsOpen);
+            run.Run("type BoardQuickPost Finished my first table");
+            run.Run("click \"Board_Share update\"");
+            WaitFor(() => Rest.Send(run, "GET", "cafe_posts").Contains("Finished my first table"));
+            Assert.False(Find<CafeBoardUI>().IsOpen);
+            Assert.Contains("\"owner_id\":\"" + Me + "\"", Rest.Send(run, "GET", "cafe_posts"));
+            Assert.Contains("\"body\":\"Finished my first table\"", Rest.Send(run, "GET", "cafe_posts"));
+
+            Input.StandInPressKey(KeyCode.LeftControl);
+            run.Run("key Return");
+            Input.StandInReleaseKey(KeyCode.LeftControl);
+            run.Run("click \"Board_Open the café board\"");
+            WaitFor(() => run.Run("dump CafeBoardPanel").Contains("Finished my first table"));
+            Assert.Contains("text=\"Finished my first table\"", run.Run("dump CafeBoardPanel"));
+            run.Run("key Escape");
+        }
+
+        [Fact]
+        public void ARoomOwnerPublishesASurveyFromVotesAndSurveys()
+        {
+            Enter(OwnRoom());
+            OpenVotes();
+            run.Run("click VotesPanel/Tabs/Manage");
+            WaitFor(() => !run.Run("dump Survey_New").StartsWith("not found"));
+            run.Run("click Survey_New");
+            run.Run("type SurveyTitle Is the door easy to find?");
+            run.Run("type SurveyPrompt_1 Did you find the door?");
+            run.Run("type SurveyOption_1_1 Yes");
+            run.Run("type SurveyOption_1_2 No");
+            run.Run("click Survey_Preview");
+            Assert.Contains("Is the door easy to find?", run.Run("dump PreviewTitle"));
+            run.Run("click Survey_Send");
+            run.Run("click MiniDialogPanel/Footer/Publish");
+            string mine = "surveys?owner_id=eq." + Me;
+            WaitFor(() => Rest.Send(run, "GET", mine).Contains("Is the door easy to find?"));
+
+            string row = Rest.Send(run, "GET", mine);
+            Assert.Contains("\"room_id\":\"" + ownRoom.id + "\"", row);
+            Assert.Contains("\"prompt\":\"Did you find the door?\"", row);
+            WaitFor(() => run.Run("dump VotesPanel").Contains("0 answers"));
+            Assert.Contains("Survey · Open · 0 answers", run.Run("dump VotesPanel"));
+            run.Run("click VotesPanel/Header/Close");
+        }
+
+        [Fact]
+        public void AVisitorAnswersTheRoomsSurveyOnTheSurveyCard()
+        {
+            Enter(MirasRoom());
+            OpenVotes();
+            WaitFor(() => !run.Run("dump Survey_Answer").StartsWith("not found"));
+            run.Run("click Survey_Answer");
+            Assert.True(SurveyCardUI.IsOpen);
+            run.Run("click SurveyOption_1_2");
+            run.Run("click SurveySend");
+            WaitFor(() => !run.Run("dump SurveyThanks").StartsWith("not found"));
+
+            Assert.Contains("Thanks, that helps.", run.Run("dump SurveyThanks"));
+            string answers = Rest.Send(run, "GET", "survey_answers?user_id=eq." + Me);
+            Assert.Contains("\"c\":[1]", answers);
+            run.Run("click SurveyThanksClose");
+            OpenVotes();
+            WaitFor(() => run.Run("dump VotesPanel").Contains("You answered this."));
+            Assert.Contains("You answered this. Thank you.", run.Run("dump VotesPanel"));
+            run.Run("click VotesPanel/Header/Close");
+        }
+
+        [Fact]
+        public void AVisitorAsksTheMakerOnTheQABoard()
+        {
+            Enter(MirasRoom());
+            run.Run("click RoomRail_about");
+            run.Run("click \"Ask the maker\"");
+            Assert.True(Find<QABoardUI>().IsOpen);
+            run.Run("type \"QABoardPanel/InputBar/Ask the host something\" Is the studio open on Sundays?");
+            run.Run("click QABoardPanel/InputBar/Ask");
+            string path = "questions?room_id=eq." + mirasRoom.id;
+            WaitFor(() => run.Run("dump QABoardPanel").Contains("Sundays"));
+
+            Assert.Contains("\"user_id\":\"" + Me + "\"", Rest.Send(run, "GET", path));
+            Assert.Contains("Is the studio open on Sundays?", Rest.Send(run, "GET", path));
+            Assert.Contains("text=\"Is the studio open on Sundays?\"", run.Run("dump QABoardPanel"));
+            run.Run("click QABoardPanel/Header/Close");
+        }
+
+        [Fact]
+        public void APlacedLampIsMovedWithTheFurnitureMenuAndTheMoveIsSaved()
+        {
+            Enter(OwnRoom());
+            var placement = Find<FurniturePlacement>();
+            FurnitureObject lamp = null;
+            WaitFor(() => (lamp = placement.PlacedFurniture.FirstOrDefault(f => f != null && f.Data.id == "founder_lamp")) != null);
+            Assert.NotNull(lamp);
+            string id = lamp.DbId;
+
+            Vector3 at = Camera.main.WorldToScreenPoint(lamp.transform.position + Vector3.up * 0.5f);
+            run.Run("clickat " + (int)at.x + " " + (int)at.y + " 1");
+            Assert.True(Find<FurnitureContextMenu>().IsOpen);
+            run.Run("wait 0.5");
+            run.Run("click Btn_Move");
+            Assert.Equal("founder_lamp", placement.SelectedItem?.id);
+
+            var room = Find<RoomManager>();
+            Vector2Int cell = Enumerable.Range(1, 4).SelectMany(x => Enumerable.Range(1, 4).Select(y => new Vector2Int(x, y)))
+                .First(c => c != new Vector2Int(1, 1) && placement.CanPlace(placement.SelectedItem, c, placement.GhostRotationForTest));
+            Vector3 to = Camera.main.WorldToScreenPoint(room.GridToWorld(cell.x, cell.y));
+            run.Run("clickat " + (int)to.x + " " + (int)to.y);
+            string saved = "\"grid_x\":" + cell.x * 4 + ",\"grid_y\":" + cell.y * 4;
+            WaitFor(() => Rest.Send(run, "GET", "room_furniture?id=eq." + id).Contains(saved));
+
+            Assert.Contains(placement.PlacedFurniture, f => f != null && f.DbId == id && f.GridPosition == cell);
+            Assert.Contains(saved, Rest.Send(run, "GET", "room_furniture?id=eq." + id));
+        }
+
+        [Fact]
+        public void AnotherPlayersPetStayingInTheirRoomIsThereOnAVisit()
+        {
+            Enter(MirasRoom());
+            PetActor pet = null;
+            WaitFor(() => (pet = PetActor.All.FirstOrDefault(p => p != null && p.OwnerId == Mira)) != null);
+
+            Assert.NotNull(pet);
+            Assert.True(pet.Staying);
+            Assert.False(pet.IsMine);
+            Assert.Equal("Biscuit", pet.PetName);
+            Assert.Equal("dog", pet.Kind);
+        }
+    }
+}
