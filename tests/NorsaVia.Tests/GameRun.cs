@@ -63,6 +63,18 @@ namespace NorsaVia.Tests
             return Player.Run(command);
         }
 
+        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (ten seconds at most, or <paramref name="seconds"/>).</summary>
+        public void WaitFor(Func<bool> done, float seconds = 10f)
+        {
+            for (int i = 0; i < seconds * 4 && !done(); i++) Run("wait 0.25");
+        }
+
+        /// <summary>The first active object of a type in the scene.</summary>
+        public static T Find<T>() where T : UnityEngine.Object
+        {
+            return UnityEngine.Object.FindFirstObjectByType<T>();
+        }
+
         public void Dispose()
         {
             Player.Run("quit");

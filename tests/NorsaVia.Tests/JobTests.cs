@@ -9,6 +9,7 @@ using NorsaVia.Progression;
 using NorsaVia.UI;
 using UnityEngine;
 using Xunit;
+using static NorsaVia.Tests.GameRun;
 
 namespace NorsaVia.Tests
 {
@@ -27,17 +28,6 @@ namespace NorsaVia.Tests
 
         private static string Me => SupabaseClient.Instance.UserId;
 
-        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (fifteen seconds at most).</summary>
-        private void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 60 && !done(); i++) run.Run("wait 0.25");
-        }
-
-        private static T Find<T>() where T : UnityEngine.Object
-        {
-            return UnityEngine.Object.FindFirstObjectByType<T>();
-        }
-
         [Fact]
         public void BuyingInTheShopPutsTheItemInTheBagForItsPrice()
         {
@@ -51,7 +41,7 @@ namespace NorsaVia.Tests
             run.Run("click Shop_" + item);
             Assert.Contains("Buy · 15", run.Run("dump ShopPanel"));
             run.Run("click Buy · 15");
-            WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1);
+            run.WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1, 15f);
             run.Run("click ShopPanel/Header/Close");
 
             Assert.Equal(had + 1, InventoryManager.Instance.GetCount(item));
@@ -67,7 +57,7 @@ namespace NorsaVia.Tests
             run.Run("type \"Say something…\" hello from the counter");
             run.Run("submit \"Say something…\"");
             string rows = "chat_messages?room_id=eq." + room + "&user_id=eq." + Me;
-            WaitFor(() => Rest.Send(run, "GET", rows).Contains("hello from the counter"));
+            run.WaitFor(() => Rest.Send(run, "GET", rows).Contains("hello from the counter"), 15f);
 
             Assert.Contains(UnityEngine.Object.FindObjectsByType<ChatBubble>(FindObjectsSortMode.None), b => b.name == "ChatBubble_" + SupabaseClient.Instance.UserName);
             run.Run("click ChatUI/Room chat history");
@@ -85,7 +75,7 @@ namespace NorsaVia.Tests
             run.Run("click WizardFooter/NextHolder"); // past the floor plans
             run.Run("type \"My Cozy Room\" Bean Corner");
             run.Run("click WizardFooter/NextHolder"); // Create room
-            WaitFor(() => run.Game.CurrentRoomData.name == "Bean Corner" && run.Game.RoomJoinFinished);
+            run.WaitFor(() => run.Game.CurrentRoomData.name == "Bean Corner" && run.Game.RoomJoinFinished, 15f);
 
             string row = Rest.Send(run, "GET", "rooms?owner_id=eq." + Me + "&name=eq.Bean%20Corner");
             Assert.Contains("\"name\":\"Bean Corner\"", row);
@@ -111,16 +101,16 @@ namespace NorsaVia.Tests
             Rest.Send(run, "POST", "trade_items", "{\"trade_id\":\"" + id + "\",\"owner_id\":\"" + mira + "\",\"item_id\":\"" + item + "\",\"count\":1}");
             Rest.Send(run, "POST", "/live/poke", "{\"to\":\"" + Me + "\",\"k\":\"trade\"}");
 
-            WaitFor(() => run.Run("dump TradeRequestNoticeUI").Contains("wants to trade"));
+            run.WaitFor(() => run.Run("dump TradeRequestNoticeUI").Contains("wants to trade"), 15f);
             run.Run("click TradeAccept");
             TradeManager trades = TradeManager.Instance;
-            WaitFor(() => trades.CurrentTrade != null && trades.CurrentTrade.status == "open" && trades.TheirOffer.Count == 1);
+            run.WaitFor(() => trades.CurrentTrade != null && trades.CurrentTrade.status == "open" && trades.TheirOffer.Count == 1, 15f);
             MiraCalls(token, "trade_accept", "{\"p_trade\":\"" + id + "\",\"p_accept\":true}");
             run.Run("click Accept gift");
-            WaitFor(() => trades.CurrentTrade != null && trades.CurrentTrade.status == "accepted");
+            run.WaitFor(() => trades.CurrentTrade != null && trades.CurrentTrade.status == "accepted", 15f);
             run.Run("click Confirm trade");
             MiraCalls(token, "trade_confirm", "{\"p_trade\":\"" + id + "\"}");
-            WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1);
+            run.WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1, 15f);
 
             Assert.Equal(had + 1, InventoryManager.Instance.GetCount(item));
             Assert.Contains("\"status\":\"completed\"", Rest.Send(run, "GET", "trade_sessions?id=eq." + id));

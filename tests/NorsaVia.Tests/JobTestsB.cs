@@ -7,6 +7,7 @@ using NorsaVia.Room;
 using NorsaVia.UI;
 using UnityEngine;
 using Xunit;
+using static NorsaVia.Tests.GameRun;
 
 namespace NorsaVia.Tests
 {
@@ -26,17 +27,6 @@ namespace NorsaVia.Tests
 
         private static string Me => SupabaseClient.Instance.UserId;
 
-        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (ten seconds at most).</summary>
-        private void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 40 && !done(); i++) run.Run("wait 0.25");
-        }
-
-        private static T Find<T>() where T : UnityEngine.Object
-        {
-            return UnityEngine.Object.FindFirstObjectByType<T>();
-        }
-
         private static T Row<T>(string json)
         {
             return JsonUtility.FromJson<T>(json.Trim().TrimStart('[').TrimEnd(']'));
@@ -47,7 +37,7 @@ namespace NorsaVia.Tests
         {
             if (run.Game.CurrentRoomData.id == room.id) return;
             run.Game.JoinRoom(room);
-            WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished
+            run.WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished
                 && run.Run("dump LoadingScreen/Cover").StartsWith("not found"));
             run.Run("click Intro_Later"); // the room's welcome card, if it comes up
             run.Run("click LookPanel/Header/Close"); // the first visit's look picker, if it is open
@@ -103,7 +93,7 @@ namespace NorsaVia.Tests
             Assert.True(Find<CafeBoardUI>().IsOpen);
             run.Run("type BoardQuickPost Finished my first table");
             run.Run("click \"Board_Share update\"");
-            WaitFor(() => Rest.Send(run, "GET", "cafe_posts").Contains("Finished my first table"));
+            run.WaitFor(() => Rest.Send(run, "GET", "cafe_posts").Contains("Finished my first table"));
             Assert.False(Find<CafeBoardUI>().IsOpen);
             Assert.Contains("\"owner_id\":\"" + Me + "\"", Rest.Send(run, "GET", "cafe_posts"));
             Assert.Contains("\"body\":\"Finished my first table\"", Rest.Send(run, "GET", "cafe_posts"));
@@ -112,7 +102,7 @@ namespace NorsaVia.Tests
             run.Run("key Return");
             Input.StandInReleaseKey(KeyCode.LeftControl);
             run.Run("click \"Board_Open the café board\"");
-            WaitFor(() => run.Run("dump CafeBoardPanel").Contains("Finished my first table"));
+            run.WaitFor(() => run.Run("dump CafeBoardPanel").Contains("Finished my first table"));
             Assert.Contains("text=\"Finished my first table\"", run.Run("dump CafeBoardPanel"));
             run.Run("key Escape");
         }
@@ -123,7 +113,7 @@ namespace NorsaVia.Tests
             Enter(OwnRoom());
             OpenVotes();
             run.Run("click VotesPanel/Tabs/Manage");
-            WaitFor(() => !run.Run("dump Survey_New").StartsWith("not found"));
+            run.WaitFor(() => !run.Run("dump Survey_New").StartsWith("not found"));
             run.Run("click Survey_New");
             run.Run("type SurveyTitle Is the door easy to find?");
             run.Run("type SurveyPrompt_1 Did you find the door?");
@@ -134,12 +124,12 @@ namespace NorsaVia.Tests
             run.Run("click Survey_Send");
             run.Run("click MiniDialogPanel/Footer/Publish");
             string mine = "surveys?owner_id=eq." + Me;
-            WaitFor(() => Rest.Send(run, "GET", mine).Contains("Is the door easy to find?"));
+            run.WaitFor(() => Rest.Send(run, "GET", mine).Contains("Is the door easy to find?"));
 
             string row = Rest.Send(run, "GET", mine);
             Assert.Contains("\"room_id\":\"" + ownRoom.id + "\"", row);
             Assert.Contains("\"prompt\":\"Did you find the door?\"", row);
-            WaitFor(() => run.Run("dump VotesPanel").Contains("0 answers"));
+            run.WaitFor(() => run.Run("dump VotesPanel").Contains("0 answers"));
             Assert.Contains("Survey · Open · 0 answers", run.Run("dump VotesPanel"));
             run.Run("click VotesPanel/Header/Close");
         }
@@ -149,19 +139,19 @@ namespace NorsaVia.Tests
         {
             Enter(MirasRoom());
             OpenVotes();
-            WaitFor(() => !run.Run("dump Survey_Answer").StartsWith("not found"));
+            run.WaitFor(() => !run.Run("dump Survey_Answer").StartsWith("not found"));
             run.Run("click Survey_Answer");
             Assert.True(SurveyCardUI.IsOpen);
             run.Run("click SurveyOption_1_2");
             run.Run("click SurveySend");
-            WaitFor(() => !run.Run("dump SurveyThanks").StartsWith("not found"));
+            run.WaitFor(() => !run.Run("dump SurveyThanks").StartsWith("not found"));
 
             Assert.Contains("Thanks, that helps.", run.Run("dump SurveyThanks"));
             string answers = Rest.Send(run, "GET", "survey_answers?user_id=eq." + Me);
             Assert.Contains("\"c\":[1]", answers);
             run.Run("click SurveyThanksClose");
             OpenVotes();
-            WaitFor(() => run.Run("dump VotesPanel").Contains("You answered this."));
+            run.WaitFor(() => run.Run("dump VotesPanel").Contains("You answered this."));
             Assert.Contains("You answered this. Thank you.", run.Run("dump VotesPanel"));
             run.Run("click VotesPanel/Header/Close");
         }
@@ -176,7 +166,7 @@ namespace NorsaVia.Tests
             run.Run("type \"QABoardPanel/InputBar/Ask the host something\" Is the studio open on Sundays?");
             run.Run("click QABoardPanel/InputBar/Ask");
             string path = "questions?room_id=eq." + mirasRoom.id;
-            WaitFor(() => run.Run("dump QABoardPanel").Contains("Sundays"));
+            run.WaitFor(() => run.Run("dump QABoardPanel").Contains("Sundays"));
 
             Assert.Contains("\"user_id\":\"" + Me + "\"", Rest.Send(run, "GET", path));
             Assert.Contains("Is the studio open on Sundays?", Rest.Send(run, "GET", path));
@@ -190,7 +180,7 @@ namespace NorsaVia.Tests
             Enter(OwnRoom());
             var placement = Find<FurniturePlacement>();
             FurnitureObject lamp = null;
-            WaitFor(() => (lamp = placement.PlacedFurniture.FirstOrDefault(f => f != null && f.Data.id == "founder_lamp")) != null);
+            run.WaitFor(() => (lamp = placement.PlacedFurniture.FirstOrDefault(f => f != null && f.Data.id == "founder_lamp")) != null);
             Assert.NotNull(lamp);
             string id = lamp.DbId;
 
@@ -207,7 +197,7 @@ namespace NorsaVia.Tests
             Vector3 to = Camera.main.WorldToScreenPoint(room.GridToWorld(cell.x, cell.y));
             run.Run("clickat " + (int)to.x + " " + (int)to.y);
             string saved = "\"grid_x\":" + cell.x * 4 + ",\"grid_y\":" + cell.y * 4;
-            WaitFor(() => Rest.Send(run, "GET", "room_furniture?id=eq." + id).Contains(saved));
+            run.WaitFor(() => Rest.Send(run, "GET", "room_furniture?id=eq." + id).Contains(saved));
 
             Assert.Contains(placement.PlacedFurniture, f => f != null && f.DbId == id && f.GridPosition == cell);
             Assert.Contains(saved, Rest.Send(run, "GET", "room_furniture?id=eq." + id));
@@ -218,7 +208,7 @@ namespace NorsaVia.Tests
         {
             Enter(MirasRoom());
             PetActor pet = null;
-            WaitFor(() => (pet = PetActor.All.FirstOrDefault(p => p != null && p.OwnerId == Mira)) != null);
+            run.WaitFor(() => (pet = PetActor.All.FirstOrDefault(p => p != null && p.OwnerId == Mira)) != null);
 
             Assert.NotNull(pet);
             Assert.True(pet.Staying);

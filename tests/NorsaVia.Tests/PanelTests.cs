@@ -8,6 +8,7 @@ using NorsaVia.Player;
 using NorsaVia.UI;
 using UnityEngine;
 using Xunit;
+using static NorsaVia.Tests.GameRun;
 
 namespace NorsaVia.Tests
 {
@@ -27,26 +28,15 @@ namespace NorsaVia.Tests
 
         private static string Me => SupabaseClient.Instance.UserId;
 
-        /// <summary>Runs the game a quarter second at a time until <paramref name="done"/> holds (ten seconds at most).</summary>
-        private void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 40 && !done(); i++) run.Run("wait 0.25");
-        }
-
-        private static T Find<T>() where T : UnityEngine.Object
-        {
-            return UnityEngine.Object.FindFirstObjectByType<T>();
-        }
-
         [Fact]
         public void FindPeopleSendsAFriendRequest()
         {
             Rest.Send(run, "POST", "player_profiles", "{\"user_id\":\"" + Mira + "\",\"display_name\":\"Mira\",\"open_to\":[\"chat\"]}");
             Find<FriendsUI>().OpenFindPeople(); // the navigator's "Find people" button
-            WaitFor(() => run.Run("dump FriendsList").Contains("Person_" + Mira));
+            run.WaitFor(() => run.Run("dump FriendsList").Contains("Person_" + Mira));
             run.Run("click Person_" + Mira + "/AddfriendButton");
             string path = "friendships?requester_id=eq." + Me + "&addressee_id=eq." + Mira;
-            WaitFor(() => Rest.Send(run, "GET", path) != "[]");
+            run.WaitFor(() => Rest.Send(run, "GET", path) != "[]");
             run.Run("click FriendsPanel/Header/Close");
 
             Assert.Contains("\"status\":\"pending\"", Rest.Send(run, "GET", path));
@@ -70,7 +60,7 @@ namespace NorsaVia.Tests
             Find<GuestBookUI>().Open();
             run.Run("type GuestBookInput lovely room");
             run.Run("click GuestBookSign");
-            WaitFor(() => run.Run("dump GuestBookPanel").Contains("lovely room"));
+            run.WaitFor(() => run.Run("dump GuestBookPanel").Contains("lovely room"));
 
             Assert.Contains("lovely room", run.Run("dump GuestBookPanel"));
             Assert.Contains("lovely room", Rest.Send(run, "GET", "guestbook_entries?room_id=eq." + run.Game.CurrentRoomData.id));
@@ -84,11 +74,11 @@ namespace NorsaVia.Tests
                 + Me + "\",\"room_id\":\"" + run.Game.CurrentRoomData.id + "\",\"status\":\"pending\"}");
             string id = JsonUtility.FromJson<SupabaseClient.TradeSessionData>(row.Trim('[', ']')).id;
             Rest.Send(run, "POST", "/live/poke", "{\"to\":\"" + Me + "\",\"k\":\"trade\"}"); // Mira's client pokes us
-            WaitFor(() => run.Run("dump TradeRequestNoticeUI").Contains("wants to trade"));
+            run.WaitFor(() => run.Run("dump TradeRequestNoticeUI").Contains("wants to trade"));
             Assert.Contains("Mira wants to trade with you.", run.Run("dump TradeRequestNoticeUI"));
 
             run.Run("click TradeDecline");
-            WaitFor(() => Rest.Send(run, "GET", "trade_sessions?id=eq." + id).Contains("\"status\":\"declined\""));
+            run.WaitFor(() => Rest.Send(run, "GET", "trade_sessions?id=eq." + id).Contains("\"status\":\"declined\""));
             Assert.DoesNotContain("wants to trade", run.Run("dump TradeRequestNoticeUI"));
             Assert.Contains("\"status\":\"declined\"", Rest.Send(run, "GET", "trade_sessions?id=eq." + id));
         }
@@ -116,7 +106,7 @@ namespace NorsaVia.Tests
             Rest.Send(run, "POST", "player_presence", "{\"user_id\":\"" + Mira + "\",\"user_name\":\"Mira\",\"room_id\":\"" + run.Game.CurrentRoomData.id
                 + "\",\"pos_x\":" + (me.x + 1.5f) + ",\"pos_y\":" + me.z + ",\"last_seen_at\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
             RemotePlayer mira = null;
-            WaitFor(() => (mira = Array.Find(UnityEngine.Object.FindObjectsByType<RemotePlayer>(FindObjectsSortMode.None), r => r.UserId == Mira)) != null);
+            run.WaitFor(() => (mira = Array.Find(UnityEngine.Object.FindObjectsByType<RemotePlayer>(FindObjectsSortMode.None), r => r.UserId == Mira)) != null);
             run.Run("clickat " + AvatarOnScreen(mira.transform.position));
             Assert.True(Find<ProfileCardUI>().IsOpen);
             Rest.Send(run, "DELETE", "player_presence?user_id=eq." + Mira);
@@ -139,7 +129,7 @@ namespace NorsaVia.Tests
             string before = CharacterCustomization.Load().hairStyle;
             run.Run("click Look_Hair/Next");
             run.Run("click LookDone");
-            WaitFor(() => Rest.Send(run, "GET", "player_profiles?user_id=eq." + Me).Contains("outfit"));
+            run.WaitFor(() => Rest.Send(run, "GET", "player_profiles?user_id=eq." + Me).Contains("outfit"));
 
             Assert.False(Find<CharacterCustomizationUI>().IsOpen);
             Assert.Equal(1, PlayerPrefs.GetInt("look_chosen", 0));
@@ -148,7 +138,7 @@ namespace NorsaVia.Tests
             Assert.NotEqual(before, hair);
             Assert.Equal(CharacterCustomization.Load().hairStyle, hair);
             // With the first window closed the room's welcome card comes up over the middle: "Later" puts it away.
-            WaitFor(() => !run.Run("click Intro_Later").StartsWith("not found"));
+            run.WaitFor(() => !run.Run("click Intro_Later").StartsWith("not found"));
         }
 
         [Fact]
@@ -160,12 +150,12 @@ namespace NorsaVia.Tests
             Rest.Send(run, "POST", "player_presence", "{\"user_id\":\"" + Mira + "\",\"room_id\":\"" + room.id
                 + "\",\"last_seen_at\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
             run.Game.JoinRoom(room); // a room card's Enter
-            WaitFor(() => RoomQueueUI.IsWaiting);
+            run.WaitFor(() => RoomQueueUI.IsWaiting);
             Assert.True(RoomQueueUI.IsWaiting);
             Assert.Contains("is full (1/1)", run.Run("dump QueueScreen"));
 
             Rest.Send(run, "DELETE", "player_presence?user_id=eq." + Mira);
-            WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished);
+            run.WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished);
             Assert.False(RoomQueueUI.IsWaiting);
             Assert.Equal(room.id, run.Game.CurrentRoomData.id);
         }
