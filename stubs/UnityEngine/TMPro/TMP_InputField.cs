@@ -38,14 +38,10 @@ namespace TMPro
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public SelectionEvent onSelect { get; set; } = new SelectionEvent();
 
-        /// <summary>A copy starts with its own events, without the runtime listeners, as in Unity.</summary>
+        /// <summary>A copy starts with its own key state (its events are fresh, as for every copied UnityEvent).</summary>
         internal override Component CloneFor(GameObject owner)
         {
             TMP_InputField c = (TMP_InputField)base.CloneFor(owner);
-            c.onValueChanged = new OnChangeEvent();
-            c.onEndEdit = new SubmitEvent();
-            c.onSubmit = new SubmitEvent();
-            c.onSelect = new SelectionEvent();
             c.m_ProcessingEvent = new Event();
             c.m_AllowInput = false;
             return c;

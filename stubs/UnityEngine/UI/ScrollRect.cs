@@ -29,14 +29,6 @@ namespace UnityEngine.UI
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
-        /// <summary>A copy starts with its own events, without the runtime listeners, as in Unity.</summary>
-        internal override Component CloneFor(GameObject owner)
-        {
-            ScrollRect c = (ScrollRect)base.CloneFor(owner);
-            c.onValueChanged = new ScrollRectEvent();
-            return c;
-        }
-
         private RectTransform viewRect
         {
             get { return viewport != null ? viewport : transform as RectTransform; }

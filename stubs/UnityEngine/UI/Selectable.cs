@@ -104,14 +104,6 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        /// <summary>A copy starts with its own events, without the runtime listeners, as in Unity.</summary>
-        internal override Component CloneFor(GameObject owner)
-        {
-            Button c = (Button)base.CloneFor(owner);
-            c.onClick = new ButtonClickedEvent();
-            return c;
-        }
-
         private void Press()
         {
             if (!IsActive() || !IsInteractable()) return;
@@ -139,14 +131,6 @@ namespace UnityEngine.UI
 
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-
-        /// <summary>A copy starts with its own events, without the runtime listeners, as in Unity.</summary>
-        internal override Component CloneFor(GameObject owner)
-        {
-            Toggle c = (Toggle)base.CloneFor(owner);
-            c.onValueChanged = new ToggleEvent();
-            return c;
-        }
 
         public bool isOn
         {
@@ -199,14 +183,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-
-        /// <summary>A copy starts with its own events, without the runtime listeners, as in Unity.</summary>
-        internal override Component CloneFor(GameObject owner)
-        {
-            Slider c = (Slider)base.CloneFor(owner);
-            c.onValueChanged = new SliderEvent();
-            return c;
-        }
 
         public float minValue
         {
@@ -288,14 +264,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public float size { get; set; } = 0.2f;
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-
-        /// <summary>A copy starts with its own events, without the runtime listeners, as in Unity.</summary>
-        internal override Component CloneFor(GameObject owner)
-        {
-            Scrollbar c = (Scrollbar)base.CloneFor(owner);
-            c.onValueChanged = new ScrollEvent();
-            return c;
-        }
 
         public float value
         {
