@@ -52,7 +52,6 @@ namespace UnityPlayer
             // not on a caller's (a test runner's) or on the thread pool.
             System.Threading.SynchronizationContext.SetSynchronizationContext(UnitySynchronizationContext.Main);
             EngineLoop.Reset();
-            EventSystem.ResetAll();
             quitCommand = false;
 
             List<(MethodInfo method, RuntimeInitializeLoadType when)> loads = LoadMethods(Assembly.Load("NorsaVia"));
