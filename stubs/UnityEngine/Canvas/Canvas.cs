@@ -21,11 +21,6 @@ namespace UnityEngine
         private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         private float m_ScaleFactor = 1f;
 
-        public Canvas()
-        {
-            RequiredComponents.AddFor(this);
-        }
-
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }

@@ -6,11 +6,6 @@ namespace UnityEngine.EventSystems
     /// <summary>Base of a MonoBehaviour of the UI system.</summary>
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected UIBehaviour()
-        {
-            RequiredComponents.AddFor(this);
-        }
-
         protected virtual void Awake() { }
         protected virtual void OnEnable() { }
         protected virtual void Start() { }
