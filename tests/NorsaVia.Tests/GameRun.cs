@@ -31,7 +31,12 @@ namespace NorsaVia.Tests
         public string Email { get; } = "player-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
         public GameManager Game { get; }
 
-        public GameRun()
+        public GameRun() : this(null)
+        {
+        }
+
+        /// <summary>The same start, signed in by clicking <paramref name="cardChoice"/> on the sign-in card instead of with email.</summary>
+        internal GameRun(string cardChoice)
         {
             Server = Task.Run(() => BackendServer.StartAsync("http://127.0.0.1:0")).GetAwaiter().GetResult();
             string assets = Path.Combine(folder, "StreamingAssets");
@@ -47,10 +52,17 @@ namespace NorsaVia.Tests
             Player = new UnityPlayer.Player(Output);
             Player.Start();
             Run("frames 5");
-            Run("click Having trouble? Sign in with email and password");
-            Run("type Email " + Email);
-            Run("type Password " + Password);
-            Run("click Sign in");
+            if (cardChoice != null)
+            {
+                Run("click " + cardChoice);
+            }
+            else
+            {
+                Run("click Having trouble? Sign in with email and password");
+                Run("type Email " + Email);
+                Run("type Password " + Password);
+                Run("click Sign in");
+            }
             Game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
             for (int i = 0; i < 60 && !(Game.CurrentRoomData != null && Game.RoomJoinFinished); i++) Run("wait 0.5");
             if (Game.CurrentRoomData == null || !Game.RoomJoinFinished)

@@ -245,6 +245,9 @@ namespace NorsaVia.UI
             Btn(buttons.transform, "Continue with email", () => owner.ViewStartLink("email"),
                 BtnSprites.Ghost, GlassKit.Text, 46f, 15f);
 
+            Btn(buttons.transform, owner.ViewBusy() ? "One moment..." : "Continue as a guest", () => owner.ViewGuest(),
+                BtnSprites.Ghost, GlassKit.Text, 46f, 15f);
+
             Gap(p, 12f);
             Txt(p, "Your browser opens signin.example to sign you in.", 12.5f, FaintText, GlassKit.Weight.Regular);
 

@@ -317,6 +317,7 @@ namespace NorsaVia.UI
         internal void ViewTrouble() { passwordForm = true; message = ""; flow.Cancel(); }
         internal void ViewBack() { passwordForm = false; message = ""; }
         internal void ViewSubmit() { StartPasswordSignIn(); }
+        internal void ViewGuest() { StartGuest(); }
         internal void ViewOpenSitePage(string path) { Application.OpenURL(DesktopPlatform.SiteOrigin() + path); }
     }
 }
