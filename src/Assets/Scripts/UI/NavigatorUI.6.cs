@@ -124,6 +124,7 @@ namespace NorsaVia.UI
                         var gmEdit = FindFirstObjectByType<GameManager>();
                         if (gmEdit != null && gmEdit.CurrentRoomData != null && gmEdit.CurrentRoomData.id == savedRoom.id)
                         {
+                            gmEdit.CurrentRoomData.name = savedRoom.name;
                             gmEdit.CurrentRoomData.max_players = savedRoom.max_players;
                             gmEdit.CurrentRoomData.description = savedRoom.description;
                             gmEdit.CurrentRoomData.tags = savedRoom.tags;
