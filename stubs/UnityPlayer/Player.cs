@@ -158,13 +158,18 @@ namespace UnityPlayer
             for (int i = 0; i < n && !Application.StandInQuitRequested; i++) EngineLoop.RunFrame();
         }
 
-        /// <summary>The pointer events of a click on the target, bubbling as the standalone module sends them, then a frame.</summary>
+        /// <summary>
+        /// The pointer events of a click on the target, bubbling as the standalone module sends them, then a frame;
+        /// with no such object, a click on the IMGUI button showing the target in that frame's OnGUI pass.
+        /// </summary>
         private void Click(string target, StringBuilder printed)
         {
             GameObject go = Find(Unquote(target));
             if (go == null)
             {
-                printed.AppendLine("not found: " + target);
+                GUI.StandInClick(Unquote(target));
+                EngineLoop.RunFrame();
+                if (!GUI.StandInClickTaken) printed.AppendLine("not found: " + target);
                 return;
             }
             EventSystem es = EventSystem.current;
@@ -227,18 +232,39 @@ namespace UnityPlayer
             EngineLoop.RunFrame();
         }
 
+        /// <summary>
+        /// Presses and releases a key over two frames; "Ctrl+Enter" holds the modifiers (Ctrl, Shift, Alt, Cmd) for the
+        /// frame in which the last key goes down.
+        /// </summary>
         private void Key(string name, StringBuilder printed)
         {
-            KeyCode k;
-            if (!Enum.TryParse(name.Trim(), true, out k))
+            string[] names = name.Trim().Split('+');
+            KeyCode[] keys = new KeyCode[names.Length];
+            for (int i = 0; i < names.Length; i++)
             {
-                printed.AppendLine("unknown key: " + name);
-                return;
+                if (!KeyNamed(names[i].Trim(), out keys[i]))
+                {
+                    printed.AppendLine("unknown key: " + name);
+                    return;
+                }
             }
-            Input.StandInPressKey(k);
+            foreach (KeyCode k in keys) Input.StandInPressKey(k);
             EngineLoop.RunFrame();
-            Input.StandInReleaseKey(k);
+            for (int i = keys.Length - 1; i >= 0; i--) Input.StandInReleaseKey(keys[i]);
             EngineLoop.RunFrame();
+        }
+
+        private static bool KeyNamed(string name, out KeyCode k)
+        {
+            switch (name.ToLowerInvariant())
+            {
+                case "ctrl": k = KeyCode.LeftControl; return true;
+                case "shift": k = KeyCode.LeftShift; return true;
+                case "alt": k = KeyCode.LeftAlt; return true;
+                case "cmd": k = KeyCode.LeftCommand; return true;
+                case "enter": k = KeyCode.Return; return true;
+            }
+            return Enum.TryParse(name, true, out k);
         }
 
         /// <summary>Moves the mouse to the point (a frame), presses (a frame) and releases (a frame) the button.</summary>

@@ -68,6 +68,7 @@ namespace UnityEngine
                     mb.SendMessageInternal("OnGUI");
                 }
             }
+            GUI.EndFrame();
             RunCoroutines(frame, true);
             RunDestroys();
             Input.EndFrame();

@@ -1,6 +1,6 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin): nothing is drawn; GUI.Button and
 // GUI.HorizontalSlider answer the player's mouse at their rectangles; GUILayout lays nothing out, so its controls
-// are never hit.
+// are never hit by the mouse. A button is also pressed by the player's click on its text (StandInClick).
 namespace UnityEngine
 {
     /// <summary>Colours and background of one state of a GUIStyle.</summary>
@@ -82,10 +82,37 @@ namespace UnityEngine
             get { return new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y); }
         }
 
-        /// <summary>True in the frame the left button is released over the button's rectangle.</summary>
+        static string s_ClickText;
+
+        /// <summary>True once a button of an OnGUI pass took the click given by StandInClick.</summary>
+        public static bool StandInClickTaken { get; private set; }
+
+        /// <summary>The player clicks the button showing text: the next OnGUI pass's first Button with that text returns true.</summary>
+        public static void StandInClick(string text)
+        {
+            s_ClickText = text;
+            StandInClickTaken = false;
+        }
+
+        /// <summary>Whether the button showing text takes the player's click of this frame.</summary>
+        internal static bool TakeClick(string text)
+        {
+            if (s_ClickText == null || text == null || text.Trim() != s_ClickText) return false;
+            s_ClickText = null;
+            StandInClickTaken = true;
+            return true;
+        }
+
+        /// <summary>A click no button took ends with the frame's OnGUI pass.</summary>
+        internal static void EndFrame()
+        {
+            s_ClickText = null;
+        }
+
+        /// <summary>True in the frame the left button is released over the button's rectangle, or the button is clicked by its text.</summary>
         public static bool Button(Rect position, string text)
         {
-            return Input.GetMouseButtonUp(0) && position.Contains(GuiMouse);
+            return TakeClick(text) || (Input.GetMouseButtonUp(0) && position.Contains(GuiMouse));
         }
 
         public static bool Button(Rect position, string text, GUIStyle style)
@@ -120,7 +147,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Auto-laid-out IMGUI controls: the stand-in lays nothing out, so none is ever hit.</summary>
+    /// <summary>Auto-laid-out IMGUI controls: the stand-in lays nothing out, so the mouse never hits one; a button is clicked by its text.</summary>
     public static class GUILayout
     {
         public static GUILayoutOption Width(float width)
@@ -176,12 +203,12 @@ namespace UnityEngine
 
         public static bool Button(string text, params GUILayoutOption[] options)
         {
-            return false;
+            return GUI.TakeClick(text);
         }
 
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
         {
-            return false;
+            return GUI.TakeClick(text);
         }
 
         public static string TextField(string text, params GUILayoutOption[] options)
