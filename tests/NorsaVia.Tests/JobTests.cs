@@ -69,7 +69,7 @@ namespace NorsaVia.Tests
         [Fact]
         public void TheNavigatorsCreateWizardMakesARoomAndTakesThePlayerIn()
         {
-            Find<NavigatorUI>().Open(); // as the first quests' "Visit" step opens it
+            run.Run("click RoomHudUI/RoomsButton"); // the HUD's Rooms tile
             run.Run("click NavigatorFooter/CreateRoomButton");
             run.Run("click Just a hangout room");
             run.Run("click WizardFooter/NextHolder"); // past the floor plans

@@ -6,9 +6,10 @@ using UnityEngine.UI;
 namespace NorsaVia.UI
 {
     /// <summary>
-    /// The room HUD in the top-right corner, left of the gear: the bean balance, the
-    /// achievements, the guide and the "while you were away" bell. Also owns the small
-    /// count badges other rails put on their buttons, and the "+N beans" pop.
+    /// The room HUD in the top-right corner, left of the gear: the bean balance, the rooms,
+    /// the guest book, the achievements, the guide, the "while you were away" bell and, for
+    /// admins, the admin menu. Also owns the small count badges other rails put on their
+    /// buttons, and the "+N beans" pop.
     /// </summary>
     public class RoomHudUI : MonoBehaviour
     {
@@ -16,6 +17,8 @@ namespace NorsaVia.UI
         private TextMeshProUGUI beansLabel;
         private RectTransform beansPill;
         private Progression.ProgressionManager watched;
+        private GameObject adminTile;
+        private Image adminBadge;
 
         /// <summary>The bean picture shared by every bean price and balance.</summary>
         public static Sprite BeanSprite => UIIcons.Get("bean");
@@ -44,6 +47,13 @@ namespace NorsaVia.UI
                 watched = Progression.ProgressionManager.Instance;
                 watched.OnBeansChanged += ShowBeans;
                 ShowBeans(watched.Beans);
+            }
+            // The admin tile shows once the signed-in profile is an admin's, with the open reports on it.
+            if (adminTile != null)
+            {
+                bool admin = AdminMenuUI.Allowed;
+                if (adminTile.activeSelf != admin) adminTile.SetActive(admin);
+                if (admin) SetCount(adminBadge, AdminMenuUI.OpenReports);
             }
         }
 
@@ -92,14 +102,19 @@ namespace NorsaVia.UI
             pillButton.onClick.AddListener(() => FindFirstObjectByType<BeanShopUI>()?.Open());
             UITooltip.Attach(pill, "Beans: open the shop");
 
+            Tile("RoomsButton", "kit-map", "Rooms", () => FindFirstObjectByType<NavigatorUI>()?.Open());
+            Tile("GuestBookButton", "book-open", "Guest book", () => FindFirstObjectByType<GuestBookUI>()?.Open());
             Tile("AchievementsButton", "kit-star", "Achievements", () => FindFirstObjectByType<AchievementsUI>()?.Toggle());
             Tile("GlassIconBtn_kit-target", "kit-target", "Guide", TipsPanel.Open);
             Tile("GlassIconBtn_kit-bell", "kit-bell", "While you were away",
                 () => FindFirstObjectByType<AwayReportCardUI>()?.OpenLatest());
+            adminTile = Tile("AdminButton", "kit-flag", "Admin", () => FindFirstObjectByType<AdminMenuUI>()?.Toggle());
+            adminBadge = MakeCountBadge(adminTile.transform, new Vector2(-4f, -4f), false);
+            adminTile.SetActive(false);
         }
 
         /// <summary>One square glass button of the HUD row.</summary>
-        private void Tile(string name, string icon, string tip, System.Action onClick)
+        private GameObject Tile(string name, string icon, string tip, System.Action onClick)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(transform, false);
@@ -113,6 +128,7 @@ namespace NorsaVia.UI
             button.onClick.AddListener(() => onClick());
             UIIcons.AddChild(go, icon, 16, GlassKit.Muted);
             UITooltip.Attach(go, tip);
+            return go;
         }
 
         private void ShowBeans(int beans)
