@@ -152,11 +152,13 @@ namespace NorsaVia.UI
                 done?.Invoke(json);
                 return;
             }
+            bool changed = Dirty;
             look.Save();
             PlayerPrefs.SetInt("look_chosen", 1);
             PlayerPrefs.Save();
             SupabaseClient.Instance?.SaveOutfit(json, null, err => Debug.LogWarning("[Outfit] Save failed: " + err));
             Close();
+            if (changed) FirstQuests.Note(FirstQuests.Step.Look);
         }
 
         private void Changed()
