@@ -51,6 +51,14 @@ public class ProgressionManager : MonoBehaviour
         FoundingMembers.Ensure();
         if (SupabaseClient.Instance == null || !SupabaseClient.Instance.IsConfigured) return;
 
+        StartCoroutine(LoadWhenSignedIn());
+    }
+
+    // The player may still be on the sign-in card: the day's claim needs the session.
+    private System.Collections.IEnumerator LoadWhenSignedIn()
+    {
+        while (!SupabaseClient.Instance.IsAuthenticated)
+            yield return new WaitForSeconds(0.5f);
         LoadProgression();
     }
 
