@@ -15,7 +15,7 @@ namespace NorsaVia.Tests
     /// (its own StreamingAssets with a backend.json, fresh PlayerPrefs), started through the player, signed in on the
     /// sign-in card with an account made on the site, and in the room it lands in. Send commands through Player.
     /// </summary>
-    public sealed class GameRun : IDisposable
+    public class GameRun : IDisposable
     {
         public const string Password = "secret123";
 
@@ -31,7 +31,12 @@ namespace NorsaVia.Tests
         public string Email { get; } = "player-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
         public GameManager Game { get; }
 
-        public GameRun()
+        public GameRun() : this(null)
+        {
+        }
+
+        /// <summary>The same, with what the site's operator does to the new account (given its user id) before the player signs in.</summary>
+        protected GameRun(Action<GameRun, string> beforeSignIn)
         {
             Server = Task.Run(() => BackendServer.StartAsync("http://127.0.0.1:0")).GetAwaiter().GetResult();
             string assets = Path.Combine(folder, "StreamingAssets");
@@ -42,7 +47,8 @@ namespace NorsaVia.Tests
             Application.streamingAssetsPath = assets;
             Application.persistentDataPath = Path.Combine(folder, "persistent");
             Application.logMessageReceived += OnLog;
-            SignUpOnTheSite();
+            string userId = SignUpOnTheSite();
+            beforeSignIn?.Invoke(this, userId);
 
             Player = new UnityPlayer.Player(Output);
             Player.Start();
@@ -99,12 +105,13 @@ namespace NorsaVia.Tests
         }
 
         // The account the player made on the website before opening the desktop game.
-        private void SignUpOnTheSite()
+        private string SignUpOnTheSite()
         {
             using (var http = new HttpClient())
             {
                 var body = new StringContent("{\"email\":\"" + Email + "\",\"password\":\"" + Password + "\"}", Encoding.UTF8, "application/json");
-                http.PostAsync(Server.Url + "/auth/v1/signup", body).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                var res = http.PostAsync(Server.Url + "/auth/v1/signup", body).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                return System.Text.Json.JsonDocument.Parse(res.Content.ReadAsStringAsync().Result).RootElement.GetProperty("user").GetProperty("id").GetString();
             }
         }
 
