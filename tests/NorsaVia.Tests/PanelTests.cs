@@ -86,7 +86,8 @@ namespace NorsaVia.Tests
         [Fact]
         public void TheHudsBeanPillShowsTheBalanceAndOpensTheShop()
         {
-            Assert.Contains("text=\"300\"", run.Run("dump RoomHudUI/BeansPill")); // the founding gift
+            run.WaitFor(() => run.Run("dump RoomHudUI/BeansPill").Contains("text=\"310\""));
+            Assert.Contains("text=\"310\"", run.Run("dump RoomHudUI/BeansPill")); // the founding gift and the day's streak
             run.Run("click RoomHudUI/BeansPill");
             Assert.True(Find<BeanShopUI>().IsOpen);
             run.Run("click ShopPanel/Header/Close");
