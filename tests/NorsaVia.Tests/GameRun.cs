@@ -15,7 +15,7 @@ namespace NorsaVia.Tests
     /// (its own StreamingAssets with a backend.json, fresh PlayerPrefs), started through the player, signed in on the
     /// sign-in card with an account made on the site, and in the room it lands in. Send commands through Player.
     /// </summary>
-    public sealed class GameRun : IDisposable
+    public class GameRun : IDisposable
     {
         public const string Password = "secret123";
 
@@ -35,8 +35,11 @@ namespace NorsaVia.Tests
         {
         }
 
-        /// <summary>The same start, signed in by clicking <paramref name="cardChoice"/> on the sign-in card instead of with email.</summary>
-        internal GameRun(string cardChoice)
+        /// <summary>
+        /// The same start, signed in by clicking <paramref name="cardChoice"/> on the sign-in card instead of with email, and
+        /// with what the site's operator does to the new account (given its user id) before the player signs in.
+        /// </summary>
+        internal GameRun(string cardChoice = null, Action<GameRun, string> beforeSignIn = null)
         {
             Server = Task.Run(() => BackendServer.StartAsync("http://127.0.0.1:0")).GetAwaiter().GetResult();
             string assets = Path.Combine(folder, "StreamingAssets");
@@ -47,7 +50,8 @@ namespace NorsaVia.Tests
             Application.streamingAssetsPath = assets;
             Application.persistentDataPath = Path.Combine(folder, "persistent");
             Application.logMessageReceived += OnLog;
-            SignUpOnTheSite();
+            string userId = SignUpOnTheSite();
+            beforeSignIn?.Invoke(this, userId);
 
             Player = new UnityPlayer.Player(Output);
             Player.Start();
@@ -111,12 +115,13 @@ namespace NorsaVia.Tests
         }
 
         // The account the player made on the website before opening the desktop game.
-        private void SignUpOnTheSite()
+        private string SignUpOnTheSite()
         {
             using (var http = new HttpClient())
             {
                 var body = new StringContent("{\"email\":\"" + Email + "\",\"password\":\"" + Password + "\"}", Encoding.UTF8, "application/json");
-                http.PostAsync(Server.Url + "/auth/v1/signup", body).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                var res = http.PostAsync(Server.Url + "/auth/v1/signup", body).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                return System.Text.Json.JsonDocument.Parse(res.Content.ReadAsStringAsync().Result).RootElement.GetProperty("user").GetProperty("id").GetString();
             }
         }
 
