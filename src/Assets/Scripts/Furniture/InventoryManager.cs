@@ -110,13 +110,15 @@ namespace NorsaVia.Furniture
             return result;
         }
 
-        /// Makes sure the bag holds one teleporter and one box of fortune cookies.
+        /// The toy gift every bag holds one of: a teleporter and a box of fortune cookies.
+        public static readonly string[] ToyGiftIds = { "cafe_teleporter", "cafe_fortune_cookies" };
+
+        /// Makes sure the bag holds one of each toy gift.
         private void GiveToyGift()
         {
-            if (GetCount("cafe_teleporter") == 0)
-                AddItem("cafe_teleporter", 1);
-            if (GetCount("cafe_fortune_cookies") == 0)
-                AddItem("cafe_fortune_cookies", 1);
+            foreach (var id in ToyGiftIds)
+                if (GetCount(id) == 0)
+                    AddItem(id, 1);
         }
 
         [System.Serializable]
@@ -160,14 +162,17 @@ namespace NorsaVia.Furniture
             Debug.Log($"[InventoryManager] Gave starter items. Total types: {inventory.Count}");
         }
 
+        /// The starter furniture every new bag starts with, and how many of each.
+        public static readonly (string id, int count)[] StarterItems =
+        {
+            ("cafe_chair", 2), ("cafe_table_round", 1), ("cafe_armchair", 1),
+            ("cafe_floor_lamp", 1), ("ccc_plant_small", 1), ("ccc_carpet_cream", 1),
+        };
+
         private void GiveStarterItems()
         {
-            AddItem("cafe_chair", 2);
-            AddItem("cafe_table_round", 1);
-            AddItem("cafe_armchair", 1);
-            AddItem("cafe_floor_lamp", 1);
-            AddItem("ccc_plant_small", 1);
-            AddItem("ccc_carpet_cream", 1);
+            foreach (var (id, count) in StarterItems)
+                AddItem(id, count);
             // Every bag starts with the starter records.
             foreach (var id in Audio.RecordCatalog.StarterRecordIds)
                 AddItem(id, 1);
