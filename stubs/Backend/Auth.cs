@@ -21,6 +21,13 @@ namespace Backend
         private readonly Dictionary<string, string> passwords = new Dictionary<string, string>();
         private readonly Dictionary<string, string> accessTokens = new Dictionary<string, string>();
         private readonly Dictionary<string, string> refreshTokens = new Dictionary<string, string>();
+        private readonly Action<string> onNewAccount;
+
+        /// <param name="onNewAccount">Called with the id of each account made, as the site's new-user trigger runs.</param>
+        public Auth(Action<string> onNewAccount)
+        {
+            this.onNewAccount = onNewAccount;
+        }
 
         public void Map(WebApplication app)
         {
@@ -122,6 +129,7 @@ namespace Backend
                 };
                 if (!anonymous) passwords[id] = password;
             }
+            onNewAccount?.Invoke(id);
             return Rest.Json(ctx, 200, Session(id));
         }
 

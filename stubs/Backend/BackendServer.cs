@@ -62,7 +62,9 @@ namespace Backend
                 ["slug"] = "plaza", ["name"] = "The Plaza", ["owner_id"] = "norsavia-official-plaza",
                 ["layout_id"] = "plaza", ["is_public"] = true, ["max_players"] = 50,
             });
-            var auth = new Auth();
+            // The shop's catalogue and the achievements; every new account gets the starter set to claim.
+            Catalog.Fill(db);
+            var auth = new Auth(uid => { lock (db.Gate) Catalog.GrantStarterSet(db, uid); });
             var storage = new Storage(auth);
             var realtime = new Realtime(auth);
             new Rest(db, new Rpc(db, auth, storage, realtime)).Map(app);

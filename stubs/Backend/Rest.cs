@@ -133,12 +133,15 @@ namespace Backend
                                     status = 409;
                                     break;
                                 }
+                                var before = (JsonObject)existing.DeepClone();
                                 foreach (var kv in row.ToList()) existing[kv.Key] = kv.Value?.DeepClone();
+                                Catalog.Stored(db, table, before, existing);
                                 result.Add(Project(existing, select));
                             }
                             else
                             {
                                 result.Add(Project(db.Insert(table, row), select));
+                                Catalog.Stored(db, table, null, row);
                             }
                         }
                         break;

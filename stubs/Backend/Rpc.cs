@@ -232,9 +232,7 @@ namespace Backend
             };
             fns["achievement_event"] = (a, uid) =>
             {
-                var row = db.First("achievement_progress", ("user_id", Need(uid)), ("key", S(a, "p_key")))
-                          ?? db.Insert("achievement_progress", O(("user_id", uid), ("key", S(a, "p_key")), ("count", 0)));
-                row["count"] = Db.Num(row["count"]) + 1;
+                Catalog.Count(db, Need(uid), S(a, "p_key"));
                 return null;
             };
             fns["achievements_sync"] = (a, uid) =>
