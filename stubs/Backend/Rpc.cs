@@ -182,6 +182,8 @@ namespace Backend
                 if (Beans(uid) < price) return No("Not enough beans.");
                 int balance = AddBeans(uid, -price);
                 if (item == "room_slot") Stats(uid)["extra_room_slots"] = Db.Num(Stats(uid)["extra_room_slots"]) + 1;
+                // A pad of notes comes as its notes (note_pad_5 is five sticky notes).
+                else if (NorsaVia.Furniture.StickyNotes.IsNotePad(item)) AddItem(uid, "sticky_note", int.Parse(item.Substring("note_pad_".Length)));
                 else AddItem(uid, item, 1);
                 return Ok(("balance", balance));
             };
@@ -487,7 +489,7 @@ namespace Backend
             if (!Owns(Need(uid), room)) throw new RpcError("Only the room's owner can use the jukebox.");
             var j = db.First("jukebox_state", ("room_id", room))
                     ?? db.Insert("jukebox_state", O(("room_id", room), ("playlist", new JsonArray()), ("current_index", -1), ("playing", false),
-                        ("started_at", null), ("looping", true)));
+                        ("started_at", null), ("looping", false)));
             change(j);
             j["updated_by"] = uid;
             return null;
