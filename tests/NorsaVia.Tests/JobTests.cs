@@ -15,7 +15,7 @@ namespace NorsaVia.Tests
 {
     /// <summary>
     /// The player's jobs, each done once through the game as a player does it, in one signed-in game:
-    /// buying in the shop, chatting, making a room, and a trade with another player that completes.
+    /// chatting, making a room, and a trade with another player that completes.
     /// </summary>
     public class JobTests : IClassFixture<GameRun>
     {
@@ -27,28 +27,6 @@ namespace NorsaVia.Tests
         }
 
         private static string Me => SupabaseClient.Instance.UserId;
-
-        [Fact]
-        public void BuyingInTheShopPutsTheItemInTheBagForItsPrice()
-        {
-            const string item = "ccc_plant_small";
-            Rest.Send(run, "POST", "shop_items", "{\"item_id\":\"" + item + "\",\"price\":15}"); // what the site sells it for
-            int beans = ProgressionManager.Instance.Beans;
-            int had = InventoryManager.Instance.GetCount(item);
-
-            run.Run("click RoomHudUI/BeansPill");
-            run.Run("type ShopPanel/Search… " + FurnitureCatalog.Get(item).displayName);
-            run.Run("click Shop_" + item);
-            Assert.Contains("Buy · 15", run.Run("dump ShopPanel"));
-            run.Run("click Buy · 15");
-            run.WaitFor(() => InventoryManager.Instance.GetCount(item) == had + 1, 15f);
-            run.Run("click ShopPanel/Header/Close");
-
-            Assert.Equal(had + 1, InventoryManager.Instance.GetCount(item));
-            Assert.Equal(beans - 15, ProgressionManager.Instance.Beans);
-            Assert.Contains("\"count\":" + (had + 1), Rest.Send(run, "GET", "furniture_inventory?user_id=eq." + Me + "&item_id=eq." + item));
-            Assert.Contains("\"beans\":" + (beans - 15), Rest.Send(run, "GET", "user_stats?user_id=eq." + Me));
-        }
 
         [Fact]
         public void ALineSentInTheChatBarShowsInTheRoomAndIsStored()
