@@ -441,6 +441,15 @@ namespace NorsaVia.Player
 
             if (!picked)
             {
+                // A pet stands low in front of things: its own box is tested first, as the right-click menu does.
+                Pets.PetActor petHit = FindFirstObjectByType<MultiplayerManager>()?.PetUnder(ray) ?? Pets.PetActor.CafeUnder(ray);
+                if (petHit != null)
+                {
+                    TurnToward(petHit.transform.position);
+                    petHit.OnClicked();
+                    return;
+                }
+
                 // Always check furniture first, even inside hit zone
                 float furnitureHitDist = float.MaxValue;
                 var visibleFurniture = furniturePlacement != null && !furniturePlacement.HasGhost ? furniturePlacement.FindVisibleFurnitureAtRay(ray, out furnitureHitDist) : null;

@@ -872,6 +872,8 @@ namespace NorsaVia.UI
         private void PlaceSelected()
         {
             if (selectedId == null) return;
+            // A pet is not placed: Open shows its panel, where it is let out.
+            if (Pets.PetState.IsPetItem(selectedId)) { Pets.PetUI.Open(Pets.PetState.KindOfItem(selectedId)); return; }
             if (GuestGate.Block("place furniture")) return;
             var inv = Object.FindFirstObjectByType<InventoryUI>();
             if (inv != null && inv.PlaceFromShop(selectedId)) Close();
