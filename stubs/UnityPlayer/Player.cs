@@ -97,7 +97,7 @@ namespace UnityPlayer
                     case "clickat": ClickAt(rest, printed); break;
                     case "scroll": Scroll(rest, printed); break;
                     case "dump": Dump(rest, printed); break;
-                    case "quit": quitCommand = true; break;
+                    case "quit": quitCommand = true; EngineLoop.Quit(); break;
                     default: printed.AppendLine("unknown command: " + cmd); break;
                 }
             }

@@ -8,7 +8,8 @@ namespace UnityEngine
 {
     /// <summary>
     /// Runs frames as Unity's player loop does: Start, Update, Invoke, coroutines, awaited continuations, LateUpdate, OnGUI (once),
-    /// end-of-frame coroutines, then the Destroy calls of the frame. Called by the player stand-in and the tests.
+    /// end-of-frame coroutines, then the Destroy calls of the frame, and OnApplicationQuit after the frame in which the game
+    /// asked to quit. Called by the player stand-in and the tests.
     /// </summary>
     public static class EngineLoop
     {
@@ -21,6 +22,7 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, double>> s_DestroyQueue = new List<KeyValuePair<Object, double>>();
         static readonly List<PendingRequest> s_Requests = new List<PendingRequest>();
         static long s_Serial;
+        static bool s_Quit;
 
         sealed class InvokeEntry
         {
@@ -73,6 +75,27 @@ namespace UnityEngine
             Input.EndFrame();
             s_Behaviours.RemoveAll(b => b.m_Destroyed);
             s_Coroutines.RemoveAll(c => c.m_Done);
+            if (Application.StandInQuitRequested)
+            {
+                Quit();
+            }
+        }
+
+        /// <summary>The player quits: OnApplicationQuit on every active script, once, as Unity sends it before closing.</summary>
+        public static void Quit()
+        {
+            if (s_Quit)
+            {
+                return;
+            }
+            s_Quit = true;
+            foreach (MonoBehaviour mb in s_Behaviours.ToArray())
+            {
+                if (mb.m_EnabledState && !mb.m_Destroyed && mb.HasMessage("OnApplicationQuit"))
+                {
+                    mb.SendMessageInternal("OnApplicationQuit");
+                }
+            }
         }
 
         /// <summary>Destroys every object and clears all engine state: time 0, Random reseeded, no input.</summary>
@@ -91,6 +114,7 @@ namespace UnityEngine
             s_Invokes.Clear();
             s_DestroyQueue.Clear();
             s_Requests.Clear();
+            s_Quit = false;
             UnitySynchronizationContext.Main.Clear();
             Time.ResetTime();
             Random.InitState(0);

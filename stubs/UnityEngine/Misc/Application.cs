@@ -122,6 +122,7 @@ namespace UnityEngine
             Debug.Log("Application.OpenURL: " + url);
         }
 
+        /// <summary>Asks the player to quit: OnApplicationQuit is sent at the end of this frame, and the player runs no frame after it.</summary>
         public static void Quit()
         {
             StandInQuitRequested = true;

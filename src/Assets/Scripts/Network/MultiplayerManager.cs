@@ -1289,6 +1289,8 @@ namespace NorsaVia.Network
             // No time for async on quit: remove presence synchronously.
             if (isActive && supabase != null && !string.IsNullOrEmpty(currentRoomId))
             {
+                // Said before the channel closes, so the others drop the avatar now, not on the next poll.
+                if (Live) live.Broadcast("bye", "{\"u\":\"" + Esc(supabase.UserId) + "\"}");
                 supabase.DeletePresenceBlocking(supabase.UserId, currentRoomId);
             }
         }
