@@ -28,7 +28,6 @@ namespace NorsaVia.Tests
         public void ABoughtDogInHerRoomIsClickedAndRenamedFromItsMenu()
         {
             string me = SupabaseClient.Instance.UserId;
-            Rest.Send(run, "POST", "shop_items", "{\"item_id\":\"pet_dog\",\"price\":250}"); // what the site sells it for
             var room = JsonUtility.FromJson<RoomData>(Rest.Send(run, "POST", "rooms", "{\"name\":\"Dog corner\",\"owner_id\":\"" + me
                 + "\",\"layout_id\":\"square_small\",\"access\":\"open\"}").Trim('[', ']'));
             run.Game.JoinRoom(room);
