@@ -393,6 +393,7 @@ namespace Backend
                     if (photo == null) return No("That photo is not in your album.");
                     image = S(photo, "url");
                     db.Table("photo_album").Remove(photo);
+                    if (ItemCount(uid, "wall_photo") > 0) AddItem(uid, "wall_photo", -1); // its Photo leaves the bag
                 }
                 else
                 {
@@ -426,18 +427,24 @@ namespace Backend
                 var n = db.First("room_notes", ("id", S(a, "p_id")));
                 if (n == null || (S(n, "author_id") != Need(uid) && !Owns(uid, S(n, "room_id")))) return V(false);
                 db.Table("room_notes").Remove(n);
-                // The item goes back to whoever put it up: a note to the inventory, a photo to the album.
+                // The item goes back to whoever put it up: a photo to the album, and the note or the Photo to the inventory.
                 if (S(n, "kind") == "photo")
                     db.Insert("photo_album", O(("owner_id", n["author_id"]), ("url", n["image_url"]), ("caption", n["photo_caption"])));
-                else AddItem(S(n, "author_id"), "sticky_note", 1);
+                AddItem(S(n, "author_id"), S(n, "kind") == "photo" ? "wall_photo" : "sticky_note", 1);
                 return V(true);
             };
             fns["photo_keep"] = (a, uid) =>
             {
                 db.Insert("photo_album", O(("owner_id", Need(uid)), ("url", S(a, "p_url")), ("caption", S(a, "p_caption"))));
+                AddItem(uid, "wall_photo", 1);
                 return Ok();
             };
-            fns["photo_discard"] = (a, uid) => V(db.Table("photo_album").RemoveAll(p => Db.Text(p["id"]) == S(a, "p_photo") && Db.Text(p["owner_id"]) == Need(uid)) > 0);
+            fns["photo_discard"] = (a, uid) =>
+            {
+                if (db.Table("photo_album").RemoveAll(p => Db.Text(p["id"]) == S(a, "p_photo") && Db.Text(p["owner_id"]) == Need(uid)) == 0) return V(false);
+                if (ItemCount(uid, "wall_photo") > 0) AddItem(uid, "wall_photo", -1); // its Photo leaves the bag
+                return V(true);
+            };
 
             fns["jukebox_set_playlist"] = (a, uid) => Jukebox(a, uid, j =>
             {
