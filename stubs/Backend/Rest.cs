@@ -140,6 +140,7 @@ namespace Backend
                             {
                                 result.Add(Project(db.Insert(table, row), select));
                             }
+                            if (table == "player_presence") rpc.Present(row);
                         }
                         break;
                     }

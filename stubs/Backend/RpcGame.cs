@@ -48,6 +48,17 @@ namespace Backend
             if (room != null) db.Insert("room_counters", O(("room_id", room), ("kind", kind), ("day", Today)));
         }
 
+        /// <summary>A presence row the game wrote (every few seconds while a player is in a room): the room counts one active minute
+        /// per player per minute, its owner aside.</summary>
+        public void Present(JsonObject p)
+        {
+            string room = S(p, "room_id"), user = S(p, "user_id");
+            string minute = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture);
+            if (Room(room) == null || auth.User(user) == null || Owns(user, room)
+                || db.First("room_counters", ("room_id", room), ("kind", "active_minute"), ("user_id", user), ("minute", minute)) != null) return;
+            db.Insert("room_counters", O(("room_id", room), ("kind", "active_minute"), ("day", Today), ("user_id", user), ("minute", minute)));
+        }
+
         private string RoomOfFurniture(string furnitureId) => S(db.First("room_furniture", ("id", furnitureId)) ?? new JsonObject(), "room_id");
 
         /// <summary>Users with at least three visit days in the room, and the day they became regulars.</summary>
@@ -191,7 +202,7 @@ namespace Backend
                 ("display_clicks", CountOf("display_click")),
                 ("arcade_plays", CountOf("arcade_play")),
                 ("new_followers", db.Table("saved_rooms").Count(s => rooms.Contains(S(s, "room_id")) && In(s["created_at"]))),
-                ("open_questions", db.Table("questions").Count(q => rooms.Contains(S(q, "room_id")) && q["answer"] == null && !B(q, "hidden"))));
+                ("open_questions", db.Table("questions").Count(q => rooms.Contains(S(q, "room_id")) && q["answer"] == null && !B(q, "hidden") && In(q["created_at"]))));
         }
 
         // ----- message requests, chat beans, reports -----
