@@ -143,6 +143,7 @@ namespace Backend
                                 result.Add(Project(db.Insert(table, row), select));
                                 Catalog.Stored(db, table, null, row);
                             }
+                            if (table == "player_presence") rpc.Present(row);
                         }
                         break;
                     }
