@@ -13,6 +13,7 @@ namespace NorsaVia.Network
         private CancellationTokenSource cts;
         private volatile bool open;
         private volatile bool closedByUs;
+        private Task sendLoop;
 
         private readonly BlockingCollection<string> outbox = new BlockingCollection<string>();
 
@@ -33,7 +34,7 @@ namespace NorsaVia.Network
                     await socket.ConnectAsync(new Uri(url), token).ConfigureAwait(false);
                     open = true;
                     opened();
-                    Task.Run(() => SendLoop(socket, token));
+                    sendLoop = Task.Run(() => SendLoop(socket, token));
                     var buffer = new byte[16 * 1024];
                     var whole = new System.IO.MemoryStream();
                     while (socket.State == WebSocketState.Open && !token.IsCancellationRequested)
@@ -96,10 +97,14 @@ namespace NorsaVia.Network
             open = false;
             var socket = ws;
             var source = cts;
+            var sending = sendLoop;
+            try { outbox.CompleteAdding(); } catch (Exception) { }
             Task.Run(async () =>
             {
                 try
                 {
+                    // What was sent before the close (a leave, a last broadcast) goes out first.
+                    if (sending != null) await Task.WhenAny(sending, Task.Delay(2000)).ConfigureAwait(false);
                     if (socket != null && socket.State == WebSocketState.Open)
                     {
                         using (var abort = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
