@@ -1,7 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using NorsaVia.Chat;
 using NorsaVia.Furniture;
 using NorsaVia.Network;
@@ -70,7 +67,7 @@ namespace NorsaVia.Tests
         public void ATradeWithAnotherPlayerCompletesAndHandsOverTheItem()
         {
             const string item = "ccc_cupcake_pink";
-            var (mira, token) = SignUp("mira-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
+            var (mira, token) = Rest.SignUp(run, "mira-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
             int had = InventoryManager.Instance.GetCount(item);
             Rest.Send(run, "POST", "furniture_inventory", "{\"user_id\":\"" + mira + "\",\"item_id\":\"" + item + "\",\"count\":1}");
             string session = Rest.Send(run, "POST", "trade_sessions", "{\"initiator_id\":\"" + mira + "\",\"initiator_name\":\"Mira\",\"target_id\":\""
@@ -95,35 +92,11 @@ namespace NorsaVia.Tests
             Assert.Contains("\"count\":0", Rest.Send(run, "GET", "furniture_inventory?user_id=eq." + mira + "&item_id=eq." + item));
         }
 
-        /// <summary>An account made on the site: its user id and access token.</summary>
-        private (string id, string token) SignUp(string email)
-        {
-            string body = Post("/auth/v1/signup", "{\"email\":\"" + email + "\",\"password\":\"" + GameRun.Password + "\"}", null);
-            using (JsonDocument doc = JsonDocument.Parse(body))
-            {
-                return (doc.RootElement.GetProperty("user").GetProperty("id").GetString(), doc.RootElement.GetProperty("access_token").GetString());
-            }
-        }
-
         /// <summary>An RPC from Mira's client, then the poke it sends the player.</summary>
         private void MiraCalls(string token, string function, string json)
         {
-            Post("/rest/v1/rpc/" + function, json, token);
+            Rest.Post(run, "/rest/v1/rpc/" + function, json, token);
             Rest.Send(run, "POST", "/live/poke", "{\"to\":\"" + Me + "\",\"k\":\"trade\"}");
-        }
-
-        private string Post(string path, string json, string token)
-        {
-            using (var http = new HttpClient())
-            {
-                var req = new HttpRequestMessage(HttpMethod.Post, run.Server.Url + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-                req.Headers.Add("apikey", "local-anon-key");
-                if (token != null) req.Headers.Add("Authorization", "Bearer " + token);
-                HttpResponseMessage res = http.Send(req);
-                string body = res.Content.ReadAsStringAsync().Result;
-                Assert.True(res.IsSuccessStatusCode, path + ": " + body);
-                return body;
-            }
         }
     }
 }

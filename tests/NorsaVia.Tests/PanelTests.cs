@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using NorsaVia.Character;
 using NorsaVia.Chat;
 using NorsaVia.Network;
@@ -206,6 +207,32 @@ namespace NorsaVia.Tests
                 string body = res.Content.ReadAsStringAsync().Result;
                 Assert.True(res.IsSuccessStatusCode, method + " " + path + ": " + body);
                 return body;
+            }
+        }
+
+        /// <summary>A POST from another player's client with their token (or the site's, with none); a row that stands is merged.</summary>
+        public static string Post(GameRun run, string path, string json, string token)
+        {
+            using (var http = new HttpClient())
+            {
+                var req = new HttpRequestMessage(HttpMethod.Post, run.Server.Url + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+                req.Headers.Add("apikey", "local-anon-key");
+                req.Headers.Add("Prefer", "resolution=merge-duplicates");
+                if (token != null) req.Headers.Add("Authorization", "Bearer " + token);
+                HttpResponseMessage res = http.Send(req);
+                string body = res.Content.ReadAsStringAsync().Result;
+                Assert.True(res.IsSuccessStatusCode, path + ": " + body);
+                return body;
+            }
+        }
+
+        /// <summary>An account made on the site: its user id and access token.</summary>
+        public static (string id, string token) SignUp(GameRun run, string email)
+        {
+            string body = Post(run, "/auth/v1/signup", "{\"email\":\"" + email + "\",\"password\":\"" + GameRun.Password + "\"}", null);
+            using (JsonDocument doc = JsonDocument.Parse(body))
+            {
+                return (doc.RootElement.GetProperty("user").GetProperty("id").GetString(), doc.RootElement.GetProperty("access_token").GetString());
             }
         }
     }

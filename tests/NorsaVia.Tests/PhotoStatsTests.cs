@@ -1,7 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using NorsaVia.Furniture;
 using NorsaVia.Network;
@@ -82,18 +79,13 @@ namespace NorsaVia.Tests
             for (int v = 0; v < 2; v++)
             {
                 string email = "visitor-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
-                string id, token;
-                using (JsonDocument doc = JsonDocument.Parse(Call("/auth/v1/signup", "{\"email\":\"" + email + "\",\"password\":\"" + GameRun.Password + "\"}", null)))
-                {
-                    id = doc.RootElement.GetProperty("user").GetProperty("id").GetString();
-                    token = doc.RootElement.GetProperty("access_token").GetString();
-                }
-                Call("/rest/v1/rpc/increment_visit_count", "{\"p_room\":\"" + room.id + "\"}", token);
+                var (id, token) = Rest.SignUp(run, email);
+                Rest.Post(run, "/rest/v1/rpc/increment_visit_count", "{\"p_room\":\"" + room.id + "\"}", token);
                 for (int beat = 0; beat < 4; beat++)
-                    Call("/rest/v1/player_presence?on_conflict=user_id", "{\"user_id\":\"" + id + "\",\"user_name\":\"Visitor\",\"room_id\":\"" + room.id
+                    Rest.Post(run, "/rest/v1/player_presence?on_conflict=user_id", "{\"user_id\":\"" + id + "\",\"user_name\":\"Visitor\",\"room_id\":\"" + room.id
                         + "\",\"pos_x\":2,\"pos_y\":2,\"last_seen_at\":\"" + DateTime.UtcNow.ToString("o") + "\"}", token);
                 if (v == 0)
-                    Call("/rest/v1/questions", "{\"room_id\":\"" + room.id + "\",\"user_id\":\"" + id + "\",\"user_name\":\"Visitor\",\"question\":\"Where is the lamp from?\"}", token);
+                    Rest.Post(run, "/rest/v1/questions", "{\"room_id\":\"" + room.id + "\",\"user_id\":\"" + id + "\",\"user_name\":\"Visitor\",\"question\":\"Where is the lamp from?\"}", token);
             }
 
             run.Run("click RoomRail_stats");
@@ -105,22 +97,6 @@ namespace NorsaVia.Tests
             Assert.Contains("1 question", panel);
             Assert.Equal("[]", Rest.Send(run, "GET", "room_counters?room_id=eq." + room.id + "&user_id=eq." + Me).Trim()); // the owner aside
             run.Run("click RoomStatsPanel/Header/Close");
-        }
-
-        /// <summary>A POST from another player's client (or the site, with no token).</summary>
-        private string Call(string path, string json, string token)
-        {
-            using (var http = new HttpClient())
-            {
-                var req = new HttpRequestMessage(HttpMethod.Post, run.Server.Url + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-                req.Headers.Add("apikey", "local-anon-key");
-                req.Headers.Add("Prefer", "resolution=merge-duplicates");
-                if (token != null) req.Headers.Add("Authorization", "Bearer " + token);
-                HttpResponseMessage res = http.Send(req);
-                string body = res.Content.ReadAsStringAsync().Result;
-                Assert.True(res.IsSuccessStatusCode, path + ": " + body);
-                return body;
-            }
         }
     }
 }
