@@ -66,6 +66,7 @@ namespace Backend
             Catalog.Fill(db);
             var auth = new Auth(uid => { lock (db.Gate) Catalog.GrantStarterSet(db, uid); });
             var storage = new Storage(auth);
+            Catalog.FillTracks(storage);
             var realtime = new Realtime(auth);
             new Rest(db, new Rpc(db, auth, storage, realtime)).Map(app);
             auth.Map(app);

@@ -1,12 +1,16 @@
 // Stand-in for the data the site's database starts with, taken from the game's own lists: the shop's
-// catalogue, the achievements, a new account's starter set; and the table triggers that count achievements.
+// catalogue, the achievements, a new account's starter set, the records' tracks; and the table triggers that count achievements.
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using NorsaVia.Audio;
+using NorsaVia.Character;
 using NorsaVia.Furniture;
 using NorsaVia.Progression;
 using NorsaVia.UI;
+using UnityEngine;
 
 namespace Backend
 {
@@ -65,16 +69,34 @@ namespace Backend
         }
 
         /// <summary>The triggers after a row is stored (<paramref name="before"/> is null for a new row): a player's own
-        /// chat line counts first_words; a look saved over an earlier, different one counts dress_up.</summary>
+        /// chat line counts first_words; a look saved over an earlier, different one counts dress_up, and so does one saved
+        /// over none unless it is the game's default look or the one the game deals the player and publishes at the first
+        /// sign-in (<c>CharacterCustomization.SeededRandom</c> of the user id).</summary>
         public static void Stored(Db db, string table, JsonObject before, JsonObject row)
         {
             string uid = Db.Text(row["user_id"]);
             if (uid == null) return;
             if (table == "chat_messages" && row["is_keeper"]?.GetValueKind() != JsonValueKind.True)
                 Count(db, uid, "first_words");
-            string look = Db.Text(before?["outfit"]);
-            if (table == "player_profiles" && look != null && Db.Text(row["outfit"]) != look)
+            string look = Db.Text(row["outfit"]), earlier = Db.Text(before?["outfit"]);
+            if (table != "player_profiles" || look == null || look == earlier) return;
+            if (earlier != null || (look != JsonUtility.ToJson(CharacterCustomization.Default())
+                                    && look != JsonUtility.ToJson(CharacterCustomization.SeededRandom(uid))))
                 Count(db, uid, "dress_up");
+        }
+
+        /// <summary>The records' tracks the public "records" bucket starts with: a blank placeholder for each record,
+        /// twenty seconds of silence as a WAV, under the name the game downloads (records/&lt;id&gt;.ogg).</summary>
+        public static void FillTracks(Storage storage)
+        {
+            const int rate = 8000, seconds = 20, bytes = rate * 2 * seconds;
+            var wav = new MemoryStream();
+            var w = new BinaryWriter(wav);
+            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + bytes); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(bytes); w.Write(new byte[bytes]);
+            foreach (var record in RecordCatalog.All)
+                storage.Put("records/" + record.id + ".ogg", wav.ToArray(), "audio/wav");
         }
     }
 }

@@ -466,9 +466,8 @@ namespace Backend
                 int count = (j["playlist"] as JsonArray)?.Count ?? 0;
                 // A skip someone else already made is not made twice.
                 if (count == 0 || I(j, "current_index") != I(a, "p_expected_index")) return;
-                int next = I(j, "current_index") + 1;
-                if (next >= count && !B(j, "looping")) { j["playing"] = false; return; }
-                j["current_index"] = next % count;
+                // After the last disc the first plays again: the discs play in order, on repeat.
+                j["current_index"] = (I(j, "current_index") + 1) % count;
                 j["started_at"] = Db.Now();
             });
         }

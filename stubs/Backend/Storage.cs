@@ -40,6 +40,12 @@ namespace Backend
             app.MapDelete("/storage/v1/object/{bucket}", DeleteMany);
         }
 
+        /// <summary>A file there from the start, uploaded by nobody, under "bucket/path".</summary>
+        public void Put(string key, byte[] data, string contentType)
+        {
+            lock (gate) files[key] = new StoredFile { Data = data, ContentType = contentType };
+        }
+
         /// <summary>Every stored path of one user, as (bucket, path).</summary>
         public List<(string bucket, string path)> FilesOf(string userId)
         {
