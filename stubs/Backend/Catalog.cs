@@ -95,8 +95,9 @@ namespace Backend
             w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + bytes); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
             w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
             w.Write(Encoding.ASCII.GetBytes("data")); w.Write(bytes); w.Write(new byte[bytes]);
+            byte[] track = wav.ToArray();
             foreach (var record in RecordCatalog.All)
-                storage.Put("records/" + record.id + ".ogg", wav.ToArray(), "audio/wav");
+                storage.Put("records/" + record.id + ".ogg", track, "audio/wav");
         }
     }
 }
