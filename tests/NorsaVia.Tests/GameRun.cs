@@ -6,6 +6,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Backend;
+using NorsaVia.Network;
+using NorsaVia.Room;
 using UnityEngine;
 
 namespace NorsaVia.Tests
@@ -83,6 +85,17 @@ namespace NorsaVia.Tests
         public void WaitFor(Func<bool> done, float seconds = 10f)
         {
             for (int i = 0; i < seconds * 4 && !done(); i++) Run("wait 0.25");
+        }
+
+        /// <summary>A new open room of the player's own, made over REST, and the player standing in it once it has loaded.</summary>
+        public RoomData EnterOwnRoom(string name)
+        {
+            var room = JsonUtility.FromJson<RoomData>(Rest.Send(this, "POST", "rooms", "{\"name\":\"" + name + "\",\"owner_id\":\""
+                + SupabaseClient.Instance.UserId + "\",\"layout_id\":\"square_small\",\"access\":\"open\"}").Trim('[', ']'));
+            Game.JoinRoom(room);
+            WaitFor(() => Game.CurrentRoomData.id == room.id && Game.RoomJoinFinished
+                && Run("dump LoadingScreen/Cover").StartsWith("not found"));
+            return room;
         }
 
         /// <summary>The first active object of a type in the scene.</summary>

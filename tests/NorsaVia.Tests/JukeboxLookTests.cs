@@ -32,12 +32,7 @@ namespace NorsaVia.Tests
         public void TwoDiscsPlayInOrderAndNextOnTheLastPlaysTheFirstAgain()
         {
             const string first = "record_rainy_window", second = "record_morning_brew";
-            string me = SupabaseClient.Instance.UserId;
-            var room = JsonUtility.FromJson<RoomData>(Rest.Send(run, "POST", "rooms", "{\"name\":\"Record corner\",\"owner_id\":\"" + me
-                + "\",\"layout_id\":\"square_small\",\"access\":\"open\"}").Trim('[', ']'));
-            run.Game.JoinRoom(room);
-            run.WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished
-                && run.Run("dump LoadingScreen/Cover").StartsWith("not found"));
+            RoomData room = run.EnterOwnRoom("Record corner");
             run.Run("click LookPanel/Header/Close");
 
             Find<JukeboxUI>().Toggle(); // as the record player's Music opens it

@@ -6,7 +6,6 @@ using System.Threading;
 using NorsaVia.Chat;
 using NorsaVia.Network;
 using NorsaVia.Pets;
-using NorsaVia.Room;
 using NorsaVia.UI;
 using UnityEngine;
 using Xunit;
@@ -28,11 +27,7 @@ namespace NorsaVia.Tests
         public void ABoughtDogInHerRoomIsClickedAndRenamedFromItsMenu()
         {
             string me = SupabaseClient.Instance.UserId;
-            var room = JsonUtility.FromJson<RoomData>(Rest.Send(run, "POST", "rooms", "{\"name\":\"Dog corner\",\"owner_id\":\"" + me
-                + "\",\"layout_id\":\"square_small\",\"access\":\"open\"}").Trim('[', ']'));
-            run.Game.JoinRoom(room);
-            run.WaitFor(() => run.Game.CurrentRoomData.id == room.id && run.Game.RoomJoinFinished
-                && run.Run("dump LoadingScreen/Cover").StartsWith("not found"));
+            run.EnterOwnRoom("Dog corner");
             run.Run("click LookPanel/Header/Close");
 
             run.Run("click RoomHudUI/BeansPill");
