@@ -475,7 +475,7 @@ namespace NorsaVia.Character
                     else
                     {
                         // Sit idle: just don't loop (play-once)
-                        var clip = GetCurrentSitClip();
+                        var clip = currentClipPlayable.GetAnimationClip();
                         if (clip != null && currentClipPlayable.GetTime() >= clip.length)
                         {
                             currentClipPlayable.SetTime(clip.length - 0.01f);
