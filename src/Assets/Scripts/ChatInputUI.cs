@@ -36,6 +36,7 @@ namespace NorsaVia.Chat
         private int autocompleteIndex;
         private bool autocompleteVisible;
         private int mentionStartPos;
+        private int autocompletePickFrame = -1;
         private float lastTypingSignal = -10f;
         private float lastSendTime;
         private const float SEND_COOLDOWN = 0.5f;
@@ -207,7 +208,7 @@ namespace NorsaVia.Chat
                 }
                 else
                 {
-                    if (CanSend()) DoSend();
+                    if (CanSend() && autocompletePickFrame != Time.frameCount) DoSend();
                     inputField.ActivateInputField();
                 }
             });
@@ -430,7 +431,7 @@ namespace NorsaVia.Chat
             {
                 if (inputField.isFocused)
                 {
-                    if (CanSend()) DoSend();
+                    if (CanSend() && autocompletePickFrame != Time.frameCount) DoSend();
                     inputField.ActivateInputField();
                 }
                 else if (!OtherTextFieldSelected())
@@ -585,6 +586,7 @@ namespace NorsaVia.Chat
         private void PickAutocomplete(int index)
         {
             if (index < 0 || index >= AutoCount) return;
+            autocompletePickFrame = Time.frameCount;
             if (index < autocompleteStories.Count)
             {
                 NewsFeed.Item item = autocompleteStories[index];
