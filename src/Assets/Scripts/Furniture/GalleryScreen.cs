@@ -268,7 +268,7 @@ namespace NorsaVia.Furniture
             {
                 req.timeout = 45;
                 yield return req.SendWebRequest();
-                if (req.result != UnityWebRequest.Result.Success) { Layout(false); yield break; }
+                if (req.result != UnityWebRequest.Result.Success) { shownKey = ""; Layout(false); yield break; }
                 var tex = DownloadHandlerTexture.GetContent(req);
                 var current = GalleryFeed.SlotFor(chamber);
                 if (current == null || current.image_url != url)
