@@ -51,6 +51,7 @@ namespace NorsaVia.Furniture
             plate.transform.localPosition = new Vector3(0, 0, 0.02f);
             root.gameObject.SetActive(false);
             NorsaVia.Network.Surveys.RoomChanged += Apply;
+            Apply();
         }
 
         void OnDestroy()
