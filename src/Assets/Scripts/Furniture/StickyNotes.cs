@@ -172,7 +172,7 @@ namespace NorsaVia.Furniture
         {
             foreach (var v in views)
             {
-                if (v.go != null) Destroy(v.go);
+                if (v.go != null) { DestroyMeshes(v.go); Destroy(v.go); }
                 if (v.picMat != null) Destroy(v.picMat);
             }
             views.Clear();
@@ -892,8 +892,15 @@ namespace NorsaVia.Furniture
 
         static void DestroyGhost(GameObject g, Material m)
         {
-            if (g != null) Destroy(g);
+            if (g != null) { DestroyMeshes(g); Destroy(g); }
             if (m != null) Destroy(m);
+        }
+
+        /// <summary>Each quad owns a copy of the quad mesh (see AddQuad); those go with it.</summary>
+        static void DestroyMeshes(GameObject g)
+        {
+            foreach (var f in g.GetComponentsInChildren<MeshFilter>(true))
+                if (f.sharedMesh != null && f.sharedMesh != paperMesh) Destroy(f.sharedMesh);
         }
 
         /// <summary>
