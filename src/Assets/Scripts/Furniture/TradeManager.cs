@@ -192,7 +192,7 @@ namespace NorsaVia.Furniture
         /// <summary>Public wrapper: re-fetch owned items and adopt them.</summary>
         public void ResyncInventory()
         {
-            if (supabase == null || !supabase.IsAuthenticated) { inventorySynced = true; return; }
+            if (supabase == null || !supabase.IsAuthenticated) { SyncFromHere(); return; }
             supabase.GetInventory(rows =>
             {
                 if (InventoryManager.Instance != null) AdoptServerInventory(rows);
@@ -200,8 +200,18 @@ namespace NorsaVia.Furniture
             err =>
             {
                 Debug.LogWarning("[Trade] Inventory sync unavailable: " + err);
-                inventorySynced = true;
+                SyncFromHere();
             });
+        }
+
+        /// <summary>With no server counts to start from, what this device holds now counts as
+        /// pushed: only what changes from here on goes up, not every count it holds.</summary>
+        private void SyncFromHere()
+        {
+            var inv = InventoryManager.Instance;
+            if (inv != null)
+                foreach (var id in inv.GetOwnedItemIds()) lastPushed[id] = inv.GetCount(id);
+            inventorySynced = true;
         }
 
         /// <summary>Pushes every local count that changed since the last
