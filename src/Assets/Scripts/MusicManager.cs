@@ -43,7 +43,7 @@ namespace NorsaVia.Audio
         {
             if (string.IsNullOrEmpty(url)) return;
             if (loadCoroutine != null) { StopCoroutine(loadCoroutine); loadCoroutine = null; }
-            if (audioSource != null) { audioSource.Stop(); audioSource.clip = null; }
+            if (audioSource != null) { audioSource.Stop(); if (audioSource.clip != null) Destroy(audioSource.clip); audioSource.clip = null; }
             loadCoroutine = StartCoroutine(LoadAndPlay(url, (float)offsetSeconds));
         }
 
@@ -55,7 +55,7 @@ namespace NorsaVia.Audio
         {
             if (string.IsNullOrEmpty(url)) return;
             if (loadCoroutine != null) { StopCoroutine(loadCoroutine); loadCoroutine = null; }
-            if (audioSource != null) { audioSource.Stop(); audioSource.clip = null; }
+            if (audioSource != null) { audioSource.Stop(); if (audioSource.clip != null) Destroy(audioSource.clip); audioSource.clip = null; }
         }
 
         /// <summary>Current playback position in seconds, or -1 when there is no local clip.</summary>
@@ -70,7 +70,7 @@ namespace NorsaVia.Audio
         public void Stop()
         {
             if (loadCoroutine != null) { StopCoroutine(loadCoroutine); loadCoroutine = null; }
-            if (audioSource != null) { audioSource.Stop(); audioSource.clip = null; }
+            if (audioSource != null) { audioSource.Stop(); if (audioSource.clip != null) Destroy(audioSource.clip); audioSource.clip = null; }
             needsGesture = false;
         }
 
