@@ -401,6 +401,7 @@ namespace NorsaVia.Network
                     string filter = $"to_user_id=eq.{NPC_USER_ID}&id=gt.{lastDMId}&order=id.asc&limit=10";
                     string url = supabase.SupabaseUrl + "/rest/v1/direct_messages?" + filter;
                     bool waiting = true;
+                    int rowCount = 0;
                     supabase.GetRaw(url, (json) =>
                     {
                         if (!string.IsNullOrEmpty(json) && json != "[]")
@@ -410,14 +411,15 @@ namespace NorsaVia.Network
                             {
                                 foreach (var dm in wrapper.items)
                                 {
+                                    rowCount++;
                                     if (dm.id > lastDMId) lastDMId = dm.id;
                                         if (initialDMSyncDone) HandleIncomingDM(dm);
                                 }
                             }
                         }
-                        initialDMSyncDone = true;
+                        if (rowCount < 10) initialDMSyncDone = true;
                         waiting = false;
-                    }, (err) => { initialDMSyncDone = true; waiting = false; });
+                    }, (err) => { waiting = false; });
                     while (waiting) yield return null;
                 }
                 yield return new WaitForSeconds(CHORE_INTERVAL);
@@ -427,21 +429,21 @@ namespace NorsaVia.Network
         private void HandleIncomingDM(SupabaseClient.DirectMessageRow dm)
         {
             if (dm.from_user_id == NPC_USER_ID) return;
-            if (Time.time - lastDMResponseTime < DM_COOLDOWN) return;
-            lastDMResponseTime = Time.time;
+            float wait = Mathf.Max(0f, lastDMResponseTime + DM_COOLDOWN - Time.time);
+            lastDMResponseTime = Time.time + wait;
 
             Debug.Log($"[NPCResponder] DM from {dm.from_user_id}: {dm.message}");
             dmConversationHistory.Add(("user", dm.message));
             while (dmConversationHistory.Count > 20) dmConversationHistory.RemoveAt(0);
 
-            float delay = Random.Range(MIN_DELAY, MAX_DELAY);
-            StartCoroutine(RespondToDM(dm.from_user_id, delay));
+            float delay = wait + Random.Range(MIN_DELAY, MAX_DELAY);
+            StartCoroutine(RespondToDM(dm.from_user_id, dm.message, delay));
         }
 
-        private IEnumerator RespondToDM(string senderId, float delay)
+        private IEnumerator RespondToDM(string senderId, string message, float delay)
         {
             yield return new WaitForSeconds(delay + 0.8f);
-            string reply = BotLines.Reaction(StripAddress(dmConversationHistory.Count > 0 ? dmConversationHistory[dmConversationHistory.Count - 1].content : ""), null, NPC_USER_NAME);
+            string reply = BotLines.Reaction(StripAddress(message), null, NPC_USER_NAME);
             dmConversationHistory.Add(("assistant", reply));
             SendDMResponse(senderId, reply);
         }
