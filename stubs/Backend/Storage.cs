@@ -1,4 +1,4 @@
-// Stand-in for Supabase Storage: uploads (with x-upsert), public and signed-in downloads, and deletes,
+// Stand-in for Supabase Storage: uploads (with x-upsert), public and signed-in downloads (and HEAD), and deletes,
 // with the files kept in memory.
 using System;
 using System.Collections.Generic;
@@ -32,9 +32,10 @@ namespace Backend
 
         public void Map(WebApplication app)
         {
-            app.MapGet("/storage/v1/object/public/{bucket}/{**path}", Download);
-            app.MapGet("/storage/v1/object/authenticated/{bucket}/{**path}", Download);
-            app.MapGet("/storage/v1/object/{bucket}/{**path}", Download);
+            var read = new[] { "GET", "HEAD" };
+            app.MapMethods("/storage/v1/object/public/{bucket}/{**path}", read, Download);
+            app.MapMethods("/storage/v1/object/authenticated/{bucket}/{**path}", read, Download);
+            app.MapMethods("/storage/v1/object/{bucket}/{**path}", read, Download);
             app.MapMethods("/storage/v1/object/{bucket}/{**path}", new[] { "POST", "PUT" }, Upload);
             app.MapDelete("/storage/v1/object/{bucket}/{**path}", DeleteOne);
             app.MapDelete("/storage/v1/object/{bucket}", DeleteMany);

@@ -57,6 +57,11 @@ namespace UnityEngine.Networking
             return new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
         }
 
+        public static UnityWebRequest Head(string uri)
+        {
+            return new UnityWebRequest(uri, "HEAD");
+        }
+
         public void SetRequestHeader(string name, string value)
         {
             m_Headers[name] = value;

@@ -77,7 +77,7 @@ namespace NorsaVia.UI
                 if (string.IsNullOrEmpty(f.bucket) || string.IsNullOrEmpty(f.path)) continue;
                 if (!byBucket.TryGetValue(f.bucket, out List<string> paths))
                     byBucket[f.bucket] = paths = new List<string>();
-                paths.Add(f.path);
+                if (!paths.Contains(f.path)) paths.Add(f.path);
             }
 
             foreach (KeyValuePair<string, List<string>> bucket in byBucket)
@@ -112,16 +112,35 @@ namespace NorsaVia.UI
                             yield break;
                         }
 
-                        // Storage returns one entry per object it removed, so a
-                        // shortfall means something stayed behind.
-                        int removed = 0;
-                        try { removed = JsonUtility.FromJson<RemovedList>("{\"items\":" + req.downloadHandler.text + "}")?.items?.Length ?? 0; }
-                        catch (Exception) { /* an unreadable reply is treated as nothing removed below */ }
-                        if (removed < part.Count)
+                        // Storage returns one entry per object it removed. A path
+                        // it did not list is checked, it may already be gone.
+                        var removedNames = new HashSet<string>();
+                        try
                         {
-                            Debug.LogWarning($"[Account] Storage removed {removed} of {part.Count} in {bucket.Key}");
-                            finish("Some of your pictures could not be removed. Nothing else was deleted. Please try again.");
-                            yield break;
+                            RemovedRef[] items = JsonUtility.FromJson<RemovedList>("{\"items\":" + req.downloadHandler.text + "}")?.items;
+                            if (items != null)
+                                foreach (RemovedRef r in items)
+                                    if (r != null && r.name != null) removedNames.Add(r.name);
+                        }
+                        catch (Exception) { /* an unreadable reply is treated as nothing removed below */ }
+                        foreach (string p in part)
+                        {
+                            if (removedNames.Contains(p)) continue;
+                            bool gone;
+                            using (var head = UnityWebRequest.Head($"{url}/storage/v1/object/authenticated/{bucket.Key}/{EscapePath(p)}"))
+                            {
+                                head.timeout = 15;
+                                head.SetRequestHeader("apikey", supa.AnonKey);
+                                head.SetRequestHeader("Authorization", "Bearer " + supa.AuthToken);
+                                yield return head.SendWebRequest();
+                                gone = head.responseCode == 404 || head.responseCode == 400;
+                            }
+                            if (!gone)
+                            {
+                                Debug.LogWarning($"[Account] Storage kept {p} in {bucket.Key}");
+                                finish("Some of your pictures could not be removed. Nothing else was deleted. Please try again.");
+                                yield break;
+                            }
                         }
                     }
                 }
@@ -159,6 +178,13 @@ namespace NorsaVia.UI
             finish(null);
             if (SkipReload) yield break;
             DesktopSignIn.ForgetAccountAndRestart();
+        }
+
+        static string EscapePath(string path)
+        {
+            string[] segments = path.Split('/');
+            for (int i = 0; i < segments.Length; i++) segments[i] = Uri.EscapeDataString(segments[i]);
+            return string.Join("/", segments);
         }
 
         // Shapes of the server replies, read with JsonUtility.
