@@ -41,7 +41,7 @@ namespace NorsaVia.Picking
             distance = 0f;
             if (cells == null || w <= 0 || h <= 0 || cx < 0 || cy < 0 || cx >= w || cy >= h) return 0;
             int centre = cells[cy * w + cx];
-            if (centre >= 1) return centre;
+            if (centre >= Occluder) return centre;
 
             int bestId = 0;
             float bestDist = float.MaxValue;
