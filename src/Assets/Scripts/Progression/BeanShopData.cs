@@ -105,12 +105,10 @@ namespace NorsaVia.Progression
             shopItems.Add(new ShopItem("display_poster_m", 35, ShopTier.Common));
             shopItems.Add(new ShopItem("display_ad_stand", 90, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("display_tv_wall", 120, ShopTier.Rare));
-            shopItems.Add(new ShopItem("ccc_blackboard_small", 30, ShopTier.Common));
             shopItems.Add(new ShopItem("ccc_shelf_plank", 50, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("ccc_blackboard_vert", 55, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("ccc_shelf_b_rect", 55, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("ccc_hanging_shelf", 60, ShopTier.Uncommon));
-            shopItems.Add(new ShopItem("ccc_shelf_cascade", 65, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("ccc_blackboard_large", 70, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("ccc_shelf_b_cascade", 70, ShopTier.Uncommon));
             shopItems.Add(new ShopItem("ccc_shelf_b_stack", 85, ShopTier.Uncommon));
