@@ -611,7 +611,7 @@ namespace NorsaVia.Room
                 armed = true;                // left the pad: ready for the next hop
                 return;
             }
-            if (!armed || traveling || player.IsMoving || player.IsSitting) return;
+            if (!armed || traveling || player.IsMoving || player.IsSitting || (pad ^ 1) >= pads.Length) return;
             if (route != null && route.Count > 0 && route[0] != pad) route = null;   // off-road pad
             StartTravel(player, pad);
         }
