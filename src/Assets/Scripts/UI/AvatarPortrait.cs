@@ -156,6 +156,19 @@ namespace NorsaVia.UI
         /// sit on their own surfaces.</summary>
         public static IEnumerator RenderIconPng(string outfitJson, System.Action<byte[]> done)
         {
+            if (runner == null)
+            {
+                GameObject go = new GameObject("AvatarPortraitRunner");
+                Object.DontDestroyOnLoad(go);
+                runner = go.AddComponent<AvatarRunner>();
+            }
+            byte[] result = null;
+            yield return runner.StartCoroutine(RenderIconPngOnRunner(outfitJson, png => { result = png; }));
+            done(result);
+        }
+
+        private static IEnumerator RenderIconPngOnRunner(string outfitJson, System.Action<byte[]> done)
+        {
             while (busy)
             {
                 yield return null;
