@@ -313,7 +313,7 @@ namespace NorsaVia.UI
                 {
                     if (detours >= 2) break;
                     detours++;
-                    pos.y = hasBand ? bandDrop : original.y;
+                    pos.y = hasBand ? band.z : original.y;
                     pos.x += growLeft ? -44f : 44f;
                 }
                 panel.anchoredPosition = pos;
