@@ -387,13 +387,14 @@ namespace NorsaVia.UI
             string me = Uri.EscapeDataString(client.UserId ?? "");
             string them = Uri.EscapeDataString(threadUserId);
             string filter = "or=(and(from_user_id.eq." + me + ",to_user_id.eq." + them + "),and(from_user_id.eq." + them
-                          + ",to_user_id.eq." + me + "))&order=id.asc&limit=100";
+                          + ",to_user_id.eq." + me + "))&order=id.desc&limit=100";
             int request = ++threadRequest;
             client.GetRaw(client.SupabaseUrl + "/rest/v1/direct_messages?" + filter, json =>
             {
                 if (request != threadRequest) return;
                 threadRows = JsonUtility.FromJson<SupabaseClient.DirectMessageRowList>("{\"items\":" + json + "}")?.items
                              ?? new SupabaseClient.DirectMessageRow[0];
+                Array.Reverse(threadRows);
                 Render();
             }, err => Debug.LogWarning("[FriendsUI] Messages failed to load: " + err));
         }
