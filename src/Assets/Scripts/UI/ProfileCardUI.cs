@@ -95,9 +95,10 @@ namespace NorsaVia.UI
 
             client.GetProfile(userId, profile =>
             {
+                if (profile != null) cache[userId] = (profile, Time.time);
+                if (targetUserId != userId) return;
                 displayedProfile = profile;
                 isLoading = false;
-                if (profile != null) cache[userId] = (profile, Time.time);
                 PopulateProfile();
             });
         }
