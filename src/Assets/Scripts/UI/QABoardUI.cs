@@ -47,6 +47,15 @@ namespace NorsaVia.UI
             {
                 if (!isOpen) return false;
                 if (askInput != null && DiscardGuard.Differs("", askInput.text.Trim())) return true;
+                return HasUnsentCardText;
+            }
+        }
+
+        /// <summary>An answer or an edit typed into a card, which a rebuild of the list would lose.</summary>
+        private bool HasUnsentCardText
+        {
+            get
+            {
                 foreach (var (input, original) in openBoxes)
                     if (input != null && DiscardGuard.Differs(original, input.text)) return true;
                 return false;
@@ -149,7 +158,7 @@ namespace NorsaVia.UI
             {
                 // If the panel is open, refreshing it already shows everything — and
                 // opening it marks the room read.
-                if (isOpen) { PopulateQuestions(rows); MarkSeen(room, rows); return; }
+                if (isOpen) { if (!HasUnsentCardText && editingId == 0) PopulateQuestions(rows); MarkSeen(room, rows); return; }
                 string seen = PlayerPrefs.GetString("qa_seen_" + room, "");
                 int n = 0;
                 if (rows != null)
@@ -175,7 +184,7 @@ namespace NorsaVia.UI
                 RealtimeRoom.Instance.OnBroadcast += (ev, _) =>
                 {
                     if (ev != "qa") return;
-                    if (isOpen) RefreshQuestions();
+                    if (isOpen && !HasUnsentCardText && editingId == 0) RefreshQuestions();
                     nextHostCheck = 0f;
                 };
             }
