@@ -227,8 +227,10 @@ namespace NorsaVia.UI
         public static void Set(Image img, string name)
         {
             if (img == null) return;
+            if (!IsColoured(img.sprite)) originalTint[img] = img.color;
             img.sprite = Get(name);
             imageName[img] = name;
+            Paint(img, name);
             img.enabled = img.sprite != null;
         }
     }
