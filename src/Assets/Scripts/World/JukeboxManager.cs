@@ -250,6 +250,7 @@ namespace NorsaVia.Audio
         public void LeaveRoom()
         {
             pendingFirstPlay = false;
+            fetchInFlight = false;
             if (pollCoroutine != null)
             {
                 StopCoroutine(pollCoroutine);
@@ -300,12 +301,14 @@ namespace NorsaVia.Audio
 
             fetchInFlight = true;
             fetchStartedAt = Time.unscaledTime;
+            string fetchRoom = roomId;
             string url = client.SupabaseUrl + "/rest/v1/jukebox_state_now?room_id=eq." +
                          System.Uri.EscapeDataString(roomId) + "&select=*&limit=1";
 
             client.GetRaw(url,
                 json =>
                 {
+                    if (roomId != fetchRoom) return;
                     fetchInFlight = false;
                     var state = JukeboxState.FromJson(json);
                     if (state == null)
@@ -318,6 +321,7 @@ namespace NorsaVia.Audio
                 },
                 err =>
                 {
+                    if (roomId != fetchRoom) return;
                     fetchInFlight = false;
                 });
         }
