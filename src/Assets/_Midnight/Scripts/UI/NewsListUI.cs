@@ -214,7 +214,7 @@ namespace NorsaVia.UI
                 head.transform.SetParent(row.transform, false);
                 CafeCanvasUI.AddHorizontalLayout(head, 4f, false, true);
 
-                var srcLabel = GlassKit.Label(head.transform, srcName, 11f, GlassKit.Amber, GlassKit.Weight.SemiBold);
+                var srcLabel = GlassKit.Label(head.transform, Escape(srcName), 11f, GlassKit.Amber, GlassKit.Weight.SemiBold);
                 srcLabel.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
 
                 string age = NewsFeed.TimeAgo(item.posted_at);
@@ -229,12 +229,12 @@ namespace NorsaVia.UI
                 AddShareButton(head.transform, item, 26f);
 
                 // --- headline + summary
-                var headline = GlassKit.Label(row.transform, item.title.Trim(), 13f, GlassKit.Text, GlassKit.Weight.SemiBold);
+                var headline = GlassKit.Label(row.transform, Escape(item.title.Trim()), 13f, GlassKit.Text, GlassKit.Weight.SemiBold);
                 headline.overflowMode = TextOverflowModes.Overflow;
 
                 if (!string.IsNullOrWhiteSpace(item.summary) && item.summary.Trim() != item.title.Trim())
                 {
-                    var summary = GlassKit.Label(row.transform, item.summary.Trim(), 12f, GlassKit.Muted, GlassKit.Weight.Regular);
+                    var summary = GlassKit.Label(row.transform, Escape(item.summary.Trim()), 12f, GlassKit.Muted, GlassKit.Weight.Regular);
                     summary.overflowMode = TextOverflowModes.Overflow;
                 }
 
@@ -290,7 +290,7 @@ namespace NorsaVia.UI
 
             AddPicture(it);
 
-            var headline = GlassKit.Label(listContent, it.title.Trim(), 16f, GlassKit.Text, GlassKit.Weight.SemiBold);
+            var headline = GlassKit.Label(listContent, Escape(it.title.Trim()), 16f, GlassKit.Text, GlassKit.Weight.SemiBold);
             headline.overflowMode = TextOverflowModes.Overflow;
 
             string age = NewsFeed.TimeAgo(it.posted_at);
@@ -299,7 +299,7 @@ namespace NorsaVia.UI
 
             if (!string.IsNullOrWhiteSpace(it.teaser))
             {
-                var teaser = GlassKit.Label(listContent, it.teaser.Trim(), 13f, GlassKit.Muted, GlassKit.Weight.Regular);
+                var teaser = GlassKit.Label(listContent, Escape(it.teaser.Trim()), 13f, GlassKit.Muted, GlassKit.Weight.Regular);
                 teaser.overflowMode = TextOverflowModes.Overflow;
             }
 
