@@ -255,15 +255,11 @@ namespace NorsaVia.Furniture
                 if (childTrans != null)
                 {
                     GameObject folder = new GameObject("GltfItem_" + data.id);
-                    MeshRenderer[] allKids = childTrans.GetComponentsInChildren<MeshRenderer>(true);
-                    foreach (var rend in allKids)
-                    {
-                        GameObject clone = Object.Instantiate(rend.gameObject, folder.transform);
-                        clone.SetActive(true);
-                        clone.transform.localPosition = Vector3.zero;
-                        clone.transform.localRotation = Quaternion.identity;
-                        clone.transform.localScale = Vector3.one;
-                    }
+                    GameObject clone = Object.Instantiate(childTrans.gameObject, folder.transform);
+                    clone.SetActive(true);
+                    clone.transform.localPosition = Vector3.zero;
+                    clone.transform.localRotation = Quaternion.identity;
+                    clone.transform.localScale = Vector3.one;
                     return folder;
                 }
                 else
