@@ -323,6 +323,7 @@ namespace NorsaVia.Furniture
             // The poster stays on screen until the video is ready, or if it fails.
             if (!string.IsNullOrWhiteSpace(row.poster_url))
                 yield return LoadImage(row.poster_url);
+            if (media != row) yield break;
 
             videoPlayer = gameObject.AddComponent<VideoPlayer>();
             videoPlayer.playOnAwake = false;
@@ -341,11 +342,12 @@ namespace NorsaVia.Furniture
             };
             videoPlayer.Prepare();
             float timeout = 20f;
-            while (!videoPlayer.isPrepared && !failed && timeout > 0f)
+            while (media == row && videoPlayer != null && !videoPlayer.isPrepared && !failed && timeout > 0f)
             {
                 timeout -= Time.unscaledDeltaTime;
                 yield return null;
             }
+            if (media != row || videoPlayer == null) yield break;
             if (!videoPlayer.isPrepared || failed)
             {
                 Debug.LogWarning("[DisplayScreen] video did not start; keeping poster");
