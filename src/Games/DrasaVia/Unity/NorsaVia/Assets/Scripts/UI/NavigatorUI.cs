@@ -396,7 +396,7 @@ namespace NorsaVia.UI
             var rt = (RectTransform)go.transform;
             rt.anchorMin = new Vector2(left ? 0 : 1, 0);
             rt.anchorMax = new Vector2(left ? 0 : 1, 1);
-            rt.pivot = new Vector2(left ? 0 : 1, 0.5f);
+            rt.pivot = new Vector2(1, 0.5f);
             rt.sizeDelta = new Vector2(26f, 0f);
             rt.anchoredPosition = Vector2.zero;
             if (left) rt.localScale = new Vector3(-1f, 1f, 1f);  // clear at text
