@@ -116,8 +116,13 @@ namespace NorsaVia.Furniture
             foreach (var r in screenRenderers)
             {
                 if (r == null) continue; // destroyed mid-load
-                var sm = r.sharedMaterial;
-                if (sm != null && sm.HasProperty("_BaseMap")) r.SetPropertyBlock(unlitBlock);
+                var shared = r.sharedMaterials;
+                for (int i = 0; i < shared.Length; i++)
+                {
+                    var sm = shared[i];
+                    if (sm != null && sm.name.StartsWith("Arcade_Screen") && sm.HasProperty("_BaseMap"))
+                        r.SetPropertyBlock(unlitBlock, i);
+                }
             }
         }
 
