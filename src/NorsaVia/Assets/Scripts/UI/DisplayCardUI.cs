@@ -29,6 +29,7 @@ namespace NorsaVia.UI
         private FurnitureObject target;
         private Texture2D loadedMedia;
         private string loadedMediaUrl;
+        private int mediaLoadToken;
         private bool editorRequested;
 
         private const float CardW = 420f;
@@ -230,11 +231,18 @@ namespace NorsaVia.UI
             string dbId = target.DbId;
             bool done = false;
             SupabaseClient.DisplayMediaData row = null;
-            client.GetDisplayMedia(dbId, (r) => { row = r; done = true; }, (e) => { done = true; });
+            bool failed = false;
+            client.GetDisplayMedia(dbId, (r) => { row = r; done = true; }, (e) => { failed = true; done = true; });
             while (!done) yield return null;
 
             if (isOpen && target != null && target.DbId == dbId)
             {
+                if (failed)
+                {
+                    Toast("Could not load this display. Try again.", new Color(.9f, .4f, .3f));
+                    Close();
+                    yield break;
+                }
                 current = row;
                 if (editorRequested) ShowEditorPanel();
                 else ShowCard(row);
@@ -269,6 +277,7 @@ namespace NorsaVia.UI
                 : "";
 
             string url = hasRow ? row.media_url : null;
+            mediaLoadToken++;
             ShowYouTubePicture(isYouTube ? row.youtube_id : null);
             if (isYouTube)
             {
@@ -314,6 +323,7 @@ namespace NorsaVia.UI
 
         private IEnumerator LoadMediaRoutine(string url)
         {
+            int token = mediaLoadToken;
             if (url == loadedMediaUrl && loadedMedia != null) { SetMedia(loadedMedia); yield break; }
             using (UnityWebRequest req = UnityWebRequestTexture.GetTexture(url))
             {
@@ -328,6 +338,8 @@ namespace NorsaVia.UI
                     if (t != null) Destroy(t);
                     yield break;
                 }
+                if (token != mediaLoadToken) { Destroy(t); yield break; }
+                if (loadedMedia != null && loadedMedia != t) Destroy(loadedMedia);
                 loadedMedia = t;
                 loadedMediaUrl = url;
                 SetMedia(loadedMedia);
@@ -453,7 +465,7 @@ namespace NorsaVia.UI
             { Toast("Link must start with http:// or https://", new Color(.9f, .4f, .3f)); return; }
             if (editSaveButton != null) editSaveButton.interactable = false;
 
-            DisplayMediaUpload.PickedFile picked = DisplayMediaUpload.TakePending();
+            DisplayMediaUpload.PickedFile picked = DisplayMediaUpload.Pending;
             if (picked != null)
             {
                 string mediaType = picked.IsVideo ? "video" : "image";
@@ -491,6 +503,7 @@ namespace NorsaVia.UI
                     {
                         if (editSaveButton != null) editSaveButton.interactable = true;
                         Toast("Display saved", new Color(.4f, .8f, .45f));
+                        DisplayMediaUpload.TakePending();
                         // Refresh live displays in the room
                         foreach (var ds in FindObjectsByType<DisplayScreen>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                             ds.Refresh();
@@ -790,7 +803,8 @@ namespace NorsaVia.UI
                 SetEditPreview(null, "This display plays a video.\nChoose a new file to replace it.");
                 return;
             }
-            SetEditPreview(loadedMedia, "No picture yet");
+            SetEditPreview(current != null && !string.IsNullOrEmpty(current.media_url) && current.media_url == loadedMediaUrl
+                ? loadedMedia : null, "No picture yet");
         }
 
         private void BuildYouTubeSection(RectTransform scrollContent)
