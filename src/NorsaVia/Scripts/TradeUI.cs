@@ -765,7 +765,7 @@ namespace NorsaVia.Furniture
             }
             else if (t.status == "pending")
             {
-                SetAcceptButton("Accept", "Waiting for " + partnerName + " to accept…");
+                SetAcceptButton("Accept", iAmInitiator ? "Waiting for " + partnerName + " to accept…" : null);
             }
             else if (t.status == "accepted")
             {
