@@ -424,7 +424,7 @@ namespace NorsaVia.UI
                 ListNote(content, "Schedule for: " + eventRooms[eventRoomIndex % eventRooms.Length].name, GlassKit.Text);
                 // Tapping cycles the scheduling target to the next of your own rooms.
                 var (roomChip, _, _) = GlassKit.SecondaryButton(content, "Next room",
-                    () => { eventRoomIndex = (eventRoomIndex + 1) % eventRooms.Length; PopulateEventsTab(content); },
+                    () => { eventRoomIndex = (eventRoomIndex + 1) % eventRooms.Length; PopulateRoomList(publicListContent, publicRooms, false); },
                     null, 28f);
                 roomChip.AddComponent<LayoutElement>().preferredHeight = 28f;
                 eventTitleInput = GlassKit.InputField(content, "Event title", 100).Item2;
@@ -441,7 +441,7 @@ namespace NorsaVia.UI
             var supa = SupabaseClient.Instance;
             if (supa == null || !supa.IsConfigured)
             {
-                if (publicRooms.Length > 0)
+                if (publicRooms != null && publicRooms.Length > 0)
                     ListNote(content, publicRooms[0].name + " build night  ·  in 2h  ·  " + publicRooms[0].owner_name, GlassKit.Text);
                 else
                     ListNote(content, "Connect to see events.", GlassKit.Muted);
@@ -454,7 +454,7 @@ namespace NorsaVia.UI
                 foreach (var ev in events)
                 {
                     if (!DateTime.TryParse(ev.starts_at, out var starts)) continue;
-                    var room = Array.Find(publicRooms, r => r.id == ev.room_id);
+                    var room = publicRooms != null ? Array.Find(publicRooms, r => r != null && r.id == ev.room_id) : null;
                     var roomName = room != null ? room.name : "Room";
                     var minutes = (starts.ToUniversalTime() - DateTime.UtcNow).TotalMinutes;
                     var inWords = minutes >= 60
