@@ -148,7 +148,7 @@ namespace NorsaVia
                         err => { done = true; Debug.LogWarning($"[GameManager] Project stand not granted: {err}"); });
                     while (!done) yield return null;
                 }
-                if (currentRoomData != null && currentRoomData.id == room.id) PlaceStarterProjectStand();
+                if (claimed && currentRoomData != null && currentRoomData.id == room.id) PlaceStarterProjectStand();
             }
 
             yield return null;
@@ -612,6 +612,7 @@ namespace NorsaVia
                 NewsAnchorNpc.Populate(roomData, roomManager, furniturePlacement, this);
                 GalleryPadLabels.Setup(roomData, roomManager);
             }
+            if (serial != joinSerial) yield break;
             bool launching = pendingLaunchRoomId == roomData.id;
             Vector3 standSpawn = Vector3.zero;
             bool standSpawned = launching && TryGetProjectStandPosition(occupied, out standSpawn);
