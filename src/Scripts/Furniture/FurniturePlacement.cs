@@ -469,6 +469,7 @@ namespace NorsaVia.Furniture
         /// <summary>Drops whatever is held (catalog item or moved item) without moving anything.</summary>
         public void ClearSelection()
         {
+            if (moveActive) CancelMove();
             selectedItem = null;
             moveActive = false;
             ClearGhost();
@@ -1093,6 +1094,19 @@ namespace NorsaVia.Furniture
                         { FindFirstObjectByType<NorsaVia.UI.DisplayCardUI>()?.ShowFor(f); return; }
                 }
 
+                // A piece with no recorded placer is not the visitor's to edit.
+                if (!CanEditRoom && string.IsNullOrEmpty(f.PlacedBy))
+                {
+                    if (f.Data != null && f.Data.canSitOn)
+                    {
+                        FindFirstObjectByType<NorsaVia.Player.PlayerController>()
+                            ?.WalkToAndSit(f, (Vector2)Input.mousePosition);
+                        return;
+                    }
+                    SelectFurnitureObject(f);
+                    return;
+                }
+
                 // Edit-mode right-click → context menu
                 if (contextMenu != null)
                 {
@@ -1647,7 +1661,7 @@ namespace NorsaVia.Furniture
             }
 
             if (furniture.Data.mountType == FurnitureMountType.Wall) RemoveWallSlots(furniture);
-            if (furniture.SupportItem == null)
+            else if (furniture.SupportItem == null)
                 foreach (Vector2Int c in furniture.GetOccupiedCells()) occupiedCells.Remove(c);
             placedFurniture.Remove(furniture);
             DropTintCache(furniture);
@@ -1676,7 +1690,8 @@ namespace NorsaVia.Furniture
         {
             if (furniture == null || !placedFurniture.Contains(furniture)) return;
             if (furniture.Data.mountType == FurnitureMountType.Wall) RemoveWallSlots(furniture);
-            foreach (Vector2Int c in furniture.GetOccupiedCells()) occupiedCells.Remove(c);
+            else if (furniture.SupportItem == null)
+                foreach (Vector2Int c in furniture.GetOccupiedCells()) occupiedCells.Remove(c);
             placedFurniture.Remove(furniture);
             DropTintCache(furniture);
             DestroySafe(furniture.gameObject);
@@ -1687,7 +1702,8 @@ namespace NorsaVia.Furniture
         {
             if (furniture == null) return;
             if (furniture.Data.mountType == FurnitureMountType.Wall) RemoveWallSlots(furniture);
-            foreach (Vector2Int c in furniture.GetOccupiedCells()) occupiedCells.Remove(c);
+            else if (furniture.SupportItem == null)
+                foreach (Vector2Int c in furniture.GetOccupiedCells()) occupiedCells.Remove(c);
             placedFurniture.Remove(furniture);
             DropTintCache(furniture);
             DestroySafe(furniture.gameObject);
@@ -1793,8 +1809,10 @@ namespace NorsaVia.Furniture
                     continue;
 
                 if (f.Data != null && f.Data.mountType == FurnitureMountType.Wall) RemoveWallSlots(f);
-                foreach (Vector2Int c in f.GetOccupiedCells()) occupiedCells.Remove(c);
+                else if (f.SupportItem == null)
+                    foreach (Vector2Int c in f.GetOccupiedCells()) occupiedCells.Remove(c);
                 placedFurniture.RemoveAt(i);
+                DropTintCache(f);
                 Destroy(f.gameObject);
                 StopMusicIfNoPlayer(f.Data);
             }
