@@ -149,6 +149,7 @@ namespace NorsaVia.Network
                 }
                 float wait = NetPolicy.PollInterval(OutfitRefreshSeconds, NetHealth.Failures, 300f);
                 // Sleep in small slices so a forced refresh actually gets in.
+                yield return null;
                 while (wait > 0f && !outfitNow) { wait -= Time.deltaTime; yield return null; }
             }
         }
