@@ -142,6 +142,7 @@ namespace NorsaVia.Picking
         {
             if (blockTex == null || blockTex.width != w || blockTex.height != h)
             {
+                if (blockTex != null) UnityEngine.Object.Destroy(blockTex);
                 blockTex = new Texture2D(w, h, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
             }
             var prev = RenderTexture.active;
@@ -239,7 +240,14 @@ namespace NorsaVia.Picking
         private static int GetOrAssignId(UnityEngine.Object owner)
         {
             if (ownerIds.TryGetValue(owner, out int id) && owner != null) return id;
-            if (nextId >= MaxOwners) return -1;   // palette exhausted: drawn as an occluder
+            if (nextId >= MaxOwners)
+            {
+                // Reuse the id of a destroyed owner; if none, palette exhausted: drawn as an occluder
+                int freed = ReclaimId();
+                if (freed < 0) return -1;
+                ownerIds[owner] = freed;
+                return freed;
+            }
             id = ++nextId;
             ownerIds[owner] = id;
 
@@ -250,6 +258,19 @@ namespace NorsaVia.Picking
             mat.SetColor("_IDColor", col);
             idMaterials[id] = mat;
             return id;
+        }
+
+        private static int ReclaimId()
+        {
+            foreach (var kv in ownerIds)
+            {
+                if (kv.Key == null)
+                {
+                    ownerIds.Remove(kv.Key);
+                    return kv.Value;
+                }
+            }
+            return -1;
         }
 
         private static bool DecodeId(Color32 hit, Dictionary<int, UnityEngine.Object> owners, out int id)
