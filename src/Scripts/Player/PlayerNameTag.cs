@@ -61,7 +61,8 @@ namespace NorsaVia.Player
             text.fontStyle = FontStyles.Bold;
             text.color = Color.white;
 
-            var layout = text.gameObject.GetComponent<NameTagLayout>() ?? text.gameObject.AddComponent<NameTagLayout>();
+            var layout = text.gameObject.GetComponent<NameTagLayout>();
+            if (layout == null) layout = text.gameObject.AddComponent<NameTagLayout>();
             layout.bot = bot;
             layout.wpsp = wpsp;
 
