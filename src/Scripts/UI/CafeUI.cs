@@ -128,7 +128,7 @@ namespace NorsaVia.UI
                         pixelColor.b = Mathf.Clamp01(pixelColor.b + g);
                     }
 
-                    pixels[y * w + x] = new Color(pixelColor.r, pixelColor.g, pixelColor.b, pixelAlpha);
+                    pixels[y * w + x] = new Color(pixelColor.r, pixelColor.g, pixelColor.b, pixelAlpha * gradColor.a);
                 }
             }
 
@@ -141,7 +141,7 @@ namespace NorsaVia.UI
         /// <summary>単色版（後方互換性維持）</summary>
         public static Texture2D RoundedRect(string key, int w, int h, int radius, Color color)
         {
-            return RoundedRect(key, w, h, radius, color, color, color.a);
+            return RoundedRect(key, w, h, radius, color, color, 1f);
         }
 
         /// <summary>
