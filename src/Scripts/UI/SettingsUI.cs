@@ -599,7 +599,12 @@ namespace NorsaVia.UI
                 FindFirstObjectByType<NorsaVia.Player.PlayerNameTag>()?.RefreshAdminBadge();
             }, err =>
             {
-                if (err == null || !err.Contains("word that is not allowed")) return;
+                if (err == null || !err.Contains("word that is not allowed"))
+                {
+                    Debug.LogWarning("[Settings] Could not save the profile: " + err);
+                    MarkDirty();
+                    return;
+                }
                 supa.SetUserName(previousName);
                 FindFirstObjectByType<ToastNotificationUI>()?.ShowToast(
                     "!", "Name not saved", "That name contains a word that is not allowed. Please pick another.",
