@@ -315,7 +315,7 @@ namespace NorsaVia.Character
                     if (!clipCache.ContainsKey(key))
                         clipCache[key] = c;
                     
-                    if (c.name == animationName || c.name.Contains(animationName) || animationName.Contains(c.name))
+                    if (c.name == animationName || ((clip == null || clip.name != animationName) && (c.name.Contains(animationName) || animationName.Contains(c.name))))
                     {
                         clip = c;
                         clipCache[modelClip] = clip;
@@ -493,6 +493,7 @@ namespace NorsaVia.Character
 
             foreach (var r in renderers)
             {
+                if (!r.enabled) continue;
                 if (r is SkinnedMeshRenderer skinnedRenderer)
                 {
                     skinnedRenderer.updateWhenOffscreen = true;
