@@ -245,7 +245,8 @@ namespace NorsaVia.Network
         public static void Refresh(string roomId, bool force = false)
         {
             var client = SupabaseClient.Instance;
-            if (client == null || string.IsNullOrEmpty(roomId) || fetching) { return; }
+            if (client == null || string.IsNullOrEmpty(roomId)) { return; }
+            if (fetching && RoomId == roomId) { return; }
             if (RoomId != roomId)
             {
                 Items = new Item[0];
@@ -260,16 +261,16 @@ namespace NorsaVia.Network
             var asked = roomId;
             client.RawRpc("room_feed_latest", body, json =>
             {
-                fetching = false;
                 if (asked != RoomId) { return; }   // the room changed mid-flight
+                fetching = false;
                 Items = ParseItems(json);
                 Remember(Items);
                 Available = true;
                 Changed?.Invoke();
             }, _ =>
             {
-                fetching = false;
                 if (asked != RoomId) { return; }
+                fetching = false;
                 Available = false;                 // the headline line simply stays hidden
                 Items = new Item[0];
                 Changed?.Invoke();
