@@ -132,6 +132,7 @@ namespace NorsaVia.Furniture
 
             if (openAnim < 0.01f && !isOpen)
             {
+                canvasGroup.alpha = 0f;
                 canvasGroup.interactable = false;
                 canvasGroup.blocksRaycasts = false;
                 return;

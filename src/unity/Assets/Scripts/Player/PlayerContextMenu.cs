@@ -92,6 +92,7 @@ namespace NorsaVia.Player
 
             if (openAnim < 0.01f && !isOpen)
             {
+                canvasGroup.alpha = 0f;
                 canvasGroup.interactable = false;
                 canvasGroup.blocksRaycasts = false;
                 return;
