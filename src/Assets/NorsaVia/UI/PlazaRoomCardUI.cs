@@ -204,7 +204,8 @@ namespace NorsaVia.UI
                                        GoThere, height: 36f);
             goButton = gb;
             goLabel = gl;
-            var goLayout = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+            var goLayout = go.GetComponent<LayoutElement>();
+            if (goLayout == null) goLayout = go.AddComponent<LayoutElement>();
             goLayout.preferredHeight = 36f;
             goLayout.flexibleWidth = 1f;
             gb.interactable = !here;
@@ -219,7 +220,8 @@ namespace NorsaVia.UI
                 closeImg.sprite = GlassKit.ChipSprite;
                 closeImg.type = Image.Type.Sliced;
             }
-            var closeLayout = cg.GetComponent<LayoutElement>() ?? cg.AddComponent<LayoutElement>();
+            var closeLayout = cg.GetComponent<LayoutElement>();
+            if (closeLayout == null) closeLayout = cg.AddComponent<LayoutElement>();
             closeLayout.preferredHeight = 36f;
             closeLayout.minWidth = Mathf.Ceil(cl.GetPreferredValues("Close").x) + 28f;
 
@@ -315,7 +317,8 @@ namespace NorsaVia.UI
             if (hint != null)
             {
                 hintLabel.text = hint;
-                var l = hintLabel.GetComponent<LayoutElement>() ?? hintLabel.gameObject.AddComponent<LayoutElement>();
+                var l = hintLabel.GetComponent<LayoutElement>();
+                if (l == null) l = hintLabel.gameObject.AddComponent<LayoutElement>();
                 l.preferredHeight = Mathf.Ceil(hintLabel.GetPreferredValues(hint, Inner * 1f, 0f).y) + 8f;
             }
         }

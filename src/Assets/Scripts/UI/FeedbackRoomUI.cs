@@ -788,7 +788,8 @@ namespace NorsaVia.UI
 
         IEnumerator PopIn(RectTransform rt, float finalY = float.NaN)
         {
-            CanvasGroup cg = rt.gameObject.GetComponent<CanvasGroup>() ?? rt.gameObject.AddComponent<CanvasGroup>();
+            CanvasGroup cg = rt.gameObject.GetComponent<CanvasGroup>();
+            if (cg == null) cg = rt.gameObject.AddComponent<CanvasGroup>();
             float t = 0f;
             Vector2 end = rt.anchoredPosition;
             const float outro = 0.22f;

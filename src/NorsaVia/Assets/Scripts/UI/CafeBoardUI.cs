@@ -176,7 +176,8 @@ namespace NorsaVia.UI
         {
             var (go, input) = GlassKit.InputField(content, placeholder, max, 14, h);
             go.name = name;
-            var size = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+            var size = go.GetComponent<LayoutElement>();
+            if (size == null) size = go.AddComponent<LayoutElement>();
             size.minHeight = size.preferredHeight = h;
             input.lineType = h > 45 ? TMP_InputField.LineType.MultiLineNewline : TMP_InputField.LineType.SingleLine;
             input.textComponent.richText = false; input.interactable = !busy;
@@ -191,7 +192,8 @@ namespace NorsaVia.UI
                 ? GlassKit.PrimaryButton(parent, label, () => click())
                 : GlassKit.SecondaryButton(parent, label, () => click());
             go.name = "Board_" + label;
-            var size = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+            var size = go.GetComponent<LayoutElement>();
+            if (size == null) size = go.AddComponent<LayoutElement>();
             size.minHeight = size.preferredHeight = primary ? 38 : 36;
             return button;
         }

@@ -812,7 +812,8 @@ namespace NorsaVia.UI
             RectTransform sec = GlassStyle.Section(scrollContent, "YouTube link", true);
             ytSectionGo = sec.parent.gameObject;
             var (ytInputGo, ytInputInner) = GlassKit.InputField(sec, "https://www.youtube.com/watch?v=...", 300, fontSize: 13);
-            LayoutElement ytInputLE = ytInputGo.GetComponent<LayoutElement>() ?? ytInputGo.AddComponent<LayoutElement>();
+            LayoutElement ytInputLE = ytInputGo.GetComponent<LayoutElement>();
+            if (ytInputLE == null) ytInputLE = ytInputGo.AddComponent<LayoutElement>();
             ytInputLE.preferredHeight = 36;
             ytInputLE.flexibleWidth = 1f;
             ytInput = ytInputInner;
@@ -963,7 +964,8 @@ namespace NorsaVia.UI
         {
             GlassStyle.Overline(parent, label);
             var (inGo, tmp) = GlassKit.InputField(parent, placeholder, maxChars, fontSize: 13);
-            LayoutElement le = inGo.GetComponent<LayoutElement>() ?? inGo.AddComponent<LayoutElement>();
+            LayoutElement le = inGo.GetComponent<LayoutElement>();
+            if (le == null) le = inGo.AddComponent<LayoutElement>();
             le.preferredHeight = 36;
             le.flexibleWidth = 1f;
             return tmp;

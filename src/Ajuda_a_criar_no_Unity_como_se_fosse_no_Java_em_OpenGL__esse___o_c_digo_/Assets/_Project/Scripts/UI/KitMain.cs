@@ -904,7 +904,8 @@ namespace NorsaVia.UI
                     btn.spriteState = st;
                 }
             }
-            var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+            var le = go.GetComponent<LayoutElement>();
+            if (le == null) le = go.AddComponent<LayoutElement>();
             le.preferredWidth = le.minWidth = Mathf.Ceil(lbl.GetPreferredValues(text).x) + 28f;
             le.preferredHeight = le.minHeight = height;
             return (go, btn, lbl);
