@@ -103,6 +103,8 @@ namespace NorsaVia.Tests
             Assert.Equal(0f, d);
             // A wall (occluder) is never an owner, and a cursor off the buffer picks nothing.
             Assert.Equal(0, ClickPickMath.Resolve(Grid((1, 1, ClickPickMath.Occluder)), 5, 5, 2, 2, kinds, 10f, 10f, out d));
+            // A wall under the cursor hides what stands beside it.
+            Assert.Equal(0, ClickPickMath.Resolve(Grid((2, 2, ClickPickMath.Occluder), (2, 3, 2)), 5, 5, 2, 2, kinds, 10f, 10f, out d));
             Assert.Equal(0, ClickPickMath.Resolve(cells, 5, 5, 5, 2, kinds, 10f, 10f, out d));
         }
 

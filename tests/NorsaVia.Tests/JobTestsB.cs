@@ -203,6 +203,32 @@ namespace NorsaVia.Tests
             Assert.Contains(saved, Rest.Send(run, "GET", "room_furniture?id=eq." + id));
         }
 
+        /// <summary>A coffee machine standing on a counter is picked up with Move: the counter still takes its cell.</summary>
+        [Fact]
+        public void ACoffeeMachinePickedUpOffACounterLeavesTheCounterInTheWay()
+        {
+            RoomData bar = Row<RoomData>(Rest.Send(run, "POST", "rooms", "{\"name\":\"Counter corner\",\"owner_id\":\"" + Me
+                + "\",\"layout_id\":\"square_small\",\"access\":\"open\"}"));
+            string counter = Row<SupabaseClient.FurniturePlacementData>(Rest.Send(run, "POST", "room_furniture", "{\"room_id\":\"" + bar.id
+                + "\",\"item_id\":\"counter_straight\",\"grid_x\":12,\"grid_y\":12,\"rotation\":0,\"placed_by\":\"" + Me + "\"}")).id;
+            Rest.Send(run, "POST", "room_furniture", "{\"room_id\":\"" + bar.id + "\",\"item_id\":\"ccc_coffee_machine\",\"grid_x\":12,"
+                + "\"grid_y\":12,\"rotation\":0,\"support_item_id\":\"" + counter + "\",\"placed_by\":\"" + Me + "\"}");
+            Enter(bar);
+            var placement = Find<FurniturePlacement>();
+            FurnitureObject machine = null;
+            run.WaitFor(() => (machine = placement.PlacedFurniture.FirstOrDefault(f => f != null && f.Data.id == "ccc_coffee_machine")) != null);
+            Assert.True(placement.IsCellBlocked(3, 3));
+
+            Vector3 at = Camera.main.WorldToScreenPoint(machine.transform.position + Vector3.up * 0.2f);
+            run.Run("clickat " + (int)at.x + " " + (int)at.y + " 1");
+            run.Run("wait 0.5");
+            run.Run("click Btn_Move");
+            Assert.Equal("ccc_coffee_machine", placement.SelectedItem?.id);
+
+            Assert.True(placement.IsCellBlocked(3, 3));
+            placement.CancelMove();
+        }
+
         [Fact]
         public void AnotherPlayersPetStayingInTheirRoomIsThereOnAVisit()
         {

@@ -43,6 +43,21 @@ namespace NorsaVia.Tests
             Assert.Contains("\"status\":\"pending\"", Rest.Send(run, "GET", path));
         }
 
+        /// <summary>A thread longer than the hundred rows one read brings shows its newest message.</summary>
+        [Fact]
+        public void ALongMessageThreadShowsItsNewestMessage()
+        {
+            var rows = new StringBuilder("[");
+            for (int i = 1; i <= 101; i++)
+                rows.Append(i > 1 ? "," : "").Append("{\"from_user_id\":\"" + Mira + "\",\"to_user_id\":\"" + Me + "\",\"message\":\"note " + i + "\"}");
+            Rest.Send(run, "POST", "direct_messages", rows.Append(']').ToString());
+            Find<FriendsUI>().OpenDMThread(Mira); // a profile card's Message button
+            run.WaitFor(() => run.Run("dump FriendsPanel").Contains("note 100"));
+
+            Assert.Contains(": note 101\"", run.Run("dump FriendsPanel"));
+            run.Run("click FriendsPanel/Header/Close");
+        }
+
         [Fact]
         public void TheChatBarsEmoteButtonShowsAnEmoteOverTheAvatar()
         {
@@ -121,6 +136,26 @@ namespace NorsaVia.Tests
             run.Run("click Self_Changelook");
             Assert.False(Find<SelfPanelUI>().IsOpen);
             Assert.True(Find<CharacterCustomizationUI>().IsOpen);
+        }
+
+        /// <summary>Bo's card, seen before, is opened again while Pat's is still loading: it stays Bo's.</summary>
+        [Fact]
+        public void AProfileCardShowsThePlayerOpenedLastWhileAnotherStillLoads()
+        {
+            const string Bo = "bo-0000-0000-0001", Pat = "pat-0000-0000-0001";
+            Rest.Send(run, "POST", "player_profiles", "[{\"user_id\":\"" + Bo + "\",\"display_name\":\"Bo Lind\"},"
+                + "{\"user_id\":\"" + Pat + "\",\"display_name\":\"Pat Moss\"}]");
+            var card = Find<ProfileCardUI>();
+            card.ShowProfile(Bo); // an avatar's click
+            run.WaitFor(() => run.Run("dump ProfilePanel").Contains("Bo Lind"));
+            card.ShowProfile(Pat);
+            card.ShowProfile(Bo);
+            run.Run("wait 1");
+
+            string shown = run.Run("dump ProfilePanel");
+            Assert.Contains("Bo Lind", shown);
+            Assert.DoesNotContain("Pat Moss", shown);
+            card.Close();
         }
 
         /// <summary>The game opens the look picker on a first visit (or the self card's Change look did).</summary>

@@ -47,6 +47,8 @@ namespace NorsaVia.Tests
             Assert.True(barista.beanPrice > beans);
 
             OpenShop();
+            // Each item is offered once, at the one price the server charges.
+            Assert.Single(run.Run("dump ShopPanel").Split('\n'), l => l.Trim().StartsWith("Shop_ccc_shelf_cascade "));
             Buy(cupcake);
             run.WaitFor(() => inv.GetCount(cupcake.furnitureId) == 1, 15f);
             Buy(cushion);
