@@ -247,8 +247,8 @@ namespace NorsaVia.Player
                     actions.Add(("Wave",
                         () => {
                             CharacterActs.Perform(character3D, "wave");
-                            var mpw = FindFirstObjectByType<MultiplayerManager>();
-                            if (mpw != null) mpw.SendChatMessage("[wave]" + uid, CurrentPosition);
+                            var multiplayer = FindFirstObjectByType<MultiplayerManager>();
+                            if (multiplayer != null) multiplayer.SendChatMessage("[wave]" + uid, CurrentPosition);
                         }));
                     if (!GuestGate.IsGuest)
                     {

@@ -291,8 +291,8 @@ namespace NorsaVia.Furniture
             searchField.onValueChanged.AddListener((v) =>
             {
                 searchClearGo.SetActive(!string.IsNullOrEmpty(v));
-                TradeManager tmx = TradeManager.Instance;
-                if (tmx != null && tmx.CurrentTrade != null) PopulatePicker(tmx);
+                TradeManager tm = TradeManager.Instance;
+                if (tm != null && tm.CurrentTrade != null) PopulatePicker(tm);
             });
 
             var (pickScrollComp, _, pickContentRt) = KitMain.ScrollBody(paneRt, "PickerScroll",

@@ -134,11 +134,10 @@ namespace NorsaVia.Room
         /// <summary>True if a pan drag should be allowed to start at this screen position.</summary>
         public bool CanBeginPanAt(Vector2 screenPosition)
         {
-            Vector3 dummy;
             return !NorsaVia.Player.PlayerController.guiBlocksInput
                 && !NorsaVia.UI.WindowInputGate.IsPointerOverAnyWindow(screenPosition)
                 && !NorsaVia.UI.TouchInput.OverUI(screenPosition)
-                && ScreenToGroundPlane(screenPosition, out dummy);
+                && ScreenToGroundPlane(screenPosition, out _);
         }
 
         public bool BeginPointerGesture(Vector2 screenPosition)
@@ -193,10 +192,10 @@ namespace NorsaVia.Room
                 }
             }
 
-            Vector3 dummy;
-            if (isPanning && ScreenToGroundPlane(screenPosition, out dummy))
+            Vector3 groundPoint;
+            if (isPanning && ScreenToGroundPlane(screenPosition, out groundPoint))
             {
-                lookTarget += panGrabbedPoint - dummy;
+                lookTarget += panGrabbedPoint - groundPoint;
             }
         }
 

@@ -379,7 +379,7 @@ namespace NorsaVia.UI
                         supabase.CreateProject(stepProject, project =>
                         {
                             stepProject.id = project.id;
-                            ShowProjectiveRoomToast("Room created", " — project live!", runner =>
+                            ShowProjectRoomToast("Room created", " — project live!", runner =>
                             {
                                 if (runner != null)
                                 {

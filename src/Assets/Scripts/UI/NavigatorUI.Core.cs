@@ -506,7 +506,7 @@ namespace NorsaVia.UI
         }
 
         /// <summary>A "room created" toast, then hands the game runner to <paramref name="then"/>.</summary>
-        private void ShowProjectiveRoomToast(string title, string suffix, Action<GameManager> then)
+        private void ShowProjectRoomToast(string title, string suffix, Action<GameManager> then)
         {
             CreatedWithProject = true;
             ShowDataToast(title + suffix);

@@ -28,13 +28,13 @@ namespace NorsaVia.UI
         public static void Open()
         {
             if (current != null) { return; }
-            FurnitureInfoPanelUI furnANCHOR = UnityEngine.Object.FindFirstObjectByType<FurnitureInfoPanelUI>();
-            Transform parent = furnANCHOR != null ? furnANCHOR.transform.parent : null;
+            FurnitureInfoPanelUI infoPanel = UnityEngine.Object.FindFirstObjectByType<FurnitureInfoPanelUI>();
+            Transform parent = infoPanel != null ? infoPanel.transform.parent : null;
             if (parent == null)
             {
-                Canvas canvasTEACH = UnityEngine.Object.FindFirstObjectByType<Canvas>();
-                if (canvasTEACH == null) { return; }
-                parent = canvasTEACH.transform;
+                Canvas canvas = UnityEngine.Object.FindFirstObjectByType<Canvas>();
+                if (canvas == null) { return; }
+                parent = canvas.transform;
             }
             GameObject go = new GameObject("AccountDeleteDialog", typeof(RectTransform));
             go.transform.SetParent(parent, false);

@@ -89,14 +89,14 @@ namespace NorsaVia.Pets
         {
             // The same frame as the other shop panels. Right edge inset so a panel
             // opened beside it never slides under the corner.
-            var (panel, _, kprt) = GlassKit.Panel(transform, "PetPanel", 320f, PanelH, 44f);
+            var (panel, _, panelRect) = GlassKit.Panel(transform, "PetPanel", 320f, PanelH, 44f);
             panelGo = panel;
-            panelRt = kprt;
-            kprt.anchorMin = kprt.anchorMax = new Vector2(1f, 1f);
-            kprt.pivot = new Vector2(1f, 1f);
-            kprt.anchoredPosition = new Vector2(-CafeCanvasUI.RightEdgeInset, -68f);
+            panelRt = panelRect;
+            panelRect.anchorMin = panelRect.anchorMax = new Vector2(1f, 1f);
+            panelRect.pivot = new Vector2(1f, 1f);
+            panelRect.anchoredPosition = new Vector2(-CafeCanvasUI.RightEdgeInset, -68f);
             var hdr = GlassKit.Header(panel, "Your pets", () => panelGo.SetActive(false)).Item1;
-            CafeCanvasUI.MakeDraggable(hdr, kprt, "ui_pos_pet");
+            CafeCanvasUI.MakeDraggable(hdr, panelRect, "ui_pos_pet");
 
             RectTransform body = KitMain.Rect(panel.transform, "Body");
             KitMain.PinBand(body, 52f, 12f, 16f, 16f);

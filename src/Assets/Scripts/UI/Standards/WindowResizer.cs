@@ -112,7 +112,7 @@ namespace NorsaVia.UI
         }
 
         /// Screen safe area → parent-local [lo,hi] plus per-axis scale. False when un-measurable.
-        bool Screen4(out Vector2 lo, out Vector2 hi, out float ux, out float uy)
+        bool TrySafeAreaInParent(out Vector2 lo, out Vector2 hi, out float ux, out float uy)
         {
             var parentR = panel.parent as RectTransform;
             var canvas = parentR.GetComponentInParent<Canvas>();
@@ -132,7 +132,7 @@ namespace NorsaVia.UI
         /// when the safe area cannot be measured.
         Vector2 MaxSize(Vector2 topLeft, bool liveDrag)
         {
-            if (!Screen4(out var lo, out var hi, out float ux, out float uy))
+            if (!TrySafeAreaInParent(out var lo, out var hi, out float ux, out float uy))
                 return new Vector2(float.MaxValue, float.MaxValue);
             var cap = new Vector2(Mathf.Abs(hi.x - lo.x) - EdgeMargin * 2f * ux,
                                   Mathf.Abs(hi.y - lo.y) - (TopStrip + BottomStrip));

@@ -462,15 +462,15 @@ namespace NorsaVia.Furniture
                 const float clearance = 0.12f;
                 // On cliff rooms without a wall on this side, the cliff's height stands in for the
                 // default wall height.
-                const float floorLevel = 3f;
-                float wallHeight = floorLevel;
-                RoomManager rmw = cachedRoom != null ? cachedRoom : cachedRoom = SceneFind.First<RoomManager>();
-                if (rmw != null)
+                const float defaultWallHeight = 3f;
+                float wallHeight = defaultWallHeight;
+                RoomManager rm = cachedRoom != null ? cachedRoom : cachedRoom = SceneFind.First<RoomManager>();
+                if (rm != null)
                 {
                     Vector2Int c = GridPosition;
                     RoomManager.WallSide side = (RoomManager.WallSide)(((rotation % 4) + 4) % 4);
-                    float ch = rmw.CliffHeight(c.x, c.y, side);
-                    if (ch > 0f && !rmw.HasWall(c.x, c.y, side)) wallHeight = ch;
+                    float ch = rm.CliffHeight(c.x, c.y, side);
+                    if (ch > 0f && !rm.HasWall(c.x, c.y, side)) wallHeight = ch;
                 }
 
                 float desired = wallHeight - clearance - normalizedHeight;
