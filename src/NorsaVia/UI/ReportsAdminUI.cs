@@ -125,9 +125,8 @@ namespace NorsaVia.UI
             GlassKit.GetOrAdd<LayoutElement>(label.gameObject).flexibleWidth = 1f;
 
             var scroll = GlassKit.Scroll(panel.transform, "List");
-            var go = scroll.root;
             var contentRect = scroll.rect;
-            var rt = (RectTransform)go.transform;
+            var rt = (RectTransform)scroll.root.transform;
             rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one;
             rt.offsetMin = new Vector2(0f, 0f); rt.offsetMax = new Vector2(0f, -top - 52f);
 

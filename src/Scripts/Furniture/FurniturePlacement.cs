@@ -1158,8 +1158,7 @@ namespace NorsaVia.Furniture
                 // player can always get from one end of the cafe to the other.
                 if (roomManager.IsReservedCell(absolute)) return "Keep the stairs and pads free";
                 // A piece may not span two levels.
-                var entry = coarsePos;
-                if (roomManager.LevelOf(absolute) != roomManager.LevelOf(entry)) return "Does not fit across two levels";
+                if (roomManager.LevelOf(absolute) != roomManager.LevelOf(coarsePos)) return "Does not fit across two levels";
                 if (absolute == roomManager.DoorCell) return "Keep the door free";
 
                 FurnitureObject beneath = FindFloorFurnitureAt(absolute);  // ground-level item or counter top

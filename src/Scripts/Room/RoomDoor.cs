@@ -20,8 +20,8 @@ namespace NorsaVia.Room
         {
             if (room == null) return;
             var parent = new GameObject("RoomDoor").transform;
-            parent.SetParent(((Component)room).transform, false);
-            Vector3 c = ((Component)room).transform.InverseTransformPoint(room.GridToWorld(cell.x, cell.y));
+            parent.SetParent(room.transform, false);
+            Vector3 c = room.transform.InverseTransformPoint(room.GridToWorld(cell.x, cell.y));
             // Any side but the right wall puts the door on the -Z face with yaw 180;
             // the right wall puts it on the +X face with yaw 90. The mat turns with it.
             bool backOr = side != RoomManager.WallSide.Right;

@@ -21,7 +21,7 @@ namespace NorsaVia.Furniture
         const float Width = 2.2f, HalfWidth = 1.1f;
         const float Pad = 0.12f;
         const float TitleH = 0.36f, RowH = 0.31f, FooterH = 0.18f;
-        const float MaxRows = 3;
+        const int MaxRows = 3;
         static RoomVoteSign instance;
         readonly List<Row> rows = new List<Row>();
         string signature = "";
@@ -127,7 +127,7 @@ namespace NorsaVia.Furniture
                 signature = "";
                 return;
             }
-            int rowCount = Mathf.Min((int)MaxRows, v.options.Length);
+            int rowCount = Mathf.Min(MaxRows, v.options.Length);
             string sig = v.id + "|" + v.question + "|" + rowCount;
             root.gameObject.SetActive(true);
             if (sig != signature)
@@ -144,7 +144,7 @@ namespace NorsaVia.Furniture
             foreach (Transform ch in root)
                 if (ch != plate.transform) Destroy(ch.gameObject);
             rows.Clear();
-            int n = Mathf.Min((int)MaxRows, v.options.Length);
+            int n = Mathf.Min(MaxRows, v.options.Length);
             plateHeight = Pad + TitleH + n * RowH + FooterH + Pad;
             plate.size = new Vector2(Width, plateHeight);
             float top = plateHeight * 0.5f;
@@ -215,7 +215,7 @@ namespace NorsaVia.Furniture
 
         void Fill(NorsaVia.Network.Surveys.RoomVote v)
         {
-            if (rows.Count != Mathf.Min((int)MaxRows, v.options.Length)) return; // rebuild lag
+            if (rows.Count != Mathf.Min(MaxRows, v.options.Length)) return; // rebuild lag
             int total = Mathf.Max(0, v.total);
             // Data stays in canonical option order; presentation is ranked, so a
             // deterministic tie cannot reorder two equal bars between rebuilds.

@@ -124,9 +124,8 @@ namespace NorsaVia.UI
             if (showDelete)
             {
                 subText.text = "Regulars …";
-                var statsLabel = subText;
                 var statsHit = new GameObject("StatsHit", typeof(RectTransform));
-                statsHit.transform.SetParent(statsLabel.transform, false);
+                statsHit.transform.SetParent(subText.transform, false);
                 CafeCanvasUI.StretchFill(statsHit.GetComponent<RectTransform>());
                 var statsHitImage = statsHit.AddComponent<Image>();
                 statsHitImage.sprite = CafeCanvasUI.WhiteSprite;

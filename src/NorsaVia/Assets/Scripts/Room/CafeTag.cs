@@ -69,11 +69,10 @@ namespace NorsaVia.Room
 
             if (petModel != null)
             {
-                Transform mm = petModel;
                 if (petRenderers == null || petRenderers.Length == 0 || petRenderers[0] == null)
                 {
 
-                    petRenderers = mm.GetComponentsInChildren<Renderer>();
+                    petRenderers = petModel.GetComponentsInChildren<Renderer>();
                 }
 
                 bool found = false;

@@ -410,8 +410,7 @@ namespace NorsaVia.Character
             
             // Set time and speed state
             // IMPORTANT: Set speed to 0.0 so Evaluate(0) does NOT advance the clip's time offset.
-            var safeTime = sampleTime;
-            clipPlayable.SetTime(safeTime);
+            clipPlayable.SetTime(sampleTime);
             clipPlayable.SetSpeed(0.0);
             
             graph.Play();
