@@ -255,7 +255,7 @@ namespace NorsaVia.UI
         /// 항목을 왼쪽부터 늘어놓고, 내용 폭을 넘으면 다음 줄로 넘긴다.
         public class FlowRow : LayoutGroup
         {
-            public float gapX = 8f, gapY = 8f;
+            public float gapX = S8, gapY = S8;
             readonly List<float> lineHeights = new();
             public RectTransform follower;
             // ButtonRow가 받아 두는 위쪽 여백.

@@ -39,7 +39,7 @@ namespace NorsaVia.Chat
         private const float HoverInSeconds = 0.12f;
         private const float HoverOutSeconds = 0.16f;
         private float hoverStart = -10f;
-        private float hoverDuration = 0.12f;
+        private float hoverDuration = HoverInSeconds;
         private float hoverFrom;
         private float hoverTo;
 

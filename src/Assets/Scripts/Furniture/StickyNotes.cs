@@ -76,7 +76,7 @@ namespace NorsaVia.Furniture
         int          placeTint;
         bool         placeEditable;
         string       placePhotoId;                // album photo being hung (p_photo)
-        float        placeHalfW = 0.18f, placeHalfH = 0.18f;
+        float        placeHalfW = Size * 0.5f, placeHalfH = Size * 0.5f;
         GameObject   ghost;
         Material     ghostMat;
         int          skipFrames;
@@ -294,13 +294,13 @@ namespace NorsaVia.Furniture
             // Frame: a touch larger than the picture, warm cream.
             var frameColour = new Color(0.92f, 0.91f, 0.87f, alpha);
             AddQuad(root.transform, "Frame", frameColour, Vector3.zero,
-                    new Vector3(0.46f / 0.36f, 0.52f / 0.36f, 1f), order: 0);
+                    new Vector3(PhotoW / Size, PhotoH / Size, 1f), order: 0);
 
             // The picture, in the upper part of the frame.
             picMat = new Material(Shader.Find("Sprites/Default")) { name = "WallPhotoPicture" };
             pic = AddQuad(root.transform, "Picture", new Color(0.13f, 0.20f, 0.38f, alpha),
                           new Vector3(0f, 0.08f, -0.001f),
-                          new Vector3(0.40f / 0.36f, 0.30f / 0.36f, 1f), order: 1, material: picMat);
+                          new Vector3(0.40f / Size, 0.30f / Size, 1f), order: 1, material: picMat);
             if (tex != null) ApplyPicture(pic, picMat, tex, alpha);
 
             // The caption, on the strip under the picture.
@@ -870,7 +870,7 @@ namespace NorsaVia.Furniture
             }
             else
             {
-                placeHalfW = placeHalfH = 0.18f;
+                placeHalfW = placeHalfH = Size * 0.5f;
                 ghost = BuildNote(text, tint, 0f, 0.75f);
             }
             ghost.name = "WallItemGhost";
@@ -1101,7 +1101,7 @@ namespace NorsaVia.Furniture
             public Vector3 centre, normal, alongDir;
             public Renderer pic;            // the picture on a photo, to be given its colours
             public Material picMat;
-            public float halfW = 0.18f, halfH = 0.18f;
+            public float halfW = Size * 0.5f, halfH = Size * 0.5f;
         }
     }
 }

@@ -491,7 +491,7 @@ namespace NorsaVia.Furniture
                 bool roomLive = RealtimeRoom.IsLive;
                 float baseWait = inTrade ? 1.5f
                     : roomLive ? 30f
-                    : 3f;
+                    : PollInterval;
                 float floor = inTrade ? 10f : 60f;
                 float wait = NetPolicy.PollInterval(baseWait, NetHealth.Failures, floor);
 

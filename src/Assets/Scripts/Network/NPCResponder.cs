@@ -136,7 +136,7 @@ namespace NorsaVia.Network
             while (true)
             {
                 yield return new WaitForSeconds(
-                    NetPolicy.PollInterval(RealtimeRoom.IsLive ? 25f : 8f, NetHealth.Failures, 60f));
+                    NetPolicy.PollInterval(RealtimeRoom.IsLive ? 25f : PRESENCE_INTERVAL, NetHealth.Failures, 60f));
                 if (IsLeader()) WritePresence();
             }
         }

@@ -17,8 +17,8 @@ namespace NorsaVia.Pets
         public static readonly List<PetActor> All = new List<PetActor>();
         const float Speed = 1.6f;
         const float SlotSeconds = 9f;
-        private float slotLen = 9f;
-        private float speed = 1.6f;
+        private float slotLen = SlotSeconds;
+        private float speed = Speed;
         readonly Queue<Vector3> path = new Queue<Vector3>();
         long lastSlot = -1;
         long lastWuffSlot = -1;

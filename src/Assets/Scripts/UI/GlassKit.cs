@@ -478,7 +478,7 @@ namespace NorsaVia.UI
             t.rectTransform.offsetMin = new Vector2(16f, 0f);
             t.rectTransform.offsetMax = new Vector2(-44f, 0f);
 
-            var close = IconButton(bar, "kit-x", onClose, 28f, "Close");
+            var close = IconButton(bar, "kit-x", onClose, Control, "Close");
             close.go.name = "Close";
             var crt = (RectTransform)close.go.transform;
             crt.anchorMin = crt.anchorMax = crt.pivot = new Vector2(1f, 0.5f);
@@ -556,7 +556,7 @@ namespace NorsaVia.UI
             var line = f.Find("Line");
             if (line != null) line.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
             f.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
-            var h = CafeCanvasUI.AddHorizontalLayout(f.gameObject, 8f);
+            var h = CafeCanvasUI.AddHorizontalLayout(f.gameObject, Space);
             h.padding = new RectOffset(16, 16, 16, 16);
             h.childAlignment = align;
             h.childControlWidth = true;
@@ -607,7 +607,7 @@ namespace NorsaVia.UI
         public static (GameObject root, TextMeshProUGUI label, TextMeshProUGUI count) FieldLabel(Transform parent, string label, string note)
         {
             var row = NewRect(parent, "Field_" + NameOf(label, ""));
-            CafeCanvasUI.AddHorizontalLayout(row.gameObject, 8f);
+            CafeCanvasUI.AddHorizontalLayout(row.gameObject, Space);
             var l = Label(row, label, 13f, Text, Weight.SemiBold);
             l.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
             var c = Label(row, note ?? "", 12f, Muted);
@@ -709,7 +709,7 @@ namespace NorsaVia.UI
         /// the icon takes <paramref name="tint"/> and, under the pointer, <paramref name="hoverTint"/>.</summary>
         public static IconButtonParts IconButton(Transform parent, string icon, UnityAction onClick, float size = 32f,
             string tip = null, bool feedback = true, Color? tint = null, Color? hoverTint = null, bool solid = false,
-            float iconSize = 16f, string tooltip = null)
+            float iconSize = Icon, string tooltip = null)
         {
             if (tip == null) tip = tooltip;
             var rt = NewRect(parent, NameOf(tip, "Icon_" + icon));
@@ -760,7 +760,7 @@ namespace NorsaVia.UI
         public static IconButtonParts SquareButton(Transform parent, string icon, UnityAction onClick, string tip,
             bool enabled = true, bool dark = false)
         {
-            var b = IconButton(parent, icon, onClick, 36f, tip, true, Text, null, true, 16f);
+            var b = IconButton(parent, icon, onClick, 36f, tip, true, Text, null, true, Icon);
             ((Image)b.btn.targetGraphic).sprite = dark ? InputSprite : ChipSprite;
             b.btn.interactable = enabled;
             if (!enabled) b.img.color = Faint;
@@ -773,7 +773,7 @@ namespace NorsaVia.UI
         /// <summary>Puts an icon before a button's label and shifts the label to make room.</summary>
         public static Image ButtonIcon(GameObject button, TextMeshProUGUI label, string icon, Color color)
         {
-            var img = UIIcons.AddChild(button, icon, 16f, color);
+            var img = UIIcons.AddChild(button, icon, Icon, color);
             img.name = "ButtonIcon";
             var irt = img.rectTransform;
             irt.anchorMin = irt.anchorMax = irt.pivot = new Vector2(0f, 0.5f);
