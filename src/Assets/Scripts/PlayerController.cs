@@ -1134,7 +1134,7 @@ void ShowFurnitureHint(FurnitureObject f, Vector2 mousePos)
                 targetSeatIndex = fresh;
             }
             lastSeat = furniture;
-            Debug.Log("[IDE-664] sit target=" + furniture.Data.id);
+            Debug.Log("[Sit] target=" + furniture.Data.id);
             NorsaVia.Progression.AchievementStore.Event("sit");
             // Sitting counts toward the first quests.
             NorsaVia.UI.FirstQuests.Note(NorsaVia.UI.FirstQuests.Step.Sit);

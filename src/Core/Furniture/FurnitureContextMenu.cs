@@ -284,7 +284,7 @@ namespace NorsaVia.Furniture
                 {
                     if (menuButtonGOs[i] == null) continue;
                     var btnScreen = RectTransformUtility.WorldToScreenPoint(null, menuButtonGOs[i].transform.position);
-                    Debug.Log($"[IDE-671] menu target={targetFurniture.Data.id} rot={targetFurniture.Rotation}" +
+                    Debug.Log($"[FurnitureContextMenu] menu target={targetFurniture.Data.id} rot={targetFurniture.Rotation}" +
                         $" action={menuLabels[i]} at ({(int)btnScreen.x},{(int)(Screen.height - btnScreen.y)})");
                 }
             }

@@ -227,7 +227,7 @@ namespace NorsaVia.Furniture
         /// Play never sets this.</summary>
         [System.NonSerialized] public bool? canEditRoomOverride;
 
-        /// <summary>IDE-664 — says who may change this room: the owner, admins and the
+        /// <summary>Says who may change this room: the owner, admins and the
         /// room's moderators. Guests may not. With no client or no room loaded, editing
         /// is allowed.</summary>
         public bool CanEditRoom
@@ -323,7 +323,7 @@ namespace NorsaVia.Furniture
                 return;
             }
 
-            // IDE-664 — trespassing into someone else's room used to drop a clone into THEIR layout
+            // Trespassing into someone else's room used to drop a clone into THEIR layout
             // and return from the shelf. Refuse it here, self edits stay free.
             if (!CanEditRoom)
             {
@@ -341,7 +341,7 @@ namespace NorsaVia.Furniture
             // item is never placed by the same press that picked it.
             skipPlaceFrames = 2;
             CreateGhost();
-            Debug.Log($"[IDE-671] select {item.id} rotation={ghostRotation}");
+            Debug.Log($"[FurniturePlacement] select {item.id} rotation={ghostRotation}");
         }
 
         private static string RotationPrefKey(string itemId) => "furni_rot_" + itemId;
@@ -518,7 +518,7 @@ namespace NorsaVia.Furniture
         public FurnitureObject FindFurnitureAtPoint(Vector3 mousePos)
             => Camera.main == null ? null : FindFurnitureAtRay(Camera.main.ScreenPointToRay(mousePos));
 
-        // IDE-661: the wall-behind fix lets the click pass over a cell the floor claims, so the
+        // The wall-behind fix lets the click pass over a cell the floor claims, so the
         // room facts are in hand and used to veto candidates the player cannot realistically be picking up.
         public FurnitureObject FindFurnitureAtRay(Ray ray)
         {
@@ -885,7 +885,7 @@ namespace NorsaVia.Furniture
             Vector2Int coarse = gridPos;
 
             Camera cam = Camera.main;
-            Debug.Log($"[IDE-671] clickground world=({mouseWorld.x:F2},{mouseWorld.z:F2}) grid=({coarse.x},{coarse.y})"
+            Debug.Log($"[FurniturePlacement] clickground world=({mouseWorld.x:F2},{mouseWorld.z:F2}) grid=({coarse.x},{coarse.y})"
                 + (cam != null
                     ? $" camPos=({cam.transform.position.x:F2},{cam.transform.position.y:F2},{cam.transform.position.z:F2})" +
                       $" ortho={cam.orthographicSize:F2} scr={Screen.width}x{Screen.height}"
@@ -966,12 +966,12 @@ namespace NorsaVia.Furniture
 
             // Another copy carried over means placing again, same as a click does.
             bool again = inventory != null && inventory.GetCount(selectedItem.id) > 0;
-            Debug.Log($"[IDE-671] placed {selectedItem.id} at ({finePos.x},{finePos.y})" +
+            Debug.Log($"[FurniturePlacement] placed {selectedItem.id} at ({finePos.x},{finePos.y})" +
                 $" rot {rotation} armed={again && !isMove}");
             if (placedSurface != null && Camera.main != null)
             {
                 Vector3 back = Camera.main.WorldToScreenPoint(placedSurface.transform.position);
-                Debug.Log($"[IDE-671] placedscreen {selectedItem.id} at " +
+                Debug.Log($"[FurniturePlacement] placedscreen {selectedItem.id} at " +
                     $"({(int)back.x},{(int)(Screen.height - back.y)}) rot {rotation}");
             }
 

@@ -165,7 +165,7 @@ namespace NorsaVia.Picking
             EnsureBuffers(cam.pixelWidth, cam.pixelHeight);
 
             // Cleared transparent, so a miss reads back with alpha 0.
-            var cb = new CommandBuffer { name = "IDE756 ID pick" };
+            var cb = new CommandBuffer { name = "ID pick" };
             cb.SetRenderTarget(rt);
             cb.ClearRenderTarget(true, true, new Color(0, 0, 0, 0));
             cb.SetViewProjectionMatrices(cam.worldToCameraMatrix, cam.projectionMatrix);
@@ -199,7 +199,7 @@ namespace NorsaVia.Picking
             if (rt == null)
             {
                 rt = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32)
-                { name = "IDE756 ID pick RT", filterMode = FilterMode.Point };
+                { name = "ID pick RT", filterMode = FilterMode.Point };
             }
             if (idShader == null)
             {

@@ -299,10 +299,10 @@ namespace NorsaVia.Network
 
                 bool waiting = true;
                 string response = null;
-                ai.ChatCompletion(messagesJson, (result) => { response = result; Debug.Log("[IDE-669] openrouter reply received"); waiting = false; }, (err) => { Debug.LogWarning("[NPCResponder] OpenRouter error: " + err); response = err != null && err.Contains("429") ? BotLines.Pick(BotLines.Resting, senderName, RoomBotConfig.Name) : BotLines.Reaction(StripAddress(message), senderName, RoomBotConfig.Name); Debug.Log("[IDE-669] fallback reply used"); waiting = false; });
+                ai.ChatCompletion(messagesJson, (result) => { response = result; Debug.Log("[NPCResponder] openrouter reply received"); waiting = false; }, (err) => { Debug.LogWarning("[NPCResponder] OpenRouter error: " + err); response = err != null && err.Contains("429") ? BotLines.Pick(BotLines.Resting, senderName, RoomBotConfig.Name) : BotLines.Reaction(StripAddress(message), senderName, RoomBotConfig.Name); Debug.Log("[NPCResponder] fallback reply used"); waiting = false; });
                 while (waiting) yield return null;
 
-                if (!string.IsNullOrEmpty(response)) { Debug.Log("[IDE-669] coffebot reply: " + response); PostResponse(response, npcX, npcY); }
+                if (!string.IsNullOrEmpty(response)) { Debug.Log("[NPCResponder] coffebot reply: " + response); PostResponse(response, npcX, npcY); }
             }
             else
             {

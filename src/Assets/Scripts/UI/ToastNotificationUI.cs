@@ -8,7 +8,7 @@ using NorsaVia.Progression;
 namespace NorsaVia.UI
 {
     /// <summary>
-    /// Achievement-style toast stack beside the right-hand task card (§4.11).
+    /// Achievement-style toast stack beside the right-hand task card.
     /// Never blocks the room view.
     /// </summary>
     public class ToastNotificationUI : MonoBehaviour

@@ -10,7 +10,7 @@ namespace NorsaVia.UI
     /// </summary>
     public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
-        public const float ShowDelay = 0.7f; //§2.7 hover delay
+        public const float ShowDelay = 0.7f; // hover delay
         private static UITooltipPanel panel;
 
         /// <summary>The text to show.</summary>

@@ -518,8 +518,8 @@ namespace NorsaVia.UI
         // Records ride along on the Music tab and under search — one grid, one
         // purchase flow, no second panel to discover.
         // keepScroll: a purchase flips its card to "Switch on", which changes
-        // the card's height and pulled the whole list up underneath the pointer
-        // (17632). Buying shouldn't cost you your scroll position.
+        // the card's height and pulled the whole list up underneath the pointer.
+        // Buying shouldn't cost you your scroll position.
         private void RefreshGrid(bool keepScroll = false)
         {
             Vector2 scrollAt = itemGridContent.anchoredPosition;
