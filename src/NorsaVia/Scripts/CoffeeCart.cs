@@ -12,7 +12,7 @@ namespace NorsaVia.Furniture
     /// </summary>
     public class CoffeeCart : MonoBehaviour
     {
-        /// <summary>The catalogue id (FurnitureDatabase: cafe_espresso_cart).</summary>
+        /// <summary>The catalogue id (FurnitureCatalog: cafe_espresso_cart).</summary>
         public const string ItemId = "cafe_espresso_cart";
 
         /// <summary>How long one pour takes.</summary>

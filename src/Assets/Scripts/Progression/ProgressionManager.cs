@@ -189,7 +189,7 @@ public class ProgressionManager : MonoBehaviour
         SaveStats();
     }
 
-    /// <summary>Called by FriendManager when a friendship completes. This
+    /// <summary>Called by FriendsManager when a friendship completes. This
     /// only refreshes the achievements and saves the stats.</summary>
     public void OnFriendMade()
     {
