@@ -1,6 +1,7 @@
 using UnityEngine;
 using TMPro;
 using NorsaVia.Network;
+using NorsaVia.UI;
 using System.Collections.Generic;
 using System;
 
@@ -61,8 +62,7 @@ namespace NorsaVia.Player
             text.fontStyle = FontStyles.Bold;
             text.color = Color.white;
 
-            var layout = text.gameObject.GetComponent<NameTagLayout>();
-            if (layout == null) layout = text.gameObject.AddComponent<NameTagLayout>();
+            var layout = text.gameObject.GetOrAdd<NameTagLayout>();
             layout.bot = bot;
             layout.wpsp = wpsp;
 

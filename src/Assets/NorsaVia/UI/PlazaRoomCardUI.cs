@@ -204,8 +204,7 @@ namespace NorsaVia.UI
                                        GoThere, height: 36f);
             goButton = gb;
             goLabel = gl;
-            var goLayout = go.GetComponent<LayoutElement>();
-            if (goLayout == null) goLayout = go.AddComponent<LayoutElement>();
+            var goLayout = go.GetOrAdd<LayoutElement>();
             goLayout.preferredHeight = 36f;
             goLayout.flexibleWidth = 1f;
             gb.interactable = !here;
@@ -220,8 +219,7 @@ namespace NorsaVia.UI
                 closeImg.sprite = GlassKit.ChipSprite;
                 closeImg.type = Image.Type.Sliced;
             }
-            var closeLayout = cg.GetComponent<LayoutElement>();
-            if (closeLayout == null) closeLayout = cg.AddComponent<LayoutElement>();
+            var closeLayout = cg.GetOrAdd<LayoutElement>();
             closeLayout.preferredHeight = 36f;
             closeLayout.minWidth = Mathf.Ceil(cl.GetPreferredValues("Close").x) + 28f;
 
@@ -317,8 +315,7 @@ namespace NorsaVia.UI
             if (hint != null)
             {
                 hintLabel.text = hint;
-                var l = hintLabel.GetComponent<LayoutElement>();
-                if (l == null) l = hintLabel.gameObject.AddComponent<LayoutElement>();
+                var l = hintLabel.gameObject.GetOrAdd<LayoutElement>();
                 l.preferredHeight = Mathf.Ceil(hintLabel.GetPreferredValues(hint, Inner * 1f, 0f).y) + 8f;
             }
         }

@@ -49,8 +49,7 @@ namespace NorsaVia.UI
 
             var beanIconObj = UIIcons.Create(beanRow.transform, "bean",
                 16f, CafeUI.GoldAccent).Item1;
-            var iconLE = beanIconObj.GetComponent<LayoutElement>();
-            if (iconLE == null) iconLE = beanIconObj.AddComponent<LayoutElement>();
+            var iconLE = beanIconObj.GetOrAdd<LayoutElement>();
             iconLE.minWidth = iconLE.preferredWidth = 16;
             iconLE.minHeight = iconLE.preferredHeight = 16;
             iconLE.flexibleWidth = 0;

@@ -233,8 +233,7 @@ namespace NorsaVia.UI
                 about.textComponent.textWrappingMode = TextWrappingModes.Normal;
                 about.textComponent.alignment = TextAlignmentOptions.TopLeft;
             }
-            var aboutLe = aboutGo.GetComponent<LayoutElement>();
-            if (aboutLe == null) aboutLe = aboutGo.AddComponent<LayoutElement>();
+            var aboutLe = aboutGo.GetOrAdd<LayoutElement>();
             aboutLe.minHeight = aboutLe.preferredHeight = 110f;
         }
 
@@ -492,8 +491,7 @@ namespace NorsaVia.UI
             inputGo.GetComponent<LayoutElement>().flexibleWidth = 1f;
             input.text = text;
             var xGo = GlassKit.SquareButton(row, "kit-x", () => RemoveLineRow(input), "Remove this line", true).go;
-            var xLe = xGo.GetComponent<LayoutElement>();
-            if (xLe == null) xLe = xGo.AddComponent<LayoutElement>();
+            var xLe = xGo.GetOrAdd<LayoutElement>();
             xLe.preferredWidth = xLe.minWidth = 36f; xLe.preferredHeight = 36f;
             lineFields.Add(input);
             UpdateLinesCount();

@@ -788,8 +788,7 @@ namespace NorsaVia.UI
 
         IEnumerator PopIn(RectTransform rt, float finalY = float.NaN)
         {
-            CanvasGroup cg = rt.gameObject.GetComponent<CanvasGroup>();
-            if (cg == null) cg = rt.gameObject.AddComponent<CanvasGroup>();
+            CanvasGroup cg = rt.gameObject.GetOrAdd<CanvasGroup>();
             float t = 0f;
             Vector2 end = rt.anchoredPosition;
             const float outro = 0.22f;

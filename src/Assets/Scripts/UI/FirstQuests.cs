@@ -455,7 +455,7 @@ namespace NorsaVia.UI
             actionBtn = goBtn;
             actionLabel = goLabel;
             GameObject xBtn = GlassKit.IconButton(content, "kit-x", Dismiss, 26f, "Hide these tips", true, null, null, false, 14f).Item1;
-            LayoutElement xl = xBtn.TryGetComponent(out LayoutElement foundXl) ? foundXl : xBtn.AddComponent<LayoutElement>();
+            LayoutElement xl = xBtn.GetOrAdd<LayoutElement>();
             xl.preferredWidth = xl.minWidth = xl.preferredHeight = xl.minHeight = 26f;
             return true;
         }

@@ -22,8 +22,7 @@ namespace NorsaVia.UI
             row.AddComponent<LayoutElement>().preferredHeight = 18f;
 
             GameObject star = UIIcons.Create(row.transform, "star", 14f, FoundingMembers.Gold).Item1;
-            LayoutElement starLe = star.GetComponent<LayoutElement>();
-            if (starLe == null) starLe = star.AddComponent<LayoutElement>();
+            LayoutElement starLe = star.GetOrAdd<LayoutElement>();
             starLe.minWidth = starLe.preferredWidth = 14f;
             starLe.minHeight = starLe.preferredHeight = 14f;
 

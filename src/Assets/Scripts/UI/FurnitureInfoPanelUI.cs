@@ -279,8 +279,7 @@ namespace NorsaVia.UI
             TextMeshProUGUI saveLabelText = save.label;
             Image saveBtnImage = saveBtnGo.GetComponent<Image>();
             if (saveBtnImage != null) { saveBtnImage.sprite = GlassKit.ChipSprite; saveBtnImage.type = Image.Type.Sliced; }
-            LayoutElement saveLE = saveBtnGo.GetComponent<LayoutElement>();
-            if (saveLE == null) saveLE = saveBtnGo.AddComponent<LayoutElement>();
+            LayoutElement saveLE = saveBtnGo.GetOrAdd<LayoutElement>();
             float bw = Mathf.Ceil(saveLabelText.GetPreferredValues("Save link").x) + 28f; saveLE.preferredWidth = bw; saveLE.minWidth = bw;
 
             saveButton = saveBtn;
@@ -473,8 +472,7 @@ namespace NorsaVia.UI
                     var sb = GlassKit.SecondaryButton(actionRowGo.transform, buyText, OnBuy); GameObject buyGo = sb.go; TextMeshProUGUI buyLabelTMP = sb.label;
                     Image buyImg = buyGo.GetComponent<Image>();
                     if (buyImg != null) { buyImg.sprite = GlassKit.ChipSprite; buyImg.type = Image.Type.Sliced; }
-                    LayoutElement buyLE = buyGo.GetComponent<LayoutElement>();
-                    if (buyLE == null) buyLE = buyGo.AddComponent<LayoutElement>();
+                    LayoutElement buyLE = buyGo.GetOrAdd<LayoutElement>();
                     buyLE.flexibleWidth = 1f; buyLE.preferredHeight = 36f;
                     GlassKit.ButtonIcon(buyGo, buyLabelTMP, "kit-cart", GlassKit.Text);
                 }
@@ -484,8 +482,7 @@ namespace NorsaVia.UI
                     var ib = GlassKit.SecondaryButton(actionRowGo.transform, "Inventory", OnOpenInventory); GameObject invGo = ib.go; TextMeshProUGUI invLabelTMP = ib.label;
                     Image invImg = invGo.GetComponent<Image>();
                     if (invImg != null) { invImg.sprite = GlassKit.ChipSprite; invImg.type = Image.Type.Sliced; }
-                    LayoutElement invLE = invGo.GetComponent<LayoutElement>();
-                    if (invLE == null) invLE = invGo.AddComponent<LayoutElement>();
+                    LayoutElement invLE = invGo.GetOrAdd<LayoutElement>();
                     invLE.flexibleWidth = 1f; invLE.preferredHeight = 36f;
                     GlassKit.ButtonIcon(invGo, invLabelTMP, "kit-sofa", GlassKit.Text);
                 }
@@ -514,8 +511,7 @@ namespace NorsaVia.UI
                 }
                 GameObject btn = GlassKit.SolidIconButton(actionRowGo.transform, glyph, () => OnSpecial(special), 36f, tip).go;
                 btn.name = "SpecialAction";
-                LayoutElement ble = btn.GetComponent<LayoutElement>();
-                if (ble == null) ble = btn.AddComponent<LayoutElement>();
+                LayoutElement ble = btn.GetOrAdd<LayoutElement>();
                 ble.preferredWidth = 36f; ble.minWidth = 36f; ble.preferredHeight = 36f;
             }
 

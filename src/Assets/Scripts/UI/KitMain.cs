@@ -904,8 +904,7 @@ namespace NorsaVia.UI
                     btn.spriteState = st;
                 }
             }
-            var le = go.GetComponent<LayoutElement>();
-            if (le == null) le = go.AddComponent<LayoutElement>();
+            var le = go.GetOrAdd<LayoutElement>();
             le.preferredWidth = le.minWidth = Mathf.Ceil(lbl.GetPreferredValues(text).x) + 28f;
             le.preferredHeight = le.minHeight = height;
             return (go, btn, lbl);

@@ -41,8 +41,7 @@ namespace NorsaVia.UI
                 : GlassKit.SecondaryButton(parent, label, () => click(), height: 36f);
             made.root.name = name ?? "Survey_" + label;
             if (!primary) ChipFill(made.button);
-            var le = made.root.GetComponent<LayoutElement>();
-            if (le == null) le = made.root.AddComponent<LayoutElement>();
+            var le = made.root.GetOrAdd<LayoutElement>();
             le.minHeight = le.preferredHeight = primary ? 38f : 36f;
             return made.button;
         }
@@ -52,8 +51,7 @@ namespace NorsaVia.UI
         {
             var made = GlassKit.InputField(parent, placeholder, max, 14, height, false);
             made.root.name = name;
-            var le = made.root.GetComponent<LayoutElement>();
-            if (le == null) le = made.root.AddComponent<LayoutElement>();
+            var le = made.root.GetOrAdd<LayoutElement>();
             le.minHeight = le.preferredHeight = height;
             made.field.lineType = height > 45f ? TMP_InputField.LineType.MultiLineNewline
                                                : TMP_InputField.LineType.SingleLine;

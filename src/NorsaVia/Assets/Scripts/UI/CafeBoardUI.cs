@@ -176,8 +176,7 @@ namespace NorsaVia.UI
         {
             var (go, input) = GlassKit.InputField(content, placeholder, max, 14, h);
             go.name = name;
-            var size = go.GetComponent<LayoutElement>();
-            if (size == null) size = go.AddComponent<LayoutElement>();
+            var size = go.GetOrAdd<LayoutElement>();
             size.minHeight = size.preferredHeight = h;
             input.lineType = h > 45 ? TMP_InputField.LineType.MultiLineNewline : TMP_InputField.LineType.SingleLine;
             input.textComponent.richText = false; input.interactable = !busy;
@@ -192,8 +191,7 @@ namespace NorsaVia.UI
                 ? GlassKit.PrimaryButton(parent, label, () => click())
                 : GlassKit.SecondaryButton(parent, label, () => click());
             go.name = "Board_" + label;
-            var size = go.GetComponent<LayoutElement>();
-            if (size == null) size = go.AddComponent<LayoutElement>();
+            var size = go.GetOrAdd<LayoutElement>();
             size.minHeight = size.preferredHeight = primary ? 38 : 36;
             return button;
         }

@@ -812,8 +812,7 @@ namespace NorsaVia.UI
             RectTransform sec = GlassStyle.Section(scrollContent, "YouTube link", true);
             ytSectionGo = sec.parent.gameObject;
             var (ytInputGo, ytInputInner) = GlassKit.InputField(sec, "https://www.youtube.com/watch?v=...", 300, fontSize: 13);
-            LayoutElement ytInputLE = ytInputGo.GetComponent<LayoutElement>();
-            if (ytInputLE == null) ytInputLE = ytInputGo.AddComponent<LayoutElement>();
+            LayoutElement ytInputLE = ytInputGo.GetOrAdd<LayoutElement>();
             ytInputLE.preferredHeight = 36;
             ytInputLE.flexibleWidth = 1f;
             ytInput = ytInputInner;
@@ -964,8 +963,7 @@ namespace NorsaVia.UI
         {
             GlassStyle.Overline(parent, label);
             var (inGo, tmp) = GlassKit.InputField(parent, placeholder, maxChars, fontSize: 13);
-            LayoutElement le = inGo.GetComponent<LayoutElement>();
-            if (le == null) le = inGo.AddComponent<LayoutElement>();
+            LayoutElement le = inGo.GetOrAdd<LayoutElement>();
             le.preferredHeight = 36;
             le.flexibleWidth = 1f;
             return tmp;

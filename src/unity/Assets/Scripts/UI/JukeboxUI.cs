@@ -695,8 +695,7 @@ namespace NorsaVia.UI
         void TransportButton(string text, UnityEngine.Events.UnityAction onClick, bool primary)
         {
             GameObject btn = GlassKit.Btn(transport, text, onClick, primary ? 'p' : 'c', tall: 36f).Item1;
-            var le = btn.GetComponent<LayoutElement>();
-            if (le == null) le = btn.AddComponent<LayoutElement>();
+            var le = btn.GetOrAdd<LayoutElement>();
             le.preferredWidth = 92f; le.flexibleWidth = 0f;
         }
 
@@ -757,16 +756,14 @@ namespace NorsaVia.UI
                     tip: previewing ? "Stop" : "Listen",
                     tint: previewing ? GlassKit.Amber : (Color?)null);
                 if (previewing) { pimg.sprite = StopSprite(); pimg.color = GlassKit.Amber; }
-                var ple = pb.GetComponent<LayoutElement>();
-                if (ple == null) ple = pb.AddComponent<LayoutElement>();
+                var ple = pb.GetOrAdd<LayoutElement>();
                 ple.preferredWidth = 28f; ple.flexibleWidth = 0f;
             }
 
             if (action != null)
             {
                 GameObject b = GlassKit.Btn(row, action, onAction, 'c', tall: 28f).Item1;
-                var le = b.GetComponent<LayoutElement>();
-                if (le == null) le = b.AddComponent<LayoutElement>();
+                var le = b.GetOrAdd<LayoutElement>();
                 le.preferredWidth = 50f; le.flexibleWidth = 0f;
             }
             if (action2 != null)
@@ -774,8 +771,7 @@ namespace NorsaVia.UI
                 // An asset glyph where the word used to stand; the word stays the
                 // hover tip so the button is never unlabelled.
                 GameObject b = GlassKit.IconButton(row, "kit-x", onAction2, 28f, tip: action2).Item1;
-                var le = b.GetComponent<LayoutElement>();
-                if (le == null) le = b.AddComponent<LayoutElement>();
+                var le = b.GetOrAdd<LayoutElement>();
                 le.preferredWidth = 28f; le.flexibleWidth = 0f;
             }
         }
