@@ -174,6 +174,21 @@ namespace NorsaVia.Tests
             run.Run("click QABoardPanel/Header/Close");
         }
 
+        /// <summary>Feedback the café refuses (on the player's own room) leaves the form open, saying why.</summary>
+        [Fact]
+        public void FeedbackThatFailsToSendSaysWhyInTheForm()
+        {
+            Enter(OwnRoom());
+            Find<FeedbackRoomUI>().OpenForm(ownRoom.id);
+            run.Run("type Feedback_Noticed The lamp by the door is lovely");
+            run.Run("type Feedback_Change A second chair near the lamp would make it cosier");
+            run.Run("click Feedback_Send");
+            run.WaitFor(() => run.Run("dump FeedbackFormPanel").Contains("own room"));
+
+            Assert.Contains("You can't give feedback on your own room.", run.Run("dump FeedbackFormPanel"));
+            Find<FeedbackRoomUI>().CloseForm();
+        }
+
         [Fact]
         public void APlacedLampIsMovedWithTheFurnitureMenuAndTheMoveIsSaved()
         {

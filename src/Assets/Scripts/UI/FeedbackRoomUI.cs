@@ -752,8 +752,8 @@ namespace NorsaVia.UI
             err =>
             {
                 busy = false;
-                errorLabel.text = err;
                 OnTyped();
+                errorLabel.text = err;
             });
         }
 
