@@ -184,9 +184,15 @@ public class ProgressionManager : MonoBehaviour
     {
         if (!initialized || stats == null) return;
 
-        stats.total_rooms_created++;
-        AchievementStore.Poke();
-        SaveStats();
+        SupabaseClient supabase = SupabaseClient.Instance;
+        if (supabase == null) return;
+
+        supabase.GetMyRooms(rooms =>
+        {
+            stats.total_rooms_created = Math.Max(stats.total_rooms_created, rooms.Length);
+            AchievementStore.Poke();
+            SaveStats();
+        }, null);
     }
 
     /// <summary>Called by FriendsManager when a friendship completes. This
